@@ -1,0 +1,26 @@
+namespace RalsaRo.DWG.DC2
+{
+    public struct DepthColor
+    {
+        public uint Depth;
+        public uint Color;
+
+        public DepthColor(uint depth, uint color, bool truncated = false)
+        {
+            Depth = depth;
+            Color = color;
+            if (truncated)
+            {
+                uint xn = 3;
+                for (int i = 0; i <= 24; i += 8)
+                {
+                    if (((Color >> i) & 255) != 255)
+                    {
+                        Color = Color - (Color & xn);
+                    }
+                    xn = xn << 8;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace TeklaShared
+{
+    class Configurations
+    {
+        internal static string PluginVersion => "1.2.0";
+    }
+}

@@ -1,0 +1,46 @@
+using PluginCore.Comments.PostModels.Project;
+using PluginCore.RPC;
+using System;
+
+namespace TeklaShared.Comments
+{
+    public class CommentsExternals
+    {
+        /// <summary>
+        /// Adds an Add panel to the CAD with specific stick
+        /// status - status/starting navigate page for the page
+        /// </summary>
+        public Action<string, string, bool> AddStickyButton;
+
+        /// <summary>
+        /// Opens the url in the users default browser.
+        /// </summary>
+        public Action OpenExternalUrlMethod;
+
+        /// <summary>
+        /// Closes all Calbedex Add-ins in the CAD.
+        /// </summary>
+        public Action BoxCommentAllClosed;
+
+        /// <summary>
+        /// Tells the CAD that a specific Session is closed.
+        /// </summary>
+        public Action BoxCommentProjectChangedMethod;
+
+
+        /// <summary>
+        /// Change the current axis from teklas coordinate system to revits
+        /// </summary>
+        public Func<Point3DPostProperty, Point3DPostProperty> ChangeToInternalTekla;
+
+        /// <summary>
+        /// Change the current axis from revits coordinate system to teklas
+        /// </summary>
+        public Func<Point3DPostProperty, Point3DPostProperty> ChangeToExternalTekla;
+
+        /// <summary>
+        /// Changes the axis from using a normal to direct direction
+        /// </summary>
+        public Func<Point3DPostProperty, Point3DPostProperty> NormalToDirection;
+    }
+}
