@@ -600,7 +600,7 @@ namespace RalsaRo.Text {
 					string fn = tempdir + ".docx";
 					UpdatePackage(WordFile,fn,tempdir);
 
-					ProcessStartInfo psi = new ProcessStartInfo(programPath + "\\Word2Pdf.exe", "\"" + fn + "\" \"" + OutputFile + "\"");
+					ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(programPath, "Word2Pdf.exe"), "\"" + fn + "\" \"" + OutputFile + "\"");
 					psi.UseShellExecute = false;
 
 					psi.ErrorDialog = false;
@@ -665,7 +665,7 @@ namespace RalsaRo.Text {
                     if (!File.Exists(filename))
                         continue;
 
-                    using (Stream source = part.GetStream())
+                    using (Stream source = part.GetStream(FileMode.Create))
                     using (Stream dest = File.OpenRead(filename)) {
                         byte[] buff = new byte[1024];
                         int l;
