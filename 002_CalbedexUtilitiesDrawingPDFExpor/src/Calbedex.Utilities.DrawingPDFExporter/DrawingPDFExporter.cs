@@ -4,7 +4,7 @@ using RalsaRo.DWG;
 using System.Collections.Generic;
 using RalsaRo.Geometry2D;
 using RalsaRo.Geometry3D;
-using RalsaRo.DWG.LoadDWG;
+using static RalsaRo.DWG.LoadDWG;
 using Calbedex.Utilities.DrawingPDFExporter.Drawing;
 
 namespace Calbedex.Utilities.DrawingPDFExporter

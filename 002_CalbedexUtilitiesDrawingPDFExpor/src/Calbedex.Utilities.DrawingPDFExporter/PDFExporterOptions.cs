@@ -5,8 +5,6 @@ using System;
 
 namespace Calbedex.Utilities.DrawingPDFExporter
 {
-    public enum ZoomBehavior { Crop, Letterbox, Stretch }
-    public enum ScaleOrGrow { None, Scale, Grow }
     public class PDFExporterOptions
     {
         private AABS rectangle;

@@ -17,6 +17,7 @@ using DWFxParser;
 
 namespace RalsaRo.DWG
 {
+    using Text = RalsaRo.DWG.Elements.Text;
     using RenditionSyncElement = DWFxParser.GraphicsExtensions2D.RenditionSyncElement;
     
     class XpsDataParser

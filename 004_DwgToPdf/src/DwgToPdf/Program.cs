@@ -32,7 +32,7 @@ namespace DwgToPdf
                 LineTypeNamesToDescriptionsAndElements = new Dictionary<string, string[]>();
 
                 // decode the Dwg file
-                List<DWGElement> iDWGElements = LoadDWG.GetDWGData(args[0], false, true, true, ref layers, true, true, LineTypeNamesToDescriptionsAndElements, false, false);
+                List<DWGElement> iDWGElements = LoadDWG.GetDWGData(args[0], false, true, true, out layers, true, true, LineTypeNamesToDescriptionsAndElements, false, false);
 
                 // get the bounding box of the drawing
                 AABS drawingSize = LoadDWG.GetBoundingSquare(iDWGElements, false);
@@ -50,7 +50,7 @@ namespace DwgToPdf
 
                 if (!pdfSheetSize.Includes(drawingSize))
                 {
-                    DrawingPDFExporter.ExportPDF(iDWGElements, layers, exportPath, new PDFExporterOptions() { Rectangle = new AABS(Double2.Zero,Double2.Zero), Placement = Placement.CenterObjects, ScaleOrGrow = ScaleOrGrow.GrowToFitIntoBox });
+                    DrawingPDFExporter.ExportPDF(iDWGElements, layers, exportPath, new PDFExporterOptions() { Rectangle = new AABS(Double2.Zero,Double2.Zero), Placement = Placement.Center, ScaleOrGrow = ScaleOrGrow.GrowIfNeeded });
                 }
                 else
                 {

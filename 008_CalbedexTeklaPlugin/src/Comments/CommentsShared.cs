@@ -7,7 +7,6 @@ using Microsoft.Toolkit.Win32.UI.Controls.Interop.WinRT;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PluginCore;
-using PluginCore.Helpers;
 using PluginCore.Logging;
 using PluginCore.RPC;
 using TeklaShared.Comments.UI;
@@ -74,7 +73,6 @@ namespace TeklaShared.Comments
         // Web
         private static BoxCommentWebView _BoxCommentWebGeneric;
         private static BoxCommentWebView _BoxCommentWebAll;
-        private static FormBoxComments _Form;
 
         internal static readonly Process PluginProcess = System.Diagnostics.Process.GetCurrentProcess();
         internal static int WebViewTimeout = 10000;
@@ -100,11 +98,17 @@ namespace TeklaShared.Comments
             Functions = functions;
         }
 
+        /// <summary>
+        /// Returns the Angular client with the path to the Angular module
+        /// </summary>
         internal string GetDefaultUrl()
         {
             return _AngularClient + _AngularPath + "/" + WebLoader_Method + "/";
         }
 
+        /// <summary>
+        /// Clear the current project settings.
+        /// </summary>
         public static void ClearSettings()
         {
             ProjectID = null;
@@ -113,6 +117,13 @@ namespace TeklaShared.Comments
             ProjectName = null;
         }
 
+        /// <summary>
+        /// Handles error.
+        /// </summary>
+        /// <param name="customMessage">Message that shows for programmers</param>
+        /// <param name="showUserError">Show the user a error message</param>
+        /// <param name="aditionalUserMsg">Message for the user</param>
+        /// <param name="e">The error</param>
         internal void HandleError(string customMessage, bool showUserError, string aditionalUserMsg = "", Exception e = null, bool isCritical = true)
         {
             Logger.Instance.Log("ERROR: " + customMessage + ", " + aditionalUserMsg);
@@ -157,6 +168,9 @@ namespace TeklaShared.Comments
             return new PluginService(Auth, CADServiceCommandsCADProgramEnum.Tekla, _BIMServiceEndpoint);
         }
 
+        /// <summary>
+        /// Initializes a new instance of the <see cref="BoxService"/> class.
+        /// </summary>
         public BoxService GetBoxService()
         {
             if (!ProjectID.HasValue)
@@ -165,6 +179,9 @@ namespace TeklaShared.Comments
             return new BoxService(Auth, ProjectID.Value, _BoxServiceEndpoint, BoxCADServiceCADProgramEnum.Tekla);
         }
 
+        /// <summary>
+        /// Gets the generic webview of the comment.
+        /// </summary>
         internal BoxCommentWebView BoxCommentWebGeneric
         {
             get
@@ -193,6 +210,9 @@ namespace TeklaShared.Comments
             }
         }
 
+        /// <summary>
+        /// Gets the all comment webview.
+        /// </summary>
         internal BoxCommentWebView BoxCommentWebAll
         {
             get
@@ -322,6 +342,9 @@ namespace TeklaShared.Comments
             File.WriteAllBytes(appLocation, bytes);
         }
 
+        /// <summary>
+        /// Saves all open wild wildwahost.exe processes, and terminats all closed ones.
+        /// </summary>
         internal static void TerminateAllWildWebViewProcesses()
         {
             Logger.Instance.Log("Process termination: Exists");

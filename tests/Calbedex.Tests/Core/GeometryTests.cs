@@ -28,7 +28,7 @@ namespace Calbedex.Tests.Core
             Assert.Equal(1.0, MeshArea(square, idx), 9);
 
             // L-shape given clockwise: the mesher reverses it and still covers the whole area
-            var l = new[] { P(0, 0), P(2, 0), P(2, 1), P(1, 1), P(1, 2), P(0, 2) }.Reverse().ToArray();
+            var l = Enumerable.Reverse(new[] { P(0, 0), P(2, 0), P(2, 1), P(1, 1), P(1, 2), P(0, 2) }).ToArray();
             var mesher = new Mesher2D();
             idx = mesher.CreateMesh(l);
             Assert.Equal(12, idx.Length);

@@ -8,7 +8,7 @@ using RalsaRo.DWG;
 using RalsaRo.Geometry3D;
 using RalsaRo.DWG.Elements;
 using RalsaRo.DWG.DC2;
-using RalsaRo.DWG.LoadDWG;
+using static RalsaRo.DWG.LoadDWG;
 using font = RalsaRo.DWG.Elements.Font;
 using Font = iTextSharp.text.Font;
 

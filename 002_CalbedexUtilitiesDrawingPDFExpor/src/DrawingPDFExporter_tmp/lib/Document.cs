@@ -208,7 +208,7 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
         public void Export(string outputPath)
         {
             if (DrawingElements == null || DrawingElements.Count < 1) return;
-            if (!System.IO.Directory.Exists(Path.GetDirectoryName(outputPath))) return;
+            if (!System.IO.Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(outputPath)))) return;
 
             boundingBox = LoadDWG.GetBoundingSquare(DrawingElements, false);
             CalculatePageSize();
@@ -298,7 +298,7 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
                 }
             }
 
-            FontManager.GenerateTypefaces(textElements, DrawingLayers, fontsByName, LoadDWG.filetypes.DWG, false);
+            FontManager.GenerateTypefaces(textElements, DrawingLayers, fontsByName, LoadDWG.filetypes.dwg, false);
 
             // Register fonts in the font manager.
             foreach (var kv in FontManager.TypefaceByFontKeyName)
@@ -1033,7 +1033,7 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
                 image = System.Drawing.Image.FromStream(new MemoryStream(drawableImage.TextureBytes));
             }
 
-            var png = iTextSharp.text.Image.GetInstance(image, ImageFormat.Png);
+            var png = iTextSharp.text.Image.GetInstance(image, System.Drawing.Imaging.ImageFormat.Png);
 
             if (drawableImage.TransformSize)
             {
@@ -1089,7 +1089,7 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             double width = DrawingUtils.GetTextWidth(baseFont, size, text.text);
             double height = DrawingUtils.GetTextHeight(baseFont, size, text.text);
 
-            if(cutBB != null && text.align == Text.Alignment.left)
+            if(cutBB != null && text.align == Text.Alignment.Left)
             {
                 List<Double2> bbPoints = new List<Double2>();
                 bbPoints.Add(new Double2(position.X,    position.Y));
@@ -1157,11 +1157,11 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
                 }
 
                 int textAlignment = iTextSharp.text.pdf.ColumnText.ALIGN_LEFT;
-                if (text.align == Text.Alignment.middle)
+                if (text.align == Text.Alignment.Center)
                 {
                     textAlignment = iTextSharp.text.pdf.ColumnText.ALIGN_CENTER;
                 }
-                else if(text.align == Text.Alignment.right)
+                else if(text.align == Text.Alignment.Right)
                 {
                     textAlignment = iTextSharp.text.pdf.ColumnText.ALIGN_RIGHT;
                 }

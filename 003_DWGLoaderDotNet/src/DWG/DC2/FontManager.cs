@@ -9,6 +9,7 @@ using System.Windows.Media;
 
 namespace RalsaRo.DWG.DC2
 {
+    using Text = RalsaRo.DWG.Elements.Text;
     public abstract class FontManager
     {
         public Dictionary<string, ITypeface> TypefaceByFontKeyName = new Dictionary<string, ITypeface>();

@@ -9,6 +9,7 @@ using LibTessDotNet;
 
 namespace RalsaRo.DWG.DC2
 {
+    using Text = RalsaRo.DWG.Elements.Text;
     public class GlyphTypefaceFontManager : FontManager
     {
         protected string FontDir;

@@ -13,6 +13,7 @@ using RalsaRo.DWG.Elements;
 
 namespace RalsaRo.DWG.DC2
 {
+    using Text = RalsaRo.DWG.Elements.Text;
     /// <summary>
     /// A DWG geometry with layers where the mesh categories are clustered in shader IDs. 
     /// Each shader ID covers a set of triangles/lines that are all drawn/rendered

@@ -7,6 +7,7 @@ using RalsaRo.Geometry3D;
 
 namespace RalsaRo.DWG.DC2
 {
+    using Text = RalsaRo.DWG.Elements.Text;
 	public class TextMeshGenerator
 	{
 		/// <summary>

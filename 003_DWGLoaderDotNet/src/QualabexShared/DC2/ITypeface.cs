@@ -7,6 +7,7 @@ using RalsaRo.DWG.Elements;
 
 namespace RalsaRo.DWG.DC2
 {
+    using Text = RalsaRo.DWG.Elements.Text;
 	public interface ITypeface
 	{
 		//mapping from glyphIdx to codePoint is implicit, because array index == glyphIdx

@@ -67,7 +67,7 @@ namespace RalsaRo.DWG.Elements
 
         public override XElement WriteXml(bool addLayer)
         {
-            XElement node = new XElement("Polyline");
+            XElement node = new XElement("Polyline", addLayer ? new XAttribute("layer", layerid) : null);
             foreach (DWGElement prim in primitives)
             {
                 node.Add(prim.WriteXml(addLayer));

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.IO;
 
 using RalsaRo.Geometry2D;
-using RalsaRo.Color;
 using RalsaRo.DWG.Elements;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -14,6 +13,7 @@ using System.Text.RegularExpressions;
 
 namespace RalsaRo.DWG
 {
+    using Text = RalsaRo.DWG.Elements.Text;
     public class LoadDWG
     {
         public class DWGLayer
@@ -261,7 +261,7 @@ namespace RalsaRo.DWG
             else if (vectorized)
             {
                 textCompensation = 1.225000;
-                data = DWGLoaderWrapper.LoadVectorizedGeometry(fileName, includeAllLayers, false, simplifycurves);
+                data = DWGLoaderWrapper.LoadVectorizedGeometry(fileName, includeAllLayers, false, simplifycurves, false);
             }
             else
             {

@@ -411,7 +411,7 @@ namespace Tekla2019.Upload
         {
             
             var properties = new List<PropertyItem>();
-            var unkownTeklaProperties = new Hashtable();
+            var unkownTeklaProperties = new Hashtable(StringComparer.OrdinalIgnoreCase);
 
             //Get identifier property values
             unkownTeklaProperties.Add("Temporary ID",modelObject.Identifier.ID);

@@ -19,7 +19,7 @@ namespace Tekla2019.Upload
     {
         public static readonly DC3Writer.Int4 DefaultColor = new DC3Writer.Int4(127, 127, 127, 127);
 
-        public static Color GetModelObjectColor(ModelObject part)
+        public static Color GetModelObjectColor(Tekla.Structures.Model.ModelObject part)
         {
             var currentColor = new Color();
             try

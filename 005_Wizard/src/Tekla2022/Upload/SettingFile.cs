@@ -37,7 +37,7 @@ namespace Tekla2019.Upload
 			// name and location of the settings file
 			string templateApplicationFile = "Daluxsettings.dwgsetting";
 			var locationOfExecutable = Assembly.GetExecutingAssembly().Location;
-			string applocation = Path.Combine(locationOfExecutable.Remove(locationOfExecutable.LastIndexOf("\\", StringComparison.Ordinal)), Path.Combine("DWG", templateApplicationFile));
+			string applocation = Path.Combine(Path.GetDirectoryName(locationOfExecutable), Path.Combine("DWG", templateApplicationFile));
 			
 			// the settings file must exist next to the executable
 			if (!File.Exists(applocation)) 

@@ -1378,7 +1378,7 @@ namespace Tekla2019.Upload
                 UV pvmax = new UV(pmax.X, pmax.Y);
                 double scale = v.Attributes.Scale;
 
-                BoundingBoxUV viewBBox = new BoundingBoxUV(p).ToMeter();
+                BoundingBoxUV viewBBox = MathUtils.ToMeter(new BoundingBoxUV(p));
                 viewBBox.Min = viewBBox.Min * scale;
                 viewBBox.Max = viewBBox.Max * scale;
 
@@ -2285,8 +2285,8 @@ namespace Tekla2019.Upload
                     DrawingPDFExporter.ExportPDF(elements, outputList, filename, new PDFExporterOptions
                     {
                         Rectangle = new AABS(Double2.Zero, Double2.Zero),
-                        Placement = Calbedex.Utilities.DrawingPDFExporter.Placement.TopLeft,
-                        ScaleOrGrow = ScaleOrGrow.DoNot,
+                        Placement = Calbedex.Utilities.DrawingPDFExporter.Placement.Origin,
+                        ScaleOrGrow = ScaleOrGrow.None,
                         AllowDefaultFontFallback = true
                     });
                 };

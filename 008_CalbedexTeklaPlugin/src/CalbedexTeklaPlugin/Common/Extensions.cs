@@ -26,7 +26,7 @@ namespace TeklaShared.Common
             return new Point(d3.X, d3.Y, d3.Z);
         }
 
-        public static Point ToMeter(this Point p)
+        public static Vector ToMeter(this Point p)
         {
             return MathUtils.ToMeter(p);
         }
@@ -36,6 +36,7 @@ namespace TeklaShared.Common
             return MathUtils.ToMeter(p);
         }
 
+        // This function projects the face points to a plane and return the Area of it
         public static double GetFaceArea(this Face face)
         {
             var points = new List<Point>();
@@ -191,7 +192,7 @@ namespace TeklaShared.Common
             return enumerator.FirstOrDefault(func) != null;
         }
 
-        public static IEnumerable<T> Exclude<T>(this IEnumerator enumerator, Type[] types)
+        public static IEnumerable<T> Exclude<T>(this IEnumerator enumerator, params Type[] types)
         {
             while (enumerator.MoveNext())
             {

@@ -108,7 +108,7 @@ namespace TeklaShared.Common
         }
     }
     
-    public class MathUtils
+    public static class MathUtils
     {
         /// <summary>
         /// Number format for Geometry3D
@@ -132,7 +132,7 @@ namespace TeklaShared.Common
         /// </summary>
         /// <param name="value">Value to convert to meters</param>
         /// <returns></returns>
-        public static double ToMeter(double value)
+        public static double ToMeter(this double value)
         {
             if (value == 0)
                 return value;
@@ -141,7 +141,7 @@ namespace TeklaShared.Common
                 case Distance.UnitType.Millimeter:
                     return value / 1000;
                 case Distance.UnitType.Centimeter:
-                    return value / 10;
+                    return value / 100;
                 case Distance.UnitType.Meter:
                     return value;
                 case Distance.UnitType.Inch:
@@ -190,7 +190,7 @@ namespace TeklaShared.Common
                 case Distance.UnitType.Millimeter:
                     return new Vector(Extensions.DivideBy(point, 1000));
                 case Distance.UnitType.Centimeter:
-                    return new Vector(Extensions.DivideBy(point, 10));
+                    return new Vector(Extensions.DivideBy(point, 100));
                 case Distance.UnitType.Meter:
                     return new Vector(point);
                 case Distance.UnitType.Inch:
@@ -207,7 +207,7 @@ namespace TeklaShared.Common
         /// </summary>
         /// <param name="origin">The point to format</param>
         /// <returns></returns>
-        public static object GetPoint(Point origin)
+        public static object GetPoint(this Point origin)
         {
             return origin.X.ToString("0.####", nfi) + " " + origin.Y.ToString("0.####", nfi) + " " +
                    origin.Z.ToString("0.####", nfi);
@@ -218,7 +218,7 @@ namespace TeklaShared.Common
         /// </summary>
         /// <param name="p">The UV to format</param>
         /// <returns></returns>
-        public static string GetPoint(UV p)
+        public static string GetPoint(this UV p)
         {
             return p.U.ToString("0.####", nfi) + " " + p.V.ToString("0.####", nfi);
         }

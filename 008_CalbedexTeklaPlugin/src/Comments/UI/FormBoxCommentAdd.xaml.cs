@@ -6,6 +6,9 @@ using PluginCore.Comments.Events;
 
 namespace TeklaShared.Comments.UI
 {
+    /// <summary>
+    /// Interaction logic for FormBoxCommentAdd.xaml
+    /// </summary>
     public partial class FormBoxCommentAdd : Window
     {
         private string _Base64url;
@@ -123,6 +126,11 @@ namespace TeklaShared.Comments.UI
             _WebView.SendCustomCommand(_Method, command, message);
         }
 
+        /// <summary>
+        /// Handles the form closing for FormBoxCommentAdd
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
         public void DataWindow_OnClosing(object sender, CancelEventArgs e)
         {
             _WebView.StateChangeEvent -= WebView_OnStateChangeEvent;

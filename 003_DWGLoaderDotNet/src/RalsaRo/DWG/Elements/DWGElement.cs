@@ -48,6 +48,8 @@ namespace RalsaRo.DWG
                     return Elements.Mesh.ReadXml(node, layerId);
                 case "Font":
                     return Elements.Font.ReadXml(node);
+                case "UCS":
+                    return Elements.UCS.ReadXml(node);
                 case "CubicBezier":
                     return Elements.CubicBezier.ReadXml(node, layerId);
                 default:

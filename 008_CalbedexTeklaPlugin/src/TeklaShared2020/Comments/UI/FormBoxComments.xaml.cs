@@ -4,16 +4,13 @@ namespace TeklaShared.Comments.UI
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using PluginCore.Comments.Events;
-    using Shared.Collision.TempData;
     using System;
     using System.Collections.Generic;
     using System.Drawing;
     using System.Windows;
-    using TeklaShared.Comments.UI.Commands;
     using Tekla.Structures.Model.UI;
     using static System.Net.Mime.MediaTypeNames;
     using Microsoft.Toolkit.Wpf.UI.Controls;
-    using TeklaShared.UI;
     using PluginCore.Interoperability;
     using PluginCore.Logging;
     using PluginCore;

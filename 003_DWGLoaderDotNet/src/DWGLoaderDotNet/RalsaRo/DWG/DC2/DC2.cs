@@ -20,6 +20,7 @@ using System.Collections.Concurrent;
 
 namespace RalsaRo.DWG.DC2
 {
+    using Text = RalsaRo.DWG.Elements.Text;
     public class DC2
     {
         internal const string DEFAULTFONT = "Arial Unicode MS";
@@ -167,7 +168,7 @@ namespace RalsaRo.DWG.DC2
 
 
 
-            FileType = fileType;
+            if (fileType != LoadDWG.filetypes.unknown) FileType = fileType;
         }
     }
 
@@ -379,8 +380,8 @@ namespace RalsaRo.DWG.DC2
         public PackedVertex_x16_y16(Double2 position, AABS aabs)
         {
             double scale = Math.Max(aabs.Size.X, aabs.Size.Y) / 65536.0d;
-            X = (ushort)Math.Max(0, (ushort)Math.Min(65535.0d, Math.Round((position.X - aabs.Min.X) / scale)));
-            Y = (ushort)Math.Max(0, (ushort)Math.Min(65535.0d, Math.Round((position.Y - aabs.Min.Y) / scale)));
+            X = (ushort)Math.Max((ushort)0, (ushort)Math.Min(65535.0d, Math.Round((position.X - aabs.Min.X) / scale)));
+            Y = (ushort)Math.Max((ushort)0, (ushort)Math.Min(65535.0d, Math.Round((position.Y - aabs.Min.Y) / scale)));
         }
 
         internal ushort X;

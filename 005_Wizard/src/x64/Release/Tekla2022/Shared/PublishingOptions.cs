@@ -63,7 +63,8 @@ namespace Tekla2019.Upload.Wizard
             public double? Elevation;
         }
 
-        public Views.ExportWizard MainWindow { get; set; }
+        private object mainWindow; // kept as object so the class loads where WPF is missing (Mono)
+        public Views.ExportWizard MainWindow { get { return (Views.ExportWizard)mainWindow; } set { mainWindow = value; } }
 
         public bool Export3D = true;
         public List<SheetSelectionObject> Sheets = new List<SheetSelectionObject>();

@@ -11,7 +11,7 @@ namespace PluginCore.RPC.CodeGenerator
     {
         public static void Generate(string outputPath = default)
         {
-            Console.WriteLine("\\nGenerating files");
+            Console.WriteLine("\nGenerating files");
             try
             {
                 var path = outputPath ?? System.IO.Directory.GetCurrentDirectory();

@@ -1,0 +1,11 @@
+namespace Tekla2019.Upload
+{
+    public enum DataType
+    {
+        None,
+        String,
+        Integer,
+        Double,
+        Boolean
+    }
+}

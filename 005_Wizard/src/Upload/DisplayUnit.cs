@@ -1,0 +1,7 @@
+namespace Tekla2019.Upload
+{
+    public enum DisplayUnit
+    {
+        DUT_MILLIMETERS
+    }
+}

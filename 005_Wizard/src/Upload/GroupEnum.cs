@@ -1,0 +1,9 @@
+namespace Tekla2019.Upload
+{
+    public enum GroupEnum
+    {
+        General,
+        Position,
+        Unknown
+    }
+}

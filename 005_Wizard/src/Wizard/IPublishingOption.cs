@@ -1,0 +1,7 @@
+namespace Tekla2019.Upload.Wizard
+{
+    public interface IPublishingOption
+    {
+        PublishingOptions Options { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace PluginCore.Comments.Events
+{
+    public class BoxCommentsClosedArgs : EventArgs
+    {
+        public bool ReloadRequired;
+        public bool ProjectChanged;
+    }
+}

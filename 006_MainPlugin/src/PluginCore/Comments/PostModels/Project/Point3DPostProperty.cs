@@ -1,0 +1,6 @@
+namespace PluginCore.Comments.PostModels.Project
+{
+    public class Point3DPostProperty
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Threading.Tasks;
+
+namespace PluginCore.Comments.Threading
+{
+    public static class ThreadingUtil
+    {
+        public static void RunInBackground(Action action)
+        {
+            Task.Run(action);
+        }
+    }
+}

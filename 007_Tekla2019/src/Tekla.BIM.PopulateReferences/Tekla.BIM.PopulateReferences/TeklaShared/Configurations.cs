@@ -1,7 +1,0 @@
-namespace TeklaShared
-{
-    class Configurations
-    {
-        internal static string PluginVersion => "1.2.0";
-    }
-}

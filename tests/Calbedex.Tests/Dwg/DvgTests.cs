@@ -1,0 +1,56 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using RalsaRo.DWG;
+using RalsaRo.DWG.Elements;
+using Xunit;
+
+namespace Calbedex.Tests.Dwg
+{
+    public class DvgTests
+    {
+        const string Drawing =
+            "Layer 0 0 0 :0\n" +
+            "Layer 1 0 0 :Walls\n" +
+            "UCS 10 20 1 0 0 1\n" +
+            "Font 1 :Arial\n" +
+            "PolylineStart\n" +
+            "Line 0 0 1000 0 255 1\n" +
+            "Arc 1000 0 0 0 500 0 255 1\n" +
+            "PolylineEnd\n" +
+            "Ellip 0 0 0.5 200 100 0 3.14 65280 0\n" +
+            "Text 10 20 0.5 250 1 0 1 1 0 1 :Office \\U+00C5\n" +
+            "Mesh 0 8421504 2 1 4 4 0 0 10 0 10 10 0 10 4 0 1 2 3\n";
+
+        static string Describe(IEnumerable<DWGElement> elements)
+        {
+            return string.Join("|", elements.Select(e => e.GetType().Name + ":" + e.layerid + ":" + e.WriteXml().ToString(System.Xml.Linq.SaveOptions.DisableFormatting)));
+        }
+
+        [Fact]
+        public void DwgToDvgAndBack_KeepsElementsAndLayers()
+        {
+            using (var files = new DwgFiles())
+            {
+                string dwg = files.Write("plan.dwg", Drawing), dvg = Path.Combine(files.Dir, "plan.dvg");
+                var loaded = LoadDWG.GetDWGData(dwg, false, true, false, out List<LoadDWG.DWGLayer> layers, true, true, null);
+
+                LoadDWG.DWG2DVG(dwg, dvg, true, false, true);
+                var back = LoadDWG.GetDWGData(dvg, false, false, false, out List<LoadDWG.DWGLayer> backLayers, out LoadDWG.filetypes type, true, false, null);
+                Assert.Equal(new[] { "0", "Walls" }, backLayers.Select(l => l.name));
+                Assert.Equal(Describe(loaded), Describe(back));
+
+                var xml = LoadDWG.WriteDVG(loaded, layers, 0.001);
+                back = LoadDWG.GetDVGData(xml, out backLayers, name => name != "Mesh");
+                Assert.Equal(new[] { "UCS", "Font", "Polyline", "EllipticArc", "Text" }, back.Select(e => e.GetType().Name));
+                Assert.Equal(0.30625f, ((Text)back[4]).scale, 5); // vectorized: text x1.225
+                Assert.Equal(306.25f, ((Text)loaded[4]).scale, 3); // WriteDVG scales back
+
+                LoadDWG.WriteDVGToFile(loaded, layers, LoadDWG.filetypes.dwg, dvg);
+                back = LoadDWG.GetDWGData(dvg, false, false, false, out backLayers, out type, true, false, null);
+                Assert.Equal(LoadDWG.filetypes.dwg, type);
+                Assert.Equal(Describe(loaded), Describe(back));
+            }
+        }
+    }
+}
