@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 
 // Reads DWFx packages: an OPC zip of XPS fixed pages (*.fpage) with their resource dictionaries, plus per page
 // the DWF 2D graphics extension (<page>.w2x: elements with Refs="<fpage element names>", RenditionSync elements
 // carrying text placement, others naming an object instance) and object definitions (*ObjectDefinition*.xml:
-// Instance elements with id and Property name/value children). Each fixed page becomes one layer.
+// Instance elements with id and Property name/value children). Glyphs get the family name of their font part
+// (TrueType name table). Each fixed page becomes one layer.
 namespace DWFxParser
 {
     public class GraphicsDictionary
@@ -79,6 +81,14 @@ namespace RalsaRo.DWG
                     }
                 }
 
+                Dictionary<string, global::DWFxParser.FontReference> fonts = new Dictionary<string, global::DWFxParser.FontReference>();
+                foreach (string font in Directory.GetFiles(dir, "*.*ttf", SearchOption.AllDirectories))
+                {
+                    string family = ReadFamilyName(font);
+                    if (family != null)
+                        fonts[Path.GetFileName(font)] = new global::DWFxParser.FontReference { FamilyName = family };
+                }
+
                 foreach (string page in Directory.GetFiles(dir, "*.fpage", SearchOption.AllDirectories).OrderBy(x => x, StringComparer.Ordinal))
                 {
                     XElement fixedPage = XDocument.Load(page).Root;
@@ -105,7 +115,7 @@ namespace RalsaRo.DWG
                     XpsDataParser.RenderTransform transform = new XpsDataParser.RenderTransform();
                     foreach (XElement element in fixedPage.Elements())
                     {
-                        foreach (var xps in XpsDataParser.ParseElement(element, transform, extensions, definitions, resources, new Dictionary<string, global::DWFxParser.FontReference>(), pageDir))
+                        foreach (var xps in XpsDataParser.ParseElement(element, transform, extensions, definitions, resources, fonts, pageDir))
                             xps.ToDWGElements(result, layer, false);
                     }
                 }
@@ -140,6 +150,36 @@ namespace RalsaRo.DWG
                 foreach (string name in element.Attribute("Refs").Value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                     extensions.fpageNameLookup[name] = target;
             }
+        }
+
+        // Family name (name id 1) of a TrueType font part; an obfuscated one (.odttf) is first unmasked with the GUID of its name
+        static string ReadFamilyName(string file)
+        {
+            byte[] font = File.ReadAllBytes(file);
+            if (file.EndsWith(".odttf", StringComparison.OrdinalIgnoreCase))
+            {
+                string guid = new Guid(Path.GetFileNameWithoutExtension(file)).ToString("N");
+                for (int i = 0; i < 32; i++)
+                    font[i] ^= Convert.ToByte(guid.Substring(30 - (i % 16) * 2, 2), 16);
+            }
+            Func<int, int> u16 = o => font[o] << 8 | font[o + 1];
+            for (int t = 0; t < u16(4); t++)
+            {
+                int record = 12 + 16 * t;
+                if (Encoding.ASCII.GetString(font, record, 4) != "name")
+                    continue;
+                int table = u16(record + 8) << 16 | u16(record + 10);
+                for (int n = 0; n < u16(table + 2); n++)
+                {
+                    int r = table + 6 + 12 * n;
+                    if (u16(r + 6) == 1)
+                    {
+                        int start = table + u16(table + 4) + u16(r + 10);
+                        return (u16(r) == 1 ? Encoding.ASCII : Encoding.BigEndianUnicode).GetString(font, start, u16(r + 8));
+                    }
+                }
+            }
+            return null;
         }
 
         // Part names: absolute from the package root ("/Resources/a.png") or relative to the page

@@ -19,7 +19,7 @@ namespace Calbedex.Tests.Dwg
             "<Path Name='wall' Stroke='#FF0000' StrokeThickness='0.5' Data='M 0,0 L 100,0 100,50' />" +
             "<Path Fill='#00FF00' Data='M 0,0 L 10,0 10,10 0,10 z' />" +
             "<Path Fill='{StaticResource logo}' Data='M 0,0 L 4,0 4,4 0,4 z' />" +
-            "<Glyphs Name='label' UnicodeString='Office' FontUri='/Resources/arial.odttf' FontRenderingEmSize='10' OriginX='5' OriginY='20' Fill='#0000FF' />" +
+            "<Glyphs Name='label' UnicodeString='Office' FontUri='/Resources/0C1B2A39-4857-6675-8493-A2B1C0D9E8F7.odttf' FontRenderingEmSize='10' OriginX='5' OriginY='20' Fill='#0000FF' />" +
             "</Canvas><Canvas Clip='M 0,0 L 50,0 50,20 25,50 0,20 z'>" +
             "<Path Fill='#0000FF' Data='M 0,0 L 50,0 50,50 0,50 z' />" +
             "<Path Stroke='#000000' StrokeThickness='1' Data='M -10,10 L 60,10' />" +
@@ -29,6 +29,20 @@ namespace Calbedex.Tests.Dwg
         {
             using (Stream s = package.CreatePart(new Uri(name, UriKind.Relative), contentType).GetStream())
                 s.Write(data, 0, data.Length);
+        }
+
+        // A TrueType font holding only a name table with the family name, obfuscated as XPS does for .odttf parts
+        static byte[] ObfuscatedFont(string family, Guid guid)
+        {
+            byte[] name = Encoding.BigEndianUnicode.GetBytes(family);
+            var font = new List<byte> { 0, 1, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0 };
+            font.AddRange(Encoding.ASCII.GetBytes("name").Concat(new byte[] { 0, 0, 0, 0, 0, 0, 0, 28, 0, 0, 0, (byte)(18 + name.Length) }));
+            font.AddRange(new byte[] { 0, 0, 0, 1, 0, 18, 0, 3, 0, 1, 4, 9, 0, 1, 0, (byte)name.Length, 0, 0 });
+            font.AddRange(name);
+            string key = guid.ToString("N");
+            for (int i = 0; i < 32; i++)
+                font[i] ^= Convert.ToByte(key.Substring(30 - (i % 16) * 2, 2), 16);
+            return font.ToArray();
         }
 
         [Fact]
@@ -46,6 +60,8 @@ namespace Calbedex.Tests.Dwg
                         "<ResourceDictionary xmlns='http://schemas.microsoft.com/xps/2005/06' xmlns:x='http://schemas.microsoft.com/xps/2005/06/resourcedictionary-key'>" +
                         "<ImageBrush x:Key='logo' ImageSource='/Resources/logo.png' Viewbox='0,0,4,4' ViewboxUnits='Absolute' Viewport='0,0,4,4' ViewportUnits='Absolute' /></ResourceDictionary>"));
                     AddPart(package, "/Resources/logo.png", "image/png", image);
+                    AddPart(package, "/Resources/0C1B2A39-4857-6675-8493-A2B1C0D9E8F7.odttf", "application/vnd.ms-package.obfuscated-opentype",
+                        ObfuscatedFont("Arial Narrow", new Guid("0C1B2A39-4857-6675-8493-A2B1C0D9E8F7")));
                 }
 
                 var elements = LoadDWG.GetDWGData(dwfx, false, false, false, out List<LoadDWG.DWGLayer> layers, out LoadDWG.filetypes type, false, false, null);
@@ -67,6 +83,7 @@ namespace Calbedex.Tests.Dwg
                 Assert.Equal(new[] { -0.602, 50.602 }, meshes[4].Vertices.Select(v => Math.Round(v.X, 3))); // line clipped, 0.6 stroke width allowed
                 var text = elements.OfType<Text>().Single();
                 Assert.Equal("Office", text.text);
+                Assert.Equal("Arial Narrow", text.fontname);
                 Assert.Equal(Text.Alignment.Center, text.align);
                 Assert.True(text.bold);
                 Assert.Equal(0x0000FF, text.rgb);

@@ -2317,13 +2317,13 @@ namespace Tekla2019.Upload
 
                 var mapping = options.SheetMapping;
                 sheetFile.Discipline = mapping.DisciplineParameter != null
-                    ? ModelHelper.GetDrawingPropertyValue(selection.Drawing, mapping.DisciplineParameter)
+                    ? ModelHelper.GetDrawingPropertyValue(selection.Drawing, mapping.DisciplineParameter.Replace(" ", ""))
                     : mapping.ConstantDiscipline;
 
                 if (mapping.SubDisciplineParameter != null)
                 {
                     sheetFile.SubDiscipline =
-                        ModelHelper.GetDrawingPropertyValue(drawing, mapping.SubDisciplineParameter);
+                        ModelHelper.GetDrawingPropertyValue(drawing, mapping.SubDisciplineParameter.Replace(" ", ""));
                 }
 
 

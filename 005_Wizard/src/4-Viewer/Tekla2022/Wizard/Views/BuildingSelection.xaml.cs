@@ -680,6 +680,7 @@ namespace Tekla2019.Upload.Wizard.Views
                 Options.OldExternalID = oldExternalID;
                 Options.OldFileId = ExternalID;
                 Options.ModelName = ModelItem.ModelName;
+                Options.SurroundingsOnly = ModelItem.Surroundings;
 
                 if (!string.IsNullOrWhiteSpace(Options.BoxEndpoint))
                 {

@@ -91,7 +91,7 @@ namespace Tekla2019.Upload.Wizard.Views
       {
         Options.Export3D = Context.SelectedIndex > 0;
         Options.ExportElements = Context.ExportElements;
-        Context.Options.View3DID = Context.ActiveView?.Identifier.ID;
+        Context.Options.View3DID = Options.Export3D ? Context.ActiveView?.Identifier.ID : null;
         Context.Options.View3DName = Context.ActiveView?.Name;
         CommitComplete.Invoke();
       }
