@@ -26,7 +26,7 @@ namespace TeklaComments
 {
     public static class Comments
     {
-        private static readonly string clientEndPoint = "https://id.login.example/service.aspx";
+        private static readonly string clientEndPoint = "https://id.vendor.example/service.aspx";
 
         /// <summary>
         /// Starts the comments: arguments are currently ignored, the comment list of the chosen project opens beside Tekla.

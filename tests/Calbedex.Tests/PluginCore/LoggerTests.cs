@@ -37,7 +37,8 @@ namespace Calbedex.Tests.PluginCore
                 Logger.Instance.Log("", e);
             }
 
-            string logs = WaitFor(Logger.Instance.GetLogsFileContent, "Type: 'System.InvalidOperationException'");
+            WaitFor(Logger.Instance.GetLogsFileContent, "Export failed " + marker); // each entry is written by its own task
+            string logs = WaitFor(Logger.Instance.GetLogsFileContent, "Uploading model " + marker);
             Assert.StartsWith("ApplicationName: ", logs);
             Assert.Contains("Message: 'Uploading model " + marker + "'", logs);
             Assert.Contains("Message: 'Export failed " + marker + "', Exception:", logs); // empty message falls back to the exception's
