@@ -6,7 +6,7 @@ namespace Tekla.Structures.Datatype
     public static class Settings
     {
         // Stand-in setting: the model's option values (e.g. "distance_decimals").
-        public static readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+        private static readonly Dictionary<string, object> Values = new Dictionary<string, object>();
 
         public static bool TryGetValue(string name, out object value)
         {
@@ -16,7 +16,7 @@ namespace Tekla.Structures.Datatype
 
     public struct Distance
     {
-        public enum UnitType { Millimeter, Centimeter, Meter, Inch, Foot, UsSurveyInch, UsSurveyFoot }
+        public enum UnitType { Millimeter, Centimeter, Meter, Inch, Foot }
 
         // Stand-in setting: the unit the user has chosen; model geometry itself is in millimetres.
         public static UnitType CurrentUnitType { get; set; } = UnitType.Millimeter;

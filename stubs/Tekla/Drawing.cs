@@ -1,5 +1,5 @@
 // Stands in for the Tekla Structures Open API (Tekla.Structures.Drawing.dll): drawings, their sheets, views
-// and drawing objects, held as the caller inserts and adds them; coordinates converted for real.
+// and drawing objects, held as the caller inserts them; coordinates converted for real.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -101,15 +101,7 @@ namespace Tekla.Structures.Drawing
         public Point Origin { get; set; } = new Point();
 
         // Stand-in setting: the box the view covers.
-        public AABB BoundingBox { get; set; } = new AABB(new Point(), new Point());
-
-        // Stand-in: places a drawing object (or a view) in this view.
-        public T Add<T>(T drawingObject) where T : DrawingObject
-        {
-            drawingObject.Owner = this;
-            objects.Add(drawingObject);
-            return drawingObject;
-        }
+        private AABB BoundingBox { get; set; } = new AABB(new Point(), new Point());
 
         public DrawingObjectEnumerator GetAllObjects(Type type) => GetAllObjects(new[] { type });
 
@@ -143,7 +135,7 @@ namespace Tekla.Structures.Drawing
 
     public class View : ViewBase
     {
-        public enum ViewTypes { UnknownViewType, FrontView, TopView, BackView, BottomView, EndView, SectionView, PlanView, SlabEdgeView, SlabEdgeLayoutView }
+        public enum ViewTypes { UnknownViewType, FrontView, BackView, PlanView, SlabEdgeView, SlabEdgeLayoutView }
 
         public class ViewAttributes
         {
@@ -220,7 +212,7 @@ namespace Tekla.Structures.Drawing
     public class Frame
     {
         // Stand-in setting: the box the frame covers.
-        public AABB BoundingBox { get; set; } = new AABB(new Point(), new Point());
+        private AABB BoundingBox { get; set; } = new AABB(new Point(), new Point());
 
         public AABB GetAxisAlignedBoundingBox() => BoundingBox;
     }
@@ -228,7 +220,7 @@ namespace Tekla.Structures.Drawing
     public class ContainerElement : IEnumerable
     {
         // Stand-in setting: the elements the container holds.
-        public List<object> Elements { get; } = new List<object>();
+        private List<object> Elements { get; } = new List<object>();
 
         public Frame Frame { get; } = new Frame();
 
@@ -270,7 +262,7 @@ namespace Tekla.Structures.Drawing
     public class Grid : ModelObject
     {
         // Stand-in setting: the grid's lines and other parts.
-        public List<DrawingObject> Objects { get; } = new List<DrawingObject>();
+        private List<DrawingObject> Objects { get; } = new List<DrawingObject>();
 
         public DrawingObjectEnumerator GetObjects(Type[] types)
         {

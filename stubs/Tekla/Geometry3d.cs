@@ -17,7 +17,7 @@ namespace Tekla.Structures.Geometry3d
             Z = z;
         }
 
-        public Point(Point point) : this(point.X, point.Y, point.Z) { }
+        internal Point(Point point) : this(point.X, point.Y, point.Z) { }
 
         public static Point operator +(Point a, Point b) => new Point(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
 
@@ -69,9 +69,9 @@ namespace Tekla.Structures.Geometry3d
         public Vector AxisX;
         public Vector AxisY;
 
-        public CoordinateSystem() : this(new Point(), new Vector(1, 0, 0), new Vector(0, 1, 0)) { }
+        internal CoordinateSystem() : this(new Point(), new Vector(1, 0, 0), new Vector(0, 1, 0)) { }
 
-        public CoordinateSystem(Point origin, Vector axisX, Vector axisY)
+        internal CoordinateSystem(Point origin, Vector axisX, Vector axisY)
         {
             Origin = origin;
             AxisX = axisX;

@@ -20,7 +20,7 @@ namespace Tekla.Structures.Model
         // Stand-in settings: whether Tekla answers, and what it tells about the open model and project.
         public static bool Connected { get; set; } = true;
         public static ModelInfo Info { get; set; } = new ModelInfo();
-        public static ProjectInfo Project { get; set; } = new ProjectInfo();
+        private static ProjectInfo Project { get; set; } = new ProjectInfo();
 
         internal static int NextId() => ++lastId;
 
@@ -93,8 +93,8 @@ namespace Tekla.Structures.Model
 
         // Stand-in settings: what the object reports and holds.
         public Dictionary<string, object> ReportProperties { get; } = new Dictionary<string, object>();
-        public List<ModelObject> Children { get; } = new List<ModelObject>();
-        public CoordinateSystem CoordinateSystem { get; set; } = new CoordinateSystem();
+        private List<ModelObject> Children { get; } = new List<ModelObject>();
+        private CoordinateSystem CoordinateSystem { get; set; } = new CoordinateSystem();
 
         public bool Insert()
         {
@@ -166,7 +166,7 @@ namespace Tekla.Structures.Model
         public NumberingSeries AssemblyNumber { get; set; } = new NumberingSeries("", 1);
 
         // Stand-in settings: the assembly the part belongs to, and its solid.
-        public Assembly Assembly { get; set; }
+        private Assembly Assembly { get; set; }
         public Solid Solid { get; set; }
 
         public Assembly GetAssembly() => Assembly;
@@ -190,13 +190,13 @@ namespace Tekla.Structures.Model
 
     public class Assembly : ModelObject
     {
-        public enum AssemblyTypeEnum { UNKNOWN_ASSEMBLY, PRECAST_ASSEMBLY, IN_SITU_ASSEMBLY, STEEL_ASSEMBLY, TIMBER_ASSEMBLY }
+        public enum AssemblyTypeEnum { UNKNOWN_ASSEMBLY, PRECAST_ASSEMBLY, IN_SITU_ASSEMBLY }
 
         // Stand-in settings: the assembly's type, main part, secondaries and sub-assemblies.
-        public AssemblyTypeEnum AssemblyType { get; set; }
-        public ModelObject MainPart { get; set; }
-        public ArrayList Secondaries { get; } = new ArrayList();
-        public ArrayList SubAssemblies { get; } = new ArrayList();
+        private AssemblyTypeEnum AssemblyType { get; set; }
+        private ModelObject MainPart { get; set; }
+        private ArrayList Secondaries { get; } = new ArrayList();
+        private ArrayList SubAssemblies { get; } = new ArrayList();
 
         public AssemblyTypeEnum GetAssemblyType() => AssemblyType;
 
@@ -220,7 +220,7 @@ namespace Tekla.Structures.Model
 
     public abstract class BaseWeld : ModelObject
     {
-        public enum WeldFinishTypeEnum { WELD_FINISH_NONE, WELD_FINISH_GRIND, WELD_FINISH_MACHINE, WELD_FINISH_CHIP }
+        public enum WeldFinishTypeEnum { WELD_FINISH_NONE }
 
         public Solid Solid { get; set; }
 
@@ -296,7 +296,7 @@ namespace Tekla.Structures.Model
     {
         public Matrix TransformationMatrixToGlobal { get; }
 
-        public TransformationPlane() : this(new CoordinateSystem()) { }
+        internal TransformationPlane() : this(new CoordinateSystem()) { }
 
         public TransformationPlane(CoordinateSystem coordinateSystem)
         {

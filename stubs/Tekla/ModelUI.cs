@@ -66,12 +66,6 @@ namespace Tekla.Structures.Model.UI
         private static readonly Dictionary<ModelObject, Color> states = new Dictionary<ModelObject, Color>();
         private static readonly Dictionary<ModelObject, TemporaryTransparency> transparencies = new Dictionary<ModelObject, TemporaryTransparency>();
 
-        public static bool SetTemporaryState(List<ModelObject> objects, Color color)
-        {
-            objects.ForEach(o => states[o] = color);
-            return true;
-        }
-
         public static bool SetTransparencyForAll(TemporaryTransparency transparency)
         {
             Model.Objects.ForEach(o => transparencies[o] = transparency);

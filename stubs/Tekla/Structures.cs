@@ -12,7 +12,7 @@ namespace Tekla.Structures
         public int ID;
         public Guid GUID;
 
-        public Identifier() { }
+        internal Identifier() { }
 
         internal Identifier(int id)
         {
@@ -24,7 +24,7 @@ namespace Tekla.Structures
     public static class TeklaStructuresSettings
     {
         // Stand-in setting: advanced options of the running Tekla (string or bool values).
-        public static readonly Dictionary<string, object> AdvancedOptions = new Dictionary<string, object>();
+        private static readonly Dictionary<string, object> AdvancedOptions = new Dictionary<string, object>();
 
         public static bool GetAdvancedOption(string name, ref string value)
         {
@@ -44,8 +44,8 @@ namespace Tekla.Structures
     public static class TeklaStructuresInfo
     {
         // Stand-in settings: the version and build of the running Tekla.
-        public static string ProgramVersion = "2019.0";
-        public static string BuildNumber = "0";
+        private static string ProgramVersion = "2019.0";
+        private static string BuildNumber = "0";
 
         public static string GetCurrentProgramVersion() => ProgramVersion;
 

@@ -9,7 +9,7 @@
  *   Thumbnail <bmp 0/1> <hex data>         read by LoadThumbnail (bmp 1: DIB without file header) and LoadDgnThumbnail
  *   Layer <id> <f1> <f2> :<name>           in a room file: the rooms below it lie on that layer (LoadADTRooms)
  * A file that cannot be read comes back as one "Exception :<message>" record. The Save* calls write Line and Mesh
- * records (z dropped) into a drawing file of the same kind. CombineDWGs is not stood in for: it returns NULL.
+ * records (z dropped) into a drawing file of the same kind. CombineDWGs (no caller) is not stood in for.
  * Every buffer handed out is released with FreeTextBuffer.
  */
 #include <stdio.h>
@@ -280,11 +280,6 @@ void* LoadThumbnail(const char* fileName, int* imageSize, int32_t* isBmp)
 void* LoadDgnThumbnail(const char* fileName, int* imageSize)
 {
 	return Thumbnail(fileName, imageSize, NULL);
-}
-
-void* CombineDWGs(void* dstfilename, void* srcfiles, void* matrices, int count, void* boundingboxfile)
-{
-	return NULL;
 }
 
 int StartSaveFile(void)

@@ -14,6 +14,5 @@ namespace Tekla2019.Upload.Wizard
         void Activate();
         void Commit();
         void Back();
-        void Update();
     }
 }

@@ -7,17 +7,11 @@ namespace RalsaRo.ServiceLib.RPC.CodeGeneration.TypeScript
     public static class TypeScriptUtilities
     {
         /// <summary>
-        /// "BoxCommentShow" -> "boxCommentShow"; with lowerLeadingAcronym "IDValue" -> "idValue" instead of "iDValue".
+        /// "BoxCommentShow" -> "boxCommentShow" (every caller passes false: only the first letter is lowered).
         /// </summary>
         public static string ToCamelCase(string name, bool lowerLeadingAcronym)
         {
-            int upper = 1;
-            if (lowerLeadingAcronym)
-            {
-                while (upper < name.Length && char.IsUpper(name[upper]) && (upper + 1 == name.Length || char.IsUpper(name[upper + 1])))
-                    upper++;
-            }
-            return name.Substring(0, upper).ToLowerInvariant() + name.Substring(upper);
+            return name.Substring(0, 1).ToLowerInvariant() + name.Substring(1);
         }
 
         internal static string ToTypeScriptType(Type type)

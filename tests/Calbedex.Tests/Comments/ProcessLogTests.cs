@@ -21,7 +21,11 @@ namespace Calbedex.Tests.Comments
         {
             var exe = Path.Combine(Directory.CreateDirectory(Path.GetTempPath() + "calbedex-comments-tests").FullName, name);
             if (!File.Exists(exe)) File.Copy("/bin/sleep", exe);
-            return Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
+            var process = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
+            var started = Stopwatch.StartNew(); // until exec the child still carries the test's name
+            while (Process.GetProcessById(process.Id).ProcessName != name && started.ElapsedMilliseconds < 5000)
+                System.Threading.Thread.Sleep(10);
+            return process;
         }
 
         private static int DeadId()

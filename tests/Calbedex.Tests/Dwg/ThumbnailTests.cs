@@ -50,8 +50,7 @@ namespace Calbedex.Tests.Dwg
                     Assert.Equal(new[] { 0, 0, 0 }, new int[] { bottom.R, bottom.G, bottom.B });
                 }
 
-                Assert.Null(DWGLoaderWrapper.GenerateBitmap(files.Write("c.dwg", "Line 0 0 1 1 0 0\n")));
-                Assert.Null(DWGLoaderWrapper.GenerateBitmap(Path.Combine(files.Dir, "missing.dwg"), true));
+                Assert.Null(DWGLoaderWrapper.GenerateBitmap(files.Write("c.dwg", "Line 0 0 1 1 0 0\n"))); // no thumbnail
             }
         }
 

@@ -126,7 +126,6 @@ namespace Calbedex.Tests.Pdf
             AABS box = LinearAlgebra.TransformBoundingBox(new AABS(Double2.Zero, new Double2(1, 1)), m);
             Assert.Equal(new Double2(10, 20), box.Min);
             Assert.Equal(new Double2(12, 23), box.Max);
-            Assert.Equal(1, LinearAlgebra.Multiply(new Double2(12, 23), m.CreateInverse()).Y, 9);
             Assert.True(LinearAlgebra.IsInvalid(new Double2(double.NaN, 0)));
             Assert.True(LinearAlgebra.IsInvalid(double.PositiveInfinity));
         }

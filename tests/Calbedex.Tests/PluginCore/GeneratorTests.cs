@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using global::PluginCore.RPC.CodeGenerator;
 using Xunit;
 
@@ -14,14 +15,12 @@ namespace Calbedex.Tests.PluginCore
             Directory.CreateDirectory(folder);
             try
             {
-                try
-                {
-                    ClientServiceGenerator.Generate(folder);
-                }
-                catch (InvalidOperationException)
-                {
-                    // Generate ends waiting for a key, which fails without a console
-                }
+                // Generate ends waiting for a key: without a terminal that fails at once, at a terminal it would wait for ever
+                Exception error = null;
+                Thread generator = new Thread(() => { try { ClientServiceGenerator.Generate(folder); } catch (Exception e) { error = e; } }) { IsBackground = true };
+                generator.Start();
+                generator.Join(5000);
+                Assert.True(error == null || error is InvalidOperationException, error?.ToString());
 
                 string service = File.ReadAllText(Path.Combine(folder, "commentServiceCommands.ts"));
                 Assert.Contains("export class CommentService {", service);

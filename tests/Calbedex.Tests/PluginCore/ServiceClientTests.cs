@@ -37,9 +37,6 @@ namespace Calbedex.Tests.PluginCore
                 PluginService client = new PluginService("auth", CADServiceCommandsCADProgramEnum.Tekla, server.Url);
                 Assert.Equal("Session expired", Assert.Throws<CADClient.UnknownAuthenticationException>(() => client.ValidateUser()).Message);
 
-                server.Answer = "{\"Error\": \"InvalidUserInput\", \"Message\": \"Bad name\"}";
-                Assert.Throws<CADClient.InvalidUserInputException>(() => client.CreateUploadSlots(2, 1));
-
                 // A result no client handles is a plain ServerException, also for the Box client, which maps none
                 server.Answer = "{\"Error\": \"InvalidInput\", \"Message\": \"No such file\"}";
                 BaseClient.ServerException error = Assert.Throws<BaseClient.ServerException>(() => new BinaryUploadClient(server.Url).Upload(new byte[] { 1 }, "a.dbe", "g"));

@@ -131,8 +131,7 @@ namespace Calbedex.Tests.Upload
             Assert.Equal(new[] { "Site", "Model Origin" }, xml.Select(x => (string)x.Attribute("name")));
             Assert.Equal(new[] { "true", "false" }, xml.Select(x => (string)x.Attribute("selected")));
             Assert.Equal(Math.PI / 2 - 0.25, rotation, 9);
-            var expected = Double4x4.CreateRotationY(Math.PI / 2).TransformCoordinate(new Double3(1, 2, 3));
-            Assert.Equal((expected.X, expected.Y, expected.Z), (origin.X, origin.Y, origin.Z));
+            Assert.Equal("3 2 -1", origin.ToString("0.###")); // (N, elevation, E) in metres turned a quarter about the vertical
 
             Box(0, 0, 0, 1000, 2000, 3000);
             Box(2000, 0, 0, 3000, 2000, 3000);

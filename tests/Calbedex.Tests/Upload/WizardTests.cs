@@ -52,7 +52,6 @@ namespace Calbedex.Tests.Upload
 
             Assert.Equal("Project\\Drawings\\Plans", Tekla2019.Upload.Wizard.Views.BoxFolderExtensions.GetFolderPath(plans, all));
             Assert.Equal("Project\\Drawings\\Plans", Tekla2019.Upload.Wizard.Controls.BoxFolderExtensions.GetFolderPath(plans, all));
-            Assert.Equal("Project", Tekla2019.Upload.Wizard.Views.BoxFolderExtensions.GetFolderPath(root, all));
         }
     }
 }

@@ -83,7 +83,7 @@ namespace PluginCore.RPC
                 string message = (string)reply["Message"];
                 if (!HandleServerError(error, message))
                 {
-                    throw new ServerException(error, message, reply["Details"], null);
+                    throw new ServerException(error, message, null, null);
                 }
                 return default(T);
             }
@@ -103,12 +103,10 @@ namespace PluginCore.RPC
         public class ServerException : Exception
         {
             public readonly string Result;
-            public readonly object Details;
 
             public ServerException(string result, string message, object details, Exception innerException) : base(message, innerException)
             {
                 Result = result;
-                Details = details;
             }
         }
 

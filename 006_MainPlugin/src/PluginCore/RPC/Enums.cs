@@ -31,14 +31,8 @@ namespace PluginCore.RPC
         Failed
     }
 
-    // The upload wizards of 005 and 007 read two sets of property types
     public enum PropertyTypeEnum
     {
-        String,
-        MetadataString,
-        AssetAttribute,
-        DateTime,
-        MetadataDateTime,
         Text,
         Select,
         Date,

@@ -68,18 +68,15 @@ namespace iTextSharp.awt.geom
                 (m01 * m12 - m11 * m02) / det, (m10 * m02 - m00 * m12) / det);
         }
 
-        public Point2D Transform(Point2D src, Point2D dst)
+        public Point Transform(Point src, Point dst)
         {
-            if (dst == null)
-            {
-                dst = new Point(0, 0);
-            }
-            double x = src.GetX(), y = src.GetY();
-            dst.SetLocation(x * m00 + y * m01 + m02, x * m10 + y * m11 + m12);
+            double x = src.x, y = src.y;
+            dst.x = x * m00 + y * m01 + m02;
+            dst.y = x * m10 + y * m11 + m12;
             return dst;
         }
 
-        public void Transform(Point2D[] src, int srcOff, Point2D[] dst, int dstOff, int length)
+        public void Transform(Point[] src, int srcOff, Point[] dst, int dstOff, int length)
         {
             for (int i = 0; i < length; i++)
             {
