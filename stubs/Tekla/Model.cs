@@ -194,8 +194,8 @@ namespace Tekla.Structures.Model
 
         // Stand-in settings: the assembly's type, main part, secondaries and sub-assemblies.
         private AssemblyTypeEnum AssemblyType { get; set; }
-        private ModelObject MainPart { get; set; }
-        private ArrayList Secondaries { get; } = new ArrayList();
+        public ModelObject MainPart { private get; set; }
+        public ArrayList Secondaries { private get; set; } = new ArrayList();
         private ArrayList SubAssemblies { get; } = new ArrayList();
 
         public AssemblyTypeEnum GetAssemblyType() => AssemblyType;

@@ -46,6 +46,11 @@ namespace Calbedex.Tests.Dwg
                 Assert.Equal(0.30625f, ((Text)back[4]).scale, 5); // vectorized: text x1.225
                 Assert.Equal(306.25f, ((Text)loaded[4]).scale, 3); // WriteDVG scales back
 
+                var points = LoadDWG.GetDWGData(dwg, true, true, false, out layers, false, true, null);
+                back = LoadDWG.GetDVGData(LoadDWG.WriteDVG(points, layers), out backLayers);
+                Assert.NotEmpty(points.OfType<EndPoint>());
+                Assert.Equal(Describe(points.OfType<EndPoint>()), Describe(back.OfType<EndPoint>()));
+
                 LoadDWG.WriteDVGToFile(loaded, layers, LoadDWG.filetypes.dwg, dvg);
                 back = LoadDWG.GetDWGData(dvg, false, false, false, out backLayers, out type, true, false, null);
                 Assert.Equal(LoadDWG.filetypes.dwg, type);

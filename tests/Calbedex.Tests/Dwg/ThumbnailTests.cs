@@ -44,7 +44,11 @@ namespace Calbedex.Tests.Dwg
                 dib[48 + 4 + 2] = 1;   // top row, third pixel
                 using (var thumbnail = DWGLoaderWrapper.LoadDgnThumbnail(files.Write("b.dgn", "Thumbnail 1 " + Hex(dib) + "\n")))
                 {
+                    // The bitmap owns its pixels: the loader's next buffer does not show through.
+                    dib[48 + 4 + 2] = 0; dib[48] = 1;
+                    DWGLoaderWrapper.LoadDgnThumbnail(files.Write("d.dgn", "Thumbnail 1 " + Hex(dib) + "\n")).Dispose();
                     Assert.Equal(new Size(3, 2), thumbnail.Size);
+                    Assert.Equal(PixelFormat.Format8bppIndexed, thumbnail.PixelFormat);
                     Color top = thumbnail.GetPixel(2, 0), bottom = thumbnail.GetPixel(2, 1);
                     Assert.Equal(new[] { 0, 255, 0 }, new int[] { top.R, top.G, top.B });
                     Assert.Equal(new[] { 0, 0, 0 }, new int[] { bottom.R, bottom.G, bottom.B });

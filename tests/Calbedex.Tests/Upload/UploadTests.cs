@@ -71,6 +71,12 @@ namespace Calbedex.Tests.Upload
                 Assert.Equal(24, structure.Descendants("PolygonIds").Sum(c => (int)c.Attribute("entries")));
                 Assert.Contains(package.GetParts(), p => p.Uri.ToString().StartsWith("/data.b"));
             }
+
+            // An assembly is written as its main part and its secondary parts.
+            elements = new List<Tekla.Structures.Model.ModelObject> { new Tekla.Structures.Model.Assembly {
+                MainPart = Box(0, 0, 0, 1000, 2000, 3000), Secondaries = new ArrayList { Box(2000, 0, 0, 3000, 2000, 3000) } } };
+            Assert.Equal(24, new DC3Writer(new Model()) { element2ModelId = new Element2ModelID() }
+                .WriteFile(ref elements, file, new List<Point>(), 1f, new Point()));
         }
 
         [Fact]

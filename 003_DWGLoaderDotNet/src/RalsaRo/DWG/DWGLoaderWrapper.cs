@@ -115,6 +115,8 @@ namespace RalsaRo.DWG
 
 						bitmap.Palette = bp;
 						bitmap.RotateFlip(RotateFlipType.Rotate180FlipX);
+						// copy the pixels out of the loader's buffer, which is freed below
+						using (Bitmap view = bitmap) bitmap = view.Clone(new Rectangle(0, 0, x, y), view.PixelFormat);
 					}
 					else
 					{

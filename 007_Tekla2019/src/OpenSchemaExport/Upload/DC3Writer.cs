@@ -477,7 +477,7 @@ namespace Tekla2019.Upload
 		private static void ExplodeAssembly(Assembly assembly, ref List<ModelObject> objects)
 		{	ModelObject mainPart=assembly.GetMainPart();
 			if (mainPart!=null && !objects.Contains(mainPart)) objects.Add(mainPart);
-			foreach (Assembly child in assembly.GetSecondaries()) ExplodeAssembly(child, ref objects);
+			foreach (ModelObject child in assembly.GetSecondaries()) if (!objects.Contains(child)) objects.Add(child);
 			foreach (Assembly child in assembly.GetChildren()) ExplodeAssembly(child, ref objects);
 			foreach (Assembly child in assembly.GetSubAssemblies()) ExplodeAssembly(child, ref objects);
 		}

@@ -42,7 +42,7 @@ namespace RalsaRo.DWG.Elements
 
         public override XElement WriteXml(bool addLayer)
         {
-            return new XElement("Point",
+            return new XElement("EndPoint",
                 new XAttribute("p", this.pos.ToString()),
                 addLayer ? new XAttribute("layer", layerid) : null);
         }
