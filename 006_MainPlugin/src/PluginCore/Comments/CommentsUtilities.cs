@@ -52,6 +52,14 @@ namespace PluginCore.Comments
                 {
 
                 }
+                catch (InvalidOperationException)
+                {
+
+                }
+                finally
+                {
+                    proc?.Dispose();
+                }
             }
 
             byte[] newJson = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(newObject));

@@ -88,7 +88,7 @@ namespace Tekla2019.Upload
 				_FailedMaterials= value;
 			}
 		}
-		static HashSet<ModelObject> visitedElements = new HashSet<ModelObject>();
+		HashSet<ModelObject> visitedElements = new HashSet<ModelObject>();
 		public PluginCore.Utilities.Element2ModelID element2ModelId { get; set; }
 
 		public DC3Writer(Model model)
@@ -162,10 +162,11 @@ namespace Tekla2019.Upload
 		{
 			structure.Seek(0, SeekOrigin.Begin);
 
+			ZipPackage pack=null;
 			try
 			{
 				//delete the file if exists.
-				var pack=(ZipPackage)Package.Open(filename, FileMode.Create);
+				pack=(ZipPackage)Package.Open(filename, FileMode.Create);
 
 				PackagePart part0=pack.CreatePart(new Uri("/structure.xml", UriKind.Relative), "text/xml", CompressionOption.Normal);
 				ZipHelper.CopyStream(structure, part0.GetStream());
@@ -182,6 +183,9 @@ namespace Tekla2019.Upload
 			{	string s="";
 				for (int k=0; k<datas.Length; k++) s+=" "+datas[k].Length;
 				throw new Exception(structure.Length+s+" "+ex.StackTrace.Substring(Math.Max(ex.StackTrace.Length-350, 0)));
+			}
+			finally
+			{	pack?.Close();
 			}
 		}
 
@@ -523,7 +527,9 @@ namespace Tekla2019.Upload
 						counter+=ReadMesh(elementId, tranformation, indices, node, validationCheckPoints);
 					}
 				}
-				catch (Exception) { }
+				catch (Exception ex)
+				{	Logger.Instance.Log($"Failed to read solid geometry \n{ex.Message}", ex);
+				}
 			}
 			return counter;
 		}

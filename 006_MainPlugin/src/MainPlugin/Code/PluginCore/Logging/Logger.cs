@@ -72,7 +72,7 @@ namespace PluginCore.Logging
         {
             return new LogMessage()
             {
-                Message = !String.IsNullOrEmpty(message.Trim()) ? message : (exception != null ? exception.Message : string.Empty),
+                Message = !String.IsNullOrEmpty(message?.Trim()) ? message : (exception != null ? exception.Message : string.Empty),
                 Exception = exception,
                 Timestamp = DateTime.UtcNow
             };
@@ -262,7 +262,7 @@ namespace PluginCore.Logging
             var st = new StackTrace(e, true);
             var frame = st.GetFrame(0);
 
-            return frame.GetFileLineNumber();
+            return frame?.GetFileLineNumber() ?? 0;
         }
 
         public static string FormatException(Exception exception)
