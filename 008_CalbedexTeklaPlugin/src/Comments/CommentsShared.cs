@@ -336,6 +336,7 @@ namespace TeklaShared.Comments
                     }
                 }
                 catch (ArgumentException) { /* Process already terminated */ }
+                finally { process?.Dispose(); }
             }
 
             var bytes = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(remainingProcessList));
@@ -343,7 +344,7 @@ namespace TeklaShared.Comments
         }
 
         /// <summary>
-        /// Saves all open wild wildwahost.exe processes, and terminats all closed ones.
+        /// Keeps the logged web views whose Tekla still runs and the processes that are no web view, and terminates the other web views.
         /// </summary>
         internal static void TerminateAllWildWebViewProcesses()
         {
@@ -376,14 +377,16 @@ namespace TeklaShared.Comments
                     }
                 }
                 catch (ArgumentException) { /* Process already terminated */ }
+                finally { cadProcess?.Dispose(); }
                 
                 try
                 {
                     Logger.Instance.Log("Process termination: Check process 2");
                     netProcess = System.Diagnostics.Process.GetProcessById(existingWebProcessID);
-                    if (netProcess != null && netProcess.ProcessName.ToLower().Contains("WWAHost"))
+                    if (netProcess != null && !netProcess.ProcessName.ToLower().Contains("wwahost"))
                     {
                         remainingProcessList[existingProcess.Key] = existingProcess.Value;
+                        netProcess.Dispose();
                         continue;
                     }
                 }
@@ -395,6 +398,7 @@ namespace TeklaShared.Comments
                     netProcess.Kill();
                 }
                 catch (Exception) { }
+                finally { netProcess?.Dispose(); }
             }
 
             Logger.Instance.Log("Process termination: Write");

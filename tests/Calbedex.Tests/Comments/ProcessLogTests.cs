@@ -96,12 +96,14 @@ namespace Calbedex.Tests.Comments
                 var tekla = Start("TeklaStructures");
                 var teklaWebView = Start("wwahost");
                 var orphan = Start("wwahost");
+                var other = Start("sleep");
                 try
                 {
                     File.WriteAllText(LogPath, new JObject
                     {
                         [teklaWebView.Id.ToString()] = tekla.Id,
                         [orphan.Id.ToString()] = Own,
+                        [other.Id.ToString()] = Own,
                         [DeadId().ToString()] = DeadId()
                     }.ToString());
 
@@ -109,11 +111,12 @@ namespace Calbedex.Tests.Comments
 
                     Assert.True(orphan.WaitForExit(5000));
                     Assert.False(teklaWebView.HasExited);
-                    Assert.Equal(new[] { teklaWebView.Id.ToString() }, Log().Properties().Select(p => p.Name));
+                    Assert.False(other.HasExited); // no web view: kept
+                    Assert.Equal(new[] { teklaWebView.Id.ToString(), other.Id.ToString() }, Log().Properties().Select(p => p.Name));
                 }
                 finally
                 {
-                    foreach (var p in new[] { tekla, teklaWebView, orphan }.Where(p => !p.HasExited)) p.Kill();
+                    foreach (var p in new[] { tekla, teklaWebView, orphan, other }.Where(p => !p.HasExited)) p.Kill();
                 }
             });
         }

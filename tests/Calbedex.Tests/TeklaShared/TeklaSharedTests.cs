@@ -32,6 +32,8 @@ namespace Calbedex.Tests.TeklaShared
             Assert.Equal("5 7 9", a.Addition(b).GetPoint());
             Assert.Equal("-3 -3 -3", a.Subtract(b).GetPoint());
             Assert.Equal("2 4 6", a.MultiplyBy(2).GetPoint());
+            Assert.Equal("-1 -2 -3", a.Negate().GetPoint());
+            Assert.Equal("1 2 3", a.GetPoint());
 
             var box = MathUtils.ToMeter(new BoundingBoxUV(new AABB(new Point(0, 500, 0), new Point(2000, 3000, 10))));
             Assert.Equal("0 0.5", box.Min.GetPoint());
@@ -56,6 +58,9 @@ namespace Calbedex.Tests.TeklaShared
             var outer = new Loop(new Point(0, 0, 0), new Point(2000, 0, 0), new Point(2000, 3000, 0), new Point(0, 3000, 0));
             var face = new Face(outer);
             Assert.Equal(6e6, face.GetFaceArea());
+            var hole = new Loop(new Point(500, 1000, 0), new Point(500, 2000, 0), new Point(1500, 2000, 0), new Point(1500, 1000, 0));
+            Assert.Equal(5e6, new Face(outer, hole).GetFaceArea());
+            Assert.Equal(0, new Face().GetFaceArea());
             Assert.Equal(new[] { 0, 1, 2, 2, 3, 0 }, face.Triangulate().GetIndices());
             Assert.Null(new Loop(new Point(), new Point(1, 0, 0), new Point(2, 1, 0), new Point(1, 2, 0), new Point(0, 1, 0)).Triangulate());
 
@@ -85,6 +90,9 @@ namespace Calbedex.Tests.TeklaShared
             Assert.Equal(new[] { first, second }, new ModelObjectSelector().GetSelectedObjects().ToList<Beam>(false));
             Assert.Same(second, new ModelObjectSelector().GetSelectedObjects().Where<Part>(p => p.Name == "B2").Single());
             Assert.Same(first, new ModelObjectSelector().GetSelectedObjects().FirstOrDefault<ModelObject>());
+            Assert.Same(grid, new ModelObjectSelector().GetSelectedObjects().FirstOrDefault<Grid>());
+            Assert.True(new ModelObjectSelector().GetSelectedObjects().Any<Grid>());
+            Assert.Same(second, new ModelObjectSelector().GetSelectedObjects().FirstOrDefault<Beam>(b => b.Name == "B2"));
             Assert.Equal(new[] { first }, new[] { first, first }.DistinctBy(p => p.Name));
         }
 

@@ -37,20 +37,25 @@ namespace TeklaShared.Common
         }
 
         // This function projects the face points to a plane and return the Area of it
+        // The first loop is the outline of the face, the following loops are its holes
         public static double GetFaceArea(this Face face)
         {
-            var points = new List<Point>();
+            var loops = face.GetLoopEnumerator().ToList<Loop>();
+            double area = 0;
 
-            foreach (Loop loop in face.GetLoopEnumerator().ToList<Loop>())
+            foreach (Loop loop in loops)
             {
-                points.AddRange(loop.GetVertexEnumerator().ToList<Point>());
+                var points = loop.GetVertexEnumerator().ToList<Point>();
+
+                points.Add(points[0]);
+
+                var loopArea = Math.Abs(points.Take(points.Count - 1)
+                    .Select((p, i) => { return (points[i + 1].X - p.X) * (points[i + 1].Y + p.Y); })
+                    .Sum() / 2);
+                area += loop == loops[0] ? loopArea : -loopArea;
             }
 
-            points.Add(points[0]);
-
-            return Math.Abs(points.Take(points.Count - 1)
-                .Select((p, i) => { return (points[i + 1].X - p.X) * (points[i + 1].Y + p.Y); })
-                .Sum() / 2);
+            return area;
         }
 
         public static Mesh Triangulate(this Face face)
@@ -162,7 +167,8 @@ namespace TeklaShared.Common
         {
             while (enumerator.MoveNext())
             {
-                return (T)enumerator.Current;
+                if (enumerator.Current is T item)
+                    return item;
             }
             return default(T);
         }
@@ -172,9 +178,9 @@ namespace TeklaShared.Common
         {
             while (enumerator.MoveNext())
             {
-                if (func((T) enumerator.Current))
+                if (enumerator.Current is T item && func(item))
                 {
-                    return (T) enumerator.Current;
+                    return item;
                 }
             }
             return default(T);
@@ -327,13 +333,13 @@ namespace TeklaShared.Common
         }
         
         /// <summary>
-        /// Inverts all Vector elements inside a Vector
+        /// Returns a new Vector with all elements of a Vector inverted
         /// </summary>
         /// <param name="vec"></param>
         /// <returns></returns>
         public static Vector Negate(this Vector vec)
         {
-            return new Vector(vec.X *= -1, vec.Y *= -1, vec.Z *= -1);
+            return new Vector(-vec.X, -vec.Y, -vec.Z);
         }
         
         /// <summary>

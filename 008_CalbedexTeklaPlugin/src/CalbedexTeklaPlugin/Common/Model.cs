@@ -183,7 +183,7 @@ namespace TeklaShared.Common
         public static string GetDrawingPropertyValue(Drawing drawing, string name)
         {
             var prop = drawing.GetType().GetProperty(name);
-            return prop?.GetValue(drawing).ToString();
+            return prop?.GetValue(drawing)?.ToString();
         }
     }
 }

@@ -42,7 +42,8 @@ namespace TeklaShared.Comments.UI
                 case BoxCommentWebView.WebViewState.Error:
                     var msg = $"An error occured in refresh for {_Method}";
                     _BoxCommentShared.HandleError(msg, true);
-                    Close();
+                    // Closed once shown: a window closed before it is shown cannot be shown
+                    Dispatcher.BeginInvoke(new Action(Close));
                     return;
 
                 case BoxCommentWebView.WebViewState.Initializing:
@@ -145,6 +146,15 @@ namespace TeklaShared.Comments.UI
                 ReloadRequired = _ReloadOnClose
             };
             this.OnClosed(evnt);
+        }
+
+        /// <summary>
+        /// Closed is raised once, with the arguments given in DataWindow_OnClosing
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            if (e is BoxCommentsClosedArgs)
+                base.OnClosed(e);
         }
     }
 }

@@ -43,7 +43,8 @@ namespace TeklaShared.Comments.UI
                     {
                         var str = $"An error occured in refresh for {_Method}";
                         _BoxCommentShared.HandleError(str, true);
-                        Close();
+                        // Closed once shown: a window closed before it is shown cannot be shown
+                        Dispatcher.BeginInvoke(new Action(Close));
                         return;
                     }
                 case BoxCommentWebView.WebViewState.Ready:
@@ -130,6 +131,15 @@ namespace TeklaShared.Comments.UI
             };
 
             OnClosed(args);
+        }
+
+        /// <summary>
+        /// Closed is raised once, with the arguments given in DataWindow_OnClosing
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            if (e is BoxCommentsClosedArgs)
+                base.OnClosed(e);
         }
     }
 }

@@ -108,7 +108,8 @@ namespace TeklaShared.Comments.UI
                 case BoxCommentWebView.WebViewState.Error:
                     string error = "An error occured in refresh for " + _Method;
                     _BoxCommentShared.HandleError(error, true, "", null, true);
-                    Close();
+                    // Closed once shown: a window closed before it is shown cannot be shown
+                    Dispatcher.BeginInvoke(new Action(Close));
                     break;
                 case BoxCommentWebView.WebViewState.Ready:
                     WebView_OnStateChangeEvent(this, BoxCommentWebView.WebViewState.Ready);
@@ -153,6 +154,15 @@ namespace TeklaShared.Comments.UI
                 ProjectChanged = _ProjectChanged
             };
             OnClosed(args);
+        }
+
+        /// <summary>
+        /// Closed is raised once, with the arguments given in DataWindow_OnClosing
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            if (e is BoxCommentsClosedArgs)
+                base.OnClosed(e);
         }
     }
 }
