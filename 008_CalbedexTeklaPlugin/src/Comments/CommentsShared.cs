@@ -336,6 +336,7 @@ namespace TeklaShared.Comments
                     }
                 }
                 catch (ArgumentException) { /* Process already terminated */ }
+                catch (InvalidOperationException) { /* Process exited meanwhile */ }
                 finally { process?.Dispose(); }
             }
 
@@ -377,6 +378,7 @@ namespace TeklaShared.Comments
                     }
                 }
                 catch (ArgumentException) { /* Process already terminated */ }
+                catch (InvalidOperationException) { /* Process exited meanwhile */ }
                 finally { cadProcess?.Dispose(); }
                 
                 try
@@ -391,6 +393,7 @@ namespace TeklaShared.Comments
                     }
                 }
                 catch (ArgumentException) { /* Process already terminated */ }
+                catch (InvalidOperationException) { /* Process exited meanwhile */ }
 
                 try
                 {
