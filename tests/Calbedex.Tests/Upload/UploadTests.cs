@@ -146,6 +146,16 @@ namespace Calbedex.Tests.Upload
         }
 
         [Fact]
+        public void SerializerWritesOneElementPerItemOfAGenericType()
+        {
+            var xml = new RalsaRo.Xml.Serializer().Serialize(new { Name = "Plan", Entries = new Dictionary<string, int> { ["A"] = 1 } }, "appmeta.xml");
+
+            Assert.Equal("Plan", (string)xml.Element("Name"));
+            var entry = xml.Element("Entries").Elements().Single();
+            Assert.Equal(("A", "1"), ((string)entry.Element("Key"), (string)entry.Element("Value")));
+        }
+
+        [Fact]
         public void NewSheetsBeyondTheSiteAllowanceAreRefused()
         {
             var options = new PublishingOptions();

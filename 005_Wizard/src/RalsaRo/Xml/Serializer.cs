@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Reflection;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace RalsaRo.Xml
@@ -47,7 +48,7 @@ namespace RalsaRo.Xml
                 {
                     if (item != null)
                     {
-                        list.Add(SerializeValue(item, item.GetType().Name));
+                        list.Add(SerializeValue(item, XmlConvert.EncodeLocalName(item.GetType().Name)));
                     }
                 }
                 return list;

@@ -52,9 +52,10 @@ namespace Tekla2019.Upload
 			{
 				if (Directory.Exists(toPath))
 				{
-					tempFile = Path.Combine(toPath, Path.GetFileName(FilePath));
-					if (File.Exists(tempFile)) return;
-					File.Copy(FilePath, tempFile);
+					string target = Path.Combine(toPath, Path.GetFileName(FilePath));
+					if (File.Exists(target)) return;
+					File.Copy(FilePath, target);
+					tempFile = target;
 				}
 				else
 				{

@@ -1171,7 +1171,7 @@ namespace Tekla2019.Upload
                     gridXml.Add(lineElement);
 
                     string name = gridLine.StartLabel.GridLabelText;
-                    name = String.IsNullOrEmpty(name) ? name : gridLine.EndLabel.GridLabelText;
+                    name = String.IsNullOrEmpty(name) ? gridLine.EndLabel.GridLabelText : name;
 
                     lineElement.SetAttributeValue("name", XmlUtilities.MakeXmlSafe(name, "\n"));
                     lineElement.SetAttributeValue("start", startPoint);
@@ -1492,7 +1492,7 @@ namespace Tekla2019.Upload
             {
                 return false;
             }
-            Progress.Close();
+            Progress?.Close();
 
             showExportResult(res, wizard.Options.Auth, wizard.Options.BuildingID, wizard.Options);
 
@@ -2220,7 +2220,7 @@ namespace Tekla2019.Upload
             if (sheetFile == null)
             {
                 Logger.Instance.Log("Failed to export drawing: " + drawing.Name);
-                return;
+                throw new Exception("Failed to export drawing: " + drawing.Name);
             }
             sourceGroupToName = new Dictionary<string, string[]>();
             String path = Path.Combine(dbeFile.ContentPath, sheetFile.FilePath);
@@ -2359,7 +2359,7 @@ namespace Tekla2019.Upload
                     string teklaName = ModelHelper.HashGuid(view_y.Value, options.Salt);
                     var levelMapping = options.LevelMappings.FirstOrDefault(l => l.TeklaElementID == teklaName);
                     LevelInfo lInfo = null;
-                    if (levelMapping != null && !levels.ContainsKey(teklaName))
+                    if (levelMapping != null && !levels.TryGetValue(teklaName, out lInfo))
                     {
                         lInfo = new LevelInfo
                         {

@@ -130,6 +130,7 @@ namespace Tekla2019.Upload.Wizard.Views
             Timer.Interval = new TimeSpan(0, 0, 5);
             Timer.Tick += Timer_Tick;
             Timer.Start();
+            Closed += (sender, e) => Timer.Stop();
             Context.PreviewReady = false;
             Context.Processing = true;
             Context.EnableExit = false;
@@ -196,7 +197,9 @@ namespace Tekla2019.Upload.Wizard.Views
                     }
                     catch (Exception)
                     {
+                        Context.Processing = false;
                         Context.PreviewReady = true;
+                        Context.EnableExit = true;
                     }
                 }
                 else if (exportResult.Status == ExportStatus.FAILED)

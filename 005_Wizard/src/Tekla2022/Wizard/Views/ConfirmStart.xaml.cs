@@ -165,7 +165,7 @@ public partial class ConfirmStart : UserControl, IPage, IPublishingOption
                     else if (gui != null)
                     {
                         AddText(DeleteTb, "3D", bold: true);
-                        if (boxText != null)
+                        if (!string.IsNullOrEmpty(boxText))
                         {
                             AddText(DeleteTb, boxText);
                         }

@@ -454,13 +454,12 @@ namespace Tekla2019.Upload.Wizard.Views
                 try
                 {
                     models = Service.GetBuildingModels(Building.BuildingID);
+                    Options.LevelsAllowed = Service.GetSiteRestrictions(Building.BuildingID).LevelsAllowed;
                 }
                 catch
                 {
                     models = null;
                 }
-
-                Options.LevelsAllowed = Service.GetSiteRestrictions(Building.BuildingID).LevelsAllowed;
 
                 var modellist = new List<object>();
                 ModelListItem NE = null;
@@ -487,7 +486,7 @@ namespace Tekla2019.Upload.Wizard.Views
                     {
                         modellist.Add(new Separator<string>("<select>"));
                     }
-                    if (active.All((c) => c.FileName != Filename))
+                    if (active.All((c) => c.Model.MainUpload?.FileName != Filename))
                     {
                         modellist.Add(new ModelListItem() { FileName = "<new file>", ModelName = null, Surroundings = false, Model = null });
                     }
@@ -526,7 +525,7 @@ namespace Tekla2019.Upload.Wizard.Views
                 {
                     item.FileName = item.FileName.Substring(0, item.FileName.IndexOf(Divisor));
                 }
-                if (item.ModelName != "From Revit" && item.ModelName != "")
+                if (item.ModelName != "From Revit" && !string.IsNullOrEmpty(item.ModelName))
                 {
                     item.FileName = item.FileName + Divisor + item.ModelName;
                 }

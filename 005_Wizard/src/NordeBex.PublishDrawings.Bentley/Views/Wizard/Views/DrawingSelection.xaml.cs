@@ -443,7 +443,7 @@ namespace Tekla2019.Upload.Wizard.Views
                     if (exportSettings.Sheets.Count > 0)
                     {
                         lastSheets = exportSettings.Sheets.OrderBy(x => x.UploadedDate).Last();
-                        if (exportDrawings != null && lastSheets.UploadedDate > exportDrawings.UploadedDate)
+                        if (exportDrawings == null || lastSheets.UploadedDate > exportDrawings.UploadedDate)
                         {
                             exportDrawings = lastSheets;
                         }

@@ -257,6 +257,7 @@ namespace Tekla2019.Upload.Wizard.Views
       public void UnRegisterEventHandler()
       {
         IsSubscribed = false;
+        _events.SelectionChange -= Events_SelectionChangeEvent;
         _events.UnRegister();
       }
 

@@ -315,7 +315,7 @@ namespace Tekla2019.Upload.Wizard.Views
 
                 try
                 {
-                    List<string> files = Directory.EnumerateFiles(attributesFolder, "*.*", SearchOption.AllDirectories).Where(s => extension.Contains(Path.GetExtension(s).TrimStart('.').ToLowerInvariant())).ToList();
+                    List<string> files = Directory.EnumerateFiles(attributesFolder, "*.*", SearchOption.AllDirectories).Where(s => extension == Path.GetExtension(s).ToLowerInvariant()).ToList();
                     
                     if (files.Count < 0)
                     {
@@ -376,6 +376,11 @@ namespace Tekla2019.Upload.Wizard.Views
             private static string SplitString(string line, out string val)
             {
                 int idx = line.IndexOf(" ", StringComparison.Ordinal);
+                if (idx < 0)
+                {
+                    val = "";
+                    return line;
+                }
                 var kw = line.Substring(0, idx);
                 val = line.Substring(++idx);
                 return kw;
