@@ -38,10 +38,10 @@ namespace DwgToPdf
                 AABS drawingSize = LoadDWG.GetBoundingSquare(iDWGElements, false);
 
                 // if no size detected, quit
-                if (drawingSize.Size.X < 0.000000001f) return 12;
+                if (drawingSize.Size.X < 0.000000001f && drawingSize.Size.Y < 0.000000001f) return 12;
 
                 // create result path
-                int i = args[0].LastIndexOf(".dwg");
+                int i = args[0].LastIndexOf(".dwg", StringComparison.OrdinalIgnoreCase);
                 if (i == -1) return 14;
 
                 string exportPath = args[0].Remove(i, 4).Insert(i, ".pdf");

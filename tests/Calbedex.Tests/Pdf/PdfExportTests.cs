@@ -52,13 +52,13 @@ namespace Calbedex.Tests.Pdf
         }
 
         // Draws the drawing file into a 600 x 400 pt page of a caller's PdfWriter; returns the page's content operators.
-        private string WriteToPage(PDFExporterOptions options, out PdfSharpCore.Pdf.PdfPage page)
+        private string WriteToPage(PDFExporterOptions options, out PdfSharpCore.Pdf.PdfPage page, string records = Drawing)
         {
             var stream = new MemoryStream();
             var document = new iTextSharp.text.Document(new iTextSharp.text.Rectangle(600, 400));
             PdfWriter writer = PdfWriter.GetInstance(document, stream);
             document.Open();
-            DrawingPDFExporter.WriteDrawing2PDF(WriteDrawing("plan.dwg", Drawing), writer.DirectContent, writer,
+            DrawingPDFExporter.WriteDrawing2PDF(WriteDrawing("plan.dwg", records), writer.DirectContent, writer,
                 new AABS(Double2.Zero, new Double2(600, 400)), options);
             document.Close();
             page = PdfReader.Open(new MemoryStream(stream.ToArray()), PdfDocumentOpenMode.Import).Pages[0];
@@ -91,6 +91,14 @@ namespace Calbedex.Tests.Pdf
             List<double> xs = PathXs(content);
             Assert.Equal(300 - 400.0 / 277 * 200, xs.Min(), 1);
             Assert.Equal(300 + 400.0 / 277 * 200, xs.Max(), 1);
+
+            // A text in a font of this machine is drawn too.
+            TextUtils.RegisterSystemFonts();
+            if (TextUtils.IsFontRegistered("DejaVu Sans"))
+            {
+                Assert.Matches(@" Tj\n", WriteToPage(new PDFExporterOptions { ScaleDrawing = true }, out page,
+                    "Font 1 :DejaVu Sans\nText 20 20 0 10 0 0 0 1 0 0 :Sample\n" + Drawing));
+            }
         }
 
         [Fact]
@@ -114,6 +122,17 @@ namespace Calbedex.Tests.Pdf
             Assert.Matches(@"\nW n\n", content);
             Assert.DoesNotContain("1 0 0 RG", content); // every frame line reaches into the right half
             Assert.Contains("Do", content);             // the image lies in the left half
+
+            // The same in drawing millimetres (207.75 x 277 mm at the page scale of 400/277 pt per mm).
+            options = new PDFExporterOptions { ScaleDrawing = true };
+            options.ClipMM(Double2.Zero, 277, 207.75);
+            content = WriteToPage(options, out page);
+            Assert.DoesNotContain("1 0 0 RG", content);
+            Assert.Contains("Do", content);
+
+            // A drawing without height (one horizontal line) is drawn 1:1 too.
+            xs = PathXs(WriteToPage(new PDFExporterOptions(), out page, "InsUnitScale 0.001\nLayer 0 0 0 :0\nLine 10 10 110 10 16711680 0\n"));
+            Assert.Equal(100 / 25.4 * 72, xs.Max() - xs.Min(), 1);
         }
 
         [Fact]
@@ -126,6 +145,9 @@ namespace Calbedex.Tests.Pdf
             AABS box = LinearAlgebra.TransformBoundingBox(new AABS(Double2.Zero, new Double2(1, 1)), m);
             Assert.Equal(new Double2(10, 20), box.Min);
             Assert.Equal(new Double2(12, 23), box.Max);
+            box = LinearAlgebra.TransformBoundingBox(new AABS(Double2.Zero, new Double2(1, 2)), AffineTransform.GetScaleInstance(-1, 1));
+            Assert.Equal(new Double2(-1, 0), box.Min);   // mirrored: min stays below max
+            Assert.Equal(new Double2(0, 2), box.Max);
             Assert.True(LinearAlgebra.IsInvalid(new Double2(double.NaN, 0)));
             Assert.True(LinearAlgebra.IsInvalid(double.PositiveInfinity));
         }
@@ -196,7 +218,9 @@ namespace Calbedex.Tests.Pdf
             string log = Path.Combine(dir, "CalbedexARCHICAD.log");
 
             Assert.Equal(12, RunDwgToPdf(WriteDrawing("empty.dwg", "Layer 0 0 0 :0\n"), "420", "297")); // nothing to measure
-            Assert.Equal(14, RunDwgToPdf(WriteDrawing("upper.DWG", Drawing), "420", "297"));          // no ".dwg" in the name
+            Assert.Equal(14, RunDwgToPdf(WriteDrawing("plan.dgn", Drawing), "420", "297"));           // no ".dwg" in the name
+            Assert.Equal(19, RunDwgToPdf(WriteDrawing("upper.DWG", Drawing), "420", "297"));          // ".DWG" is exported ...
+            Assert.True(File.Exists(Path.Combine(dir, "upper.pdf")));                                   // ... beside it (until the WPF font step)
             Assert.Equal(19, RunDwgToPdf(Path.Combine(dir, "missing.dwg"), "420", "297"));             // error, no log file
             if (File.Exists("/proc/sys/kernel/ostype") && File.Exists("/dev/full"))
             {

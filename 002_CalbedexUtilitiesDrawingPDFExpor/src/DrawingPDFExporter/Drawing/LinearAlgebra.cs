@@ -49,7 +49,9 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing {
         }
 
         public static AABS TransformBoundingBox(AABS boundingBox, AffineTransform transform) {
-            return new AABS(Multiply(boundingBox.Min, transform), Multiply(boundingBox.Max, transform));
+            return CreateBoundingBoxFromPoints(new List<Double2> {
+                Multiply(boundingBox.Min, transform), Multiply(new Double2(boundingBox.Min.X, boundingBox.Max.Y), transform),
+                Multiply(boundingBox.Max, transform), Multiply(new Double2(boundingBox.Max.X, boundingBox.Min.Y), transform) });
         }
 
     }

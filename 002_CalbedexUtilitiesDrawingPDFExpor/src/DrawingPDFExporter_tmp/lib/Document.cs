@@ -232,10 +232,10 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             document.NewPage();
 
             PdfContentByte cb = pdfWriter.DirectContent;
-            CreateFonts();
 
             try
             {
+                CreateFonts();
                 DrawContent(cb);
             }
             catch (TextUtils.FontMissingException exception)
@@ -255,6 +255,11 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
                 }
 
                 throw exception;
+            }
+            catch
+            {
+                fileStream.Close();
+                throw;
             }
 
             if (DrawingElements.Count < 1)
@@ -944,14 +949,18 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
 
             if (texture.FileName != null)
             {
-                TexturedImage = iTextSharp.text.Image.GetInstance(System.Drawing.Image.FromFile(texture.FileName), System.Drawing.Imaging.ImageFormat.Png);
+                using (System.Drawing.Image image = System.Drawing.Image.FromFile(texture.FileName))
+                {
+                    TexturedImage = iTextSharp.text.Image.GetInstance(image, System.Drawing.Imaging.ImageFormat.Png);
+                }
             }
             else
             {
                 using (MemoryStream stream = new MemoryStream(texture.TextureData))
+                using (System.Drawing.Image image = System.Drawing.Image.FromStream(stream))
                 {
 
-                    TexturedImage = iTextSharp.text.Image.GetInstance(System.Drawing.Image.FromStream(stream), System.Drawing.Imaging.ImageFormat.Png);
+                    TexturedImage = iTextSharp.text.Image.GetInstance(image, System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
 
@@ -1119,7 +1128,7 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
                 systemFont.Size = (float)size;
                 systemFont.SetStyle(iTextSharp.text.Font.NORMAL);
 
-                if (FontManager.FontKeyNameStyleSimulation.Contains(key))
+                if (FontManager != null && FontManager.FontKeyNameStyleSimulation.Contains(key))
                 {
                     if (text.bold)
                     {
@@ -1227,6 +1236,11 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             {
                 TextUtils.RegisterFont(font);
             }
+
+            foreach (var text in DrawingElements.OfType<Text>())
+            {
+                FontsByFontKeyName[TextMeshGenerator.FontKeyName(text)] = TextUtils.GetFont(text);
+            }
         }
 
         private AffineTransform GetTransform(AABS boundingBox, Rectangle pagesize, out double scale)
@@ -1254,8 +1268,8 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
                 pageHeight = boundingBox.Size.Y;
             }
 
-            double widthScale = pageWidth / bbwidth;
-            double heightScale = pageHeight / bbheight;
+            double widthScale = bbwidth > 0 ? pageWidth / bbwidth : double.PositiveInfinity;
+            double heightScale = bbheight > 0 ? pageHeight / bbheight : double.PositiveInfinity;
 
             scale = 0.1;
             AffineTransform transformation = LinearAlgebra.Identity;
@@ -1354,6 +1368,7 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
                 clippingBB.Min.Y = iTextSharp.text.Utilities.PointsToMillimeters((float)clippingBB.Min.Y) / 1000f * scale;
                 clippingBB.Max.X = iTextSharp.text.Utilities.PointsToMillimeters((float)clippingBB.Max.X) / 1000f * scale;
                 clippingBB.Max.Y = iTextSharp.text.Utilities.PointsToMillimeters((float)clippingBB.Max.Y) / 1000f * scale;
+                scaleClipping = false;
             }
 
             return transformation;
