@@ -48,6 +48,10 @@ namespace Calbedex.Tests.Core
             int[] idx = new Mesher2DHole().CreateMesh(outer.ToArray(), new[] { hole.ToArray() });
             Assert.Equal(24, idx.Length);
             Assert.All(idx, i => Assert.InRange(i, 0, 7));
+
+            // A repeated corner breaks the monotone partition: the failure is reported, not half a mesh
+            var repeated = new List<Double2> { P(0, 0), P(4, 0), P(4, 4), P(4, 4), P(0, 4) };
+            Assert.ThrowsAny<Exception>(() => new Mesher2DHole().TriangulatePolygon(repeated, null));
         }
 
         [Fact]

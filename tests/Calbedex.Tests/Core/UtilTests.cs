@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using EvveVan.Util;
+using RalsaRo.Geometry2D;
 using RalsaRo.Util;
 using Xunit;
 
@@ -38,6 +39,29 @@ namespace Calbedex.Tests.Core
             finally
             {
                 Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void ProjUtilities_InterpolatesGridOffsetOnNonSquareGrids()
+        {
+            // Grid point (column c, row r) at (10 - r, 10 - c) with offset (r, c): every inner point moves to (10, 10)
+            var fromWsg84 = typeof(MD5Tool).Assembly.GetType("RalsaRo.Util.ProjUtilities").GetMethod("FromWSG84");
+            Func<double[], string, string, double[]> unchanged = (p, from, to) => p;
+            foreach (int[] size in new[] { new[] { 5, 3 }, new[] { 3, 5 } })
+            {
+                var grid = new EPSGGrid { Width = size[0], Height = size[1] };
+                for (int r = 0; r < grid.Height; r++)
+                    for (int c = 0; c < grid.Width; c++)
+                        grid.GridFromWSG84.Add(new EPSGGridPoint { x = 10 - r, y = 10 - c, OffsetX = r, OffsetY = c });
+                var system = new EPSGCoordinateSystemEntry { Code = "grid", Grid = grid };
+                foreach (double f in new[] { 0.15, 0.9 })
+                    foreach (double g in new[] { 0.15, 0.9 })
+                    {
+                        var moved = (Double2)fromWsg84.Invoke(null, new object[] { system, 10 - (grid.Height - 1) * f, 10 - (grid.Width - 1) * g, unchanged });
+                        Assert.Equal(10, moved.X, 9);
+                        Assert.Equal(10, moved.Y, 9);
+                    }
             }
         }
 

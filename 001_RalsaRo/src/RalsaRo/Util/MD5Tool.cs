@@ -111,25 +111,31 @@ namespace RalsaRo.Util
         {
             filePaths = filePaths.OrderBy(f => f).ToList();
 
-            var md5 = MD5.Create();
-            var length = filePaths.Count();
-            int i = 0;
-            foreach (var filePath in filePaths)
+            using (var md5 = MD5.Create())
             {
-                byte[] data = Encoding.UTF8.GetBytes(filePath.ToLower());
-                md5.TransformBlock(data, 0, data.Length, data, 0);
-                byte[] dfile = File.ReadAllBytes(filePath);
-                if (i == length - 1)
+                var length = filePaths.Count();
+                int i = 0;
+                foreach (var filePath in filePaths)
                 {
-                    md5.TransformFinalBlock(dfile, 0, dfile.Length);
+                    byte[] data = Encoding.UTF8.GetBytes(filePath.ToLower());
+                    md5.TransformBlock(data, 0, data.Length, data, 0);
+                    byte[] dfile = File.ReadAllBytes(filePath);
+                    if (i == length - 1)
+                    {
+                        md5.TransformFinalBlock(dfile, 0, dfile.Length);
+                    }
+                    else
+                    {
+                        md5.TransformBlock(dfile, 0, dfile.Length, dfile, 0);
+                    }
+                    i++;
                 }
-                else
+                if (length == 0)
                 {
-                    md5.TransformBlock(dfile, 0, dfile.Length, dfile, 0);
+                    md5.TransformFinalBlock(new byte[0], 0, 0);
                 }
-                i++;
+                return Convert.ToBase64String(md5.Hash);
             }
-            return Convert.ToBase64String(md5.Hash);
         }
     }
 }

@@ -296,6 +296,7 @@ namespace RalsaRo.Geometry2D
             catch (Exception)
             {
                 DumpPolygon(p, holes, true);
+                throw;
             }
             return edgePolygon;
         }

@@ -153,7 +153,7 @@ namespace RalsaRo.Util
                     boundingBox.MaxY = i;
                 }
             }
-            if (i < grid.Width - 1)
+            if (i < grid.Height - 1)
             {
                 neighbourTile = GetTile(grid, j, i + 1, useLatLon);
                 if (((tile.Value.X >= targetX) && (targetX >= neighbourTile.Value.X)) ||
@@ -173,7 +173,7 @@ namespace RalsaRo.Util
                     boundingBox.MaxX = j;
                 }
             }
-            if (j < grid.Height - 1)
+            if (j < grid.Width - 1)
             {
                 neighbourTile = GetTile(grid, j + 1, i, useLatLon);
                 if (((tile.Value.Y >= targetY) && (targetY >= neighbourTile.Value.Y)) ||

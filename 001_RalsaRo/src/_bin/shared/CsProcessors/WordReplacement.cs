@@ -129,8 +129,8 @@ namespace RalsaRo.Text {
 							string sheight = style.Substring(style.IndexOf("height:") + "height:".Length);
 							swidth = swidth.Substring(0,swidth.IndexOf("pt;"));
 							sheight = sheight.Substring(0,sheight.IndexOf("pt;"));
-							int widthpx = (int)(float.Parse(swidth) * 0.3528f); // 0.3528 mm per point
-							int heightpx = (int)(float.Parse(sheight) * 0.3528f);
+							int widthpx = (int)(float.Parse(swidth,nfi) * 0.3528f); // 0.3528 mm per point
+							int heightpx = (int)(float.Parse(sheight,nfi) * 0.3528f);
 							size = widthpx.ToString() + ":" + heightpx.ToString();
 						} catch(Exception) {
 						}
@@ -188,13 +188,15 @@ namespace RalsaRo.Text {
 			string tempdir = Globals.GetTempFileName(null);
 			Directory.CreateDirectory(tempdir);
 
-			UnZip(wordfile,tempdir);
+			try {
+				UnZip(wordfile,tempdir);
 
-			ExtractFromFile(ref links, tempdir, "word/document.xml");
-			for (int i = 1; ExtractFromFile(ref links, tempdir, "word/footer" + i.ToString() + ".xml"); i++);
-			for (int i = 1; ExtractFromFile(ref links, tempdir, "word/header" + i.ToString() + ".xml"); i++);
-			
-			Directory.Delete(tempdir, true);
+				ExtractFromFile(ref links, tempdir, "word/document.xml");
+				for (int i = 1; ExtractFromFile(ref links, tempdir, "word/footer" + i.ToString() + ".xml"); i++);
+				for (int i = 1; ExtractFromFile(ref links, tempdir, "word/header" + i.ToString() + ".xml"); i++);
+			} finally {
+				Directory.Delete(tempdir, true);
+			}
 
 			return(links);
 		}
@@ -385,7 +387,7 @@ namespace RalsaRo.Text {
 							string xpath;
 							idx = ExtractTag(rowtext,"T:",idx,out xpath);
 							int colon = xpath.IndexOf(':');
-							if (idx < 0 || colon < 0 || xpath.Length < colon + 1)
+							if (idx < 0 || colon < 0 || xpath.Length <= colon + 1)
 								break;
 							string mytable = xpath.Substring(0,colon);
 							string mycell = xpath.Substring(colon + 1).ToLower();
@@ -452,7 +454,7 @@ namespace RalsaRo.Text {
 						int start = ExtractTag(celltxt,"DT:",0,out xpath);
 						if (start >= 0) {
 							string path = GetValue(WordTag.Table,xpath);
-							if (path != "" && j > 0 && j < rows.Count - 1 && i > 0 && i < rows.Count - 1) {
+							if (path != "" && j > 0 && j < rows.Count - 1 && i > 0 && i < cells.Count - 1) {
 								mytable = LoadTable(path);
 								tablepos = j;
 								colpos = i;
