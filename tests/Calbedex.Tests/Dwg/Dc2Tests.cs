@@ -100,5 +100,46 @@ namespace Calbedex.Tests.Dwg
             Assert.Equal(new[] { -1.15, 0 }, offsets.Values.Single().Select(p => Math.Round(p.X, 6)));
             Assert.Equal("8.85 20 11.15 21.15", string.Join(" ", new[] { aabs.Min.X, aabs.Min.Y, aabs.Max.X, aabs.Max.Y }.Select(v => Math.Round(v, 6))));
         }
+
+        [Fact]
+        public void ExportWritesInvariantNumbersAndOverwrites()
+        {
+            // a DC2 holding one line mesh and one glyph (building it from a drawing needs WPF typefaces)
+            var dc2 = (DC2)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(DC2));
+            var group = (DC2MeshGroup)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(DC2MeshGroup));
+            group.DepthTable = group.ColorTable = new uint[] { 0 };
+            group.LineMeshes = new[] { new DC2LineMesh(new LineMesh(new[] { new Float2(0, 0), new Float2(1, 1) }, new uint[] { 0, 0 }, new AABS(new Double2(0, 0), new Double2(1, 1))), new Double2(0, 0)) };
+            group.FaceMeshes = new DC2FaceMesh[0];
+            group.TextureMeshes = new DC2TextureMesh[0];
+            var glyph = (GlyphMesh)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(GlyphMesh));
+            glyph.GlyphKeyName = "g";
+            glyph.Aabs = new AABS(new Double2(0, 0), new Double2(0.5, 1));
+            glyph.Positions = new[] { new Double2(0, 0), new Double2(0.5, 0), new Double2(0, 1) };
+            glyph.Indices = new[] { 0, 1, 2 };
+            glyph.BaselineOffset = 0.25;
+            dc2.MeshGroups = new List<DC2MeshGroup> { group };
+            dc2.TextGroups = new List<DC2TextGroup>();
+            dc2.GlyphMeshesByGlyphKeyName = new Dictionary<string, DC2GlyphMesh> { { "g", new DC2GlyphMesh(glyph) } };
+
+            string path = Path.Combine(Path.GetTempPath(), "dc2test-" + Guid.NewGuid().ToString("N") + ".dc2");
+            var old = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                new DC2Exporter(dc2).Export(true, path);
+                new DC2Exporter(dc2).Export(true, path); // exported again over the first file
+                string structure;
+                using (var zip = System.IO.Compression.ZipFile.OpenRead(path))
+                using (var reader = new StreamReader(zip.GetEntry("structure.xml").Open()))
+                    structure = reader.ReadToEnd();
+                Assert.Contains("aspect=\"0.5\" vertexbufferscale=\"1\" baselineoffset=\"0.25\"", structure);
+                Assert.Contains("scale=\"" + group.LineMeshes[0].Scale.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\"", structure);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = old;
+                File.Delete(path);
+            }
+        }
     }
 }

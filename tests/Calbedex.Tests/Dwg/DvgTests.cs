@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using RalsaRo.DWG;
 using RalsaRo.DWG.Elements;
 using Xunit;
@@ -55,6 +56,19 @@ namespace Calbedex.Tests.Dwg
                 back = LoadDWG.GetDWGData(dvg, false, false, false, out backLayers, out type, true, false, null);
                 Assert.Equal(LoadDWG.filetypes.dwg, type);
                 Assert.Equal(Describe(loaded), Describe(back));
+
+                // a drawing without layer records, and one whose layer ids leave a gap
+                LoadDWG.DWG2DVG(files.Write("nolayers.dwg", "Line 0 0 1 1 0 0\n"), dvg, true, false, true);
+                Assert.Single(LoadDWG.GetDWGData(dvg, false, false, false, true, null));
+                LoadDWG.DWG2DVG(files.Write("gap.dwg", "Layer 0 0 0 :0\nLayer 2 0 0 :Doors\nLine 0 0 1 1 0 2\n"), dvg, true, false, true);
+                back = LoadDWG.GetDWGData(dvg, false, false, false, out backLayers, true, false, null);
+                Assert.Equal(new[] { "0", "", "Doors" }, backLayers.Select(l => l.name));
+                Assert.Equal(2, back.Single().layerid);
+
+                // older files mark centered text with align="True" only
+                back = LoadDWG.GetDVGData(XElement.Parse("<CalbedexVectorGraphics><Layer name=\"0\" off=\"False\">" +
+                    "<Text p=\"0 0\" rot=\"0\" scale=\"1\" align=\"True\" txt=\"A\" /><Text p=\"0 0\" rot=\"0\" scale=\"1\" align=\"False\" txt=\"B\" /></Layer></CalbedexVectorGraphics>"), out backLayers);
+                Assert.Equal(new[] { "Center", "Left" }, back.Cast<Text>().Select(t => t.align.ToString()));
             }
         }
     }

@@ -28,6 +28,12 @@ namespace Calbedex.Tests.Dwg
                 var culled = LoadDWG.CullElements(elements, new AABS(new Double2(-1, -1), new Double2(29, 6)));
                 Assert.Equal(new[] { "Font", "Line", "Line" }, culled.Select(e => e.GetType().Name)); // Text and the line to x=30 out, polyline flattened
                 Assert.Equal("2 0", ((Line)culled[2]).end.ToString());
+
+                // curves whose derivative along an axis is constant, zero, or has no constant term
+                var curves = LoadDWG.GetDWGData(files.Write("b.dwg", "Layer 0 0 0 :0\nCubicBezier 0 0 1 0 2 0 3 0 0 0 0\nCubicBezier 0 0 0 0 1 0 0 0 0 0 0\n"), false, false, true, false, null);
+                box = LoadDWG.GetBoundingSquare(curves.Take(1).ToList(), false);
+                Assert.Equal("0 0 3 0", box.Min + " " + box.Max);
+                Assert.Equal(4.0 / 9, LoadDWG.GetBoundingSquare(curves.Skip(1).ToList(), false).Max.X, 9); // extreme at t = 2/3
             }
 
             var cluster = new List<DWGElement>();

@@ -19,10 +19,11 @@ namespace Calbedex.Tests.Dwg
             "Line 0 0 1000 0 255 1\n" +
             "Arc 1000 0 0 0 500 0 255 1\n" +
             "PolylineEnd\n" +
-            "Text 10 20 0 250 1 0 1 1 1 0 :Hello\\Pworld \\U+00C5\n" +
+            "Text 10 20 0 250 1 0 1 1 1 0 :\\C1;Hello\\Pworld \\C5;\\U+00C5\n" +
             "Mesh 0 8421504 0 0 4 5 0 0 10 0 10 10 0 10 4 0 1 2 3\n" +
             "Line 0 0 5 5 0 7\n" +
-            "MeshContours 0 255 0 0 4 0 0 0 10 0 10 10 0 10 ;C 0 255 0 0 4 0 2 2 8 2 8 8 2 8\n";
+            "MeshContours 0 255 0 0 4 0 0 0 10 0 10 10 0 10 ;C 0 255 0 0 4 0 2 2 8 2 8 8 2 8\n" +
+            "UCS 10 20 1 0 0 1\n";
 
         [Fact]
         public void GetDWGData_ReadsDwgDgnRecordsWithPolylinesAndUnitScaling()
@@ -35,7 +36,7 @@ namespace Calbedex.Tests.Dwg
                 Assert.Equal(LoadDWG.filetypes.dwg, type);
                 Assert.Equal(new[] { "0", "Hidden: walls" }, layers.Select(l => l.name));
                 Assert.Equal(new[] { false, true }, layers.Select(l => l.off));
-                Assert.Equal(new[] { "Font", "Line", "Polyline", "Text", "Mesh", "Line", "Mesh" }, elements.Select(e => e.GetType().Name));
+                Assert.Equal(new[] { "Font", "Line", "Polyline", "Text", "Mesh", "Line", "Mesh", "UCS" }, elements.Select(e => e.GetType().Name));
                 var line = (Line)elements[1];
                 Assert.Equal(1.0, line.end.X, 9); // mm -> m
                 Assert.Equal(new[] { 16711680, 0 }, new[] { line.rgb, line.layerid });
@@ -49,10 +50,11 @@ namespace Calbedex.Tests.Dwg
                 Assert.Equal(6, ((Mesh)elements[4]).Triangles.Count);
                 Assert.Equal(-1, elements[5].layerid); // layer 7 does not exist
                 Assert.Equal(64e-6, DwgFiles.Area((Mesh)elements[6]), 12); // hatch with a hole, even-odd
+                Assert.Equal(0.02, ((UCS)elements[7]).o.Y, 9); // the origin scales with the drawing
 
                 // polylines off: the inner records are plain elements; no unit scaling
                 elements = LoadDWG.GetDWGData(dwg, false, true, false, out layers, false, false, null);
-                Assert.Equal(new[] { "Font", "Line", "Line", "Arc", "Text", "Mesh", "Line", "Mesh" }, elements.Select(e => e.GetType().Name));
+                Assert.Equal(new[] { "Font", "Line", "Line", "Arc", "Text", "Mesh", "Line", "Mesh", "UCS" }, elements.Select(e => e.GetType().Name));
                 Assert.Equal(1000.0, ((Line)elements[1]).end.X, 9);
 
                 // DGN: texts compensated x1.225

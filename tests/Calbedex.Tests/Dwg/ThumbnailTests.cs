@@ -50,7 +50,7 @@ namespace Calbedex.Tests.Dwg
                     Assert.Equal(new Size(3, 2), thumbnail.Size);
                     Assert.Equal(PixelFormat.Format8bppIndexed, thumbnail.PixelFormat);
                     Color top = thumbnail.GetPixel(2, 0), bottom = thumbnail.GetPixel(2, 1);
-                    Assert.Equal(new[] { 0, 255, 0 }, new int[] { top.R, top.G, top.B });
+                    Assert.Equal(new[] { 255, 0, 255, 0 }, new int[] { top.A, top.R, top.G, top.B });
                     Assert.Equal(new[] { 0, 0, 0 }, new int[] { bottom.R, bottom.G, bottom.B });
                 }
 

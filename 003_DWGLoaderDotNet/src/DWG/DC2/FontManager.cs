@@ -31,10 +31,10 @@ namespace RalsaRo.DWG.DC2
             foreach (KeyValuePair<Text, int> pair in DWGTextElements)
             {
                 Text textElement = pair.Key;
-                if ((!textElement.bold && !textElement.italic) && (fontElementByFontname.TryGetValue(textElement.fontname, out Font fontElement))
+                if ((!textElement.bold && !textElement.italic) && (fontElementByFontname.TryGetValue(textElement.fontname ?? "", out Font fontElement))
                     && fontElement.file != null && fontElement.file.Length > 0)
                 {
-                    fontFileByFontname[textElement.fontname] = fontElement.file;
+                    fontFileByFontname[textElement.fontname ?? ""] = fontElement.file;
                 }
             }
             // Insert the typefaces into "TypefaceByEmbeddedFontKeyName" & "TypefaceBySystemFontKeyName"
@@ -65,7 +65,7 @@ namespace RalsaRo.DWG.DC2
                 else
                 {
                     StyleSimulations simulations = StyleSimulations.None;
-                    if (fontFileByFontname.TryGetValue(textElement.fontname, out byte[] fontData))
+                    if (fontFileByFontname.TryGetValue(fontName, out byte[] fontData))
                     {
                         if (fontData.SequenceEqual(fontElement.file))
                         {

@@ -186,6 +186,7 @@ namespace RalsaRo.DWG.DC2
                 List<Double2> contour = new List<Double2>();
                 Double2 surfacePoint = new Double2(pathFigure.StartPoint.X / emSize, pathFigure.StartPoint.Y / emSize);
                 contour.Add(surfacePoint);
+                aabs.Update(surfacePoint);
                 foreach (PathSegment segment in pathFigure.Segments)
                 {
                     PolyLineSegment polyLineSegment = segment as PolyLineSegment;

@@ -56,6 +56,7 @@ namespace RalsaRo.DWG.DC2
                     
                     glyphIndicesByTextElement.Add(text, indicesOfGlyphsByLine);
                     charactersByTextElement.Add(text, charactersByLine);
+                    int glyphOffset = 0; // glyph ids run through all lines
 
                     for (int iLine = 0; iLine < lines.Length; iLine++)
                     {
@@ -71,12 +72,13 @@ namespace RalsaRo.DWG.DC2
                         {
                             if (useIDsbyFontKeyName[fontKeyName])
                             {
-                                for (int iChar = 0; iChar < text.glyphIds.Count; iChar++)
+                                for (int iChar = 0; iChar < line.Length && glyphOffset + iChar < text.glyphIds.Count; iChar++)
                                 {
                                     characters.Add(line[iChar]);
-                                    uint glyphID = (uint)text.glyphIds[iChar];
+                                    uint glyphID = (uint)text.glyphIds[glyphOffset + iChar];
                                     indicesOfGlyphs.Add(glyphID);
                                 }
+                                glyphOffset += line.Length;
                             }
                             else
                             {

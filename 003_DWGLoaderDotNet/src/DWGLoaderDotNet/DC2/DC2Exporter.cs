@@ -177,7 +177,7 @@ namespace RalsaRo.DWG.DC2
             DCFileCommon.WriteDouble2(xw, "bbmax", aabs.Max);
             if (scale.HasValue)
             {
-                xw.WriteAttributeString("scale", scale.Value.ToString());  // XmlConvert is more strict
+                xw.WriteAttributeString("scale", scale.Value.ToString(Globals.nfi));  // XmlConvert is more strict
             }
         }
 
@@ -195,9 +195,9 @@ namespace RalsaRo.DWG.DC2
                         {
                             xw.WriteAttributeString("character", XmlConvert.IsXmlChar(mesh.Character) ? mesh.Character.ToString() : "");
                             xw.WriteAttributeString("id", IDs[glyphKeyName].ToString());
-                            xw.WriteAttributeString("aspect", mesh.Aspect.ToString());
-                            xw.WriteAttributeString("vertexbufferscale", mesh.Scale.ToString());
-                            xw.WriteAttributeString("baselineoffset", mesh.BaselineOffset.ToString());
+                            xw.WriteAttributeString("aspect", mesh.Aspect.ToString(Globals.nfi));
+                            xw.WriteAttributeString("vertexbufferscale", mesh.Scale.ToString(Globals.nfi));
+                            xw.WriteAttributeString("baselineoffset", mesh.BaselineOffset.ToString(Globals.nfi));
                             xw.WriteElementWrapper("Positions", () => { WriteArray(xw, bws, mesh.Positions); });
                             xw.WriteElementWrapper("Indices", () => { DCFileCommon.WriteIntArray(xw, bws, mesh.Positions.Length < 65536, mesh.Indices, false, true); });
                         });
@@ -233,7 +233,7 @@ namespace RalsaRo.DWG.DC2
                                 xw.WriteElementWrapper("InstanceMesh", () =>
                                 {
                                     xw.WriteAttributeString("glyphid", IDs[instanceMesh.GlyphMesh.GlyphKeyName].ToString());
-                                    xw.WriteAttributeString("instancescale", instanceMesh.Scale.ToString());
+                                    xw.WriteAttributeString("instancescale", instanceMesh.Scale.ToString(Globals.nfi));
                                     xw.WriteAttributeString("instanceoffset", instanceMesh.Aabs.Min.ToString());
                                     xw.WriteElementWrapper("PositionTableIdx", () =>
                                     {
@@ -401,7 +401,7 @@ namespace RalsaRo.DWG.DC2
         }
         protected static void CreateZip(string zipFileName, DCFileCommon.BinWriters datas, Stream structure, List<FormattedTexture> textures)
         {
-            using (ZipArchive zip = ZipFile.Open(zipFileName, ZipArchiveMode.Create))
+            using (ZipArchive zip = new ZipArchive(File.Create(zipFileName), ZipArchiveMode.Create))
             {
                 AddToArchive(zip, structure, "structure.xml", true);
                 for (int i = 0; i < datas.Writers.Count; i++)

@@ -110,7 +110,7 @@ namespace RalsaRo.DWG
 							int blue = Marshal.ReadByte((IntPtr)(buffer.ToInt64() + 40 + i * 4));
 							int green = Marshal.ReadByte((IntPtr)(buffer.ToInt64() + 40 + i * 4 + 1));
 							int red = Marshal.ReadByte((IntPtr)(buffer.ToInt64() + 40 + i * 4 + 2));
-							pal[i] = Color.FromArgb(0, red, green, blue);
+							pal[i] = Color.FromArgb(255, red, green, blue);
 						}
 
 						bitmap.Palette = bp;
@@ -157,6 +157,9 @@ namespace RalsaRo.DWG
 
 				if (buffer == IntPtr.Zero)
 				{
+					Marshal.FreeHGlobal(name);
+					if (layername!=null)
+						Marshal.FreeHGlobal(layer);
 					return null;
 				}
 
@@ -192,6 +195,7 @@ namespace RalsaRo.DWG
 
 				if (buffer == IntPtr.Zero)
 				{
+					Marshal.FreeHGlobal(name);
 					return null;
 				}
 
@@ -226,6 +230,7 @@ namespace RalsaRo.DWG
 
 					if (buffer == IntPtr.Zero)
 					{
+						Marshal.FreeHGlobal(name);
 						return null;
 					}
 
@@ -261,6 +266,7 @@ namespace RalsaRo.DWG
 
 					if (buffer == IntPtr.Zero)
 					{
+						Marshal.FreeHGlobal(name);
 						return null;
 					}
 
@@ -296,6 +302,7 @@ namespace RalsaRo.DWG
 
 					if (buffer == IntPtr.Zero)
 					{
+						Marshal.FreeHGlobal(name);
 						return null;
 					}
 
@@ -332,6 +339,7 @@ namespace RalsaRo.DWG
 
 					if (buffer == IntPtr.Zero)
 					{
+						Marshal.FreeHGlobal(name);
 						return null;
 					}
 
@@ -446,6 +454,7 @@ namespace RalsaRo.DWG
 
 				if (buffer == IntPtr.Zero)
 				{
+					Marshal.FreeHGlobal(name);
 					return null;
 				}
 

@@ -41,11 +41,11 @@ namespace RalsaRo.DWG.Elements
         private List<double> SolveQuadraticEquation(double a, double b, double c)
         {
             double absMax = Math.Abs(a);
-            if (absMax == 0 || Math.Abs(b) < absMax) absMax = Math.Abs(b);
-            if (absMax == 0 || Math.Abs(c) < absMax) absMax = Math.Abs(c);
+            if (absMax == 0 || Math.Abs(b) > absMax) absMax = Math.Abs(b);
+            if (absMax == 0 || Math.Abs(c) > absMax) absMax = Math.Abs(c);
 
             if (absMax < 1.0E-15)
-                throw new Exception("All coefficients are zero.");
+                return new List<double>(); // all coefficients are zero: the derivative has no roots
 
             a /= absMax;
             if (Math.Abs(a) < 1.0E-10) a = 0.0;
@@ -58,7 +58,7 @@ namespace RalsaRo.DWG.Elements
             if (a == 0.0)
             {
                 if (b == 0.0)
-                    throw new Exception("Both a and b are zero.");
+                    return roots; // both a and b are zero: a constant derivative has no roots
 
                 roots.Add(-c / b);
                 return roots;

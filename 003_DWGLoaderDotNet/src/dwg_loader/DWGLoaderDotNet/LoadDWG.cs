@@ -324,7 +324,7 @@ namespace RalsaRo.DWG
                                 throw new NotSupportedException(line.Substring(i_ex));
                             case "Layer":
                                 DWGLayer l = DWGLayer.Parse(tokens, line);
-                                while (layers.Count <= l.id) layers.Add(null);
+                                while (layers.Count <= l.id) layers.Add(new DWGLayer { id = layers.Count, name = "" });
                                 layers[l.id] = l;
                                 break;
                             case "UCS":
@@ -926,7 +926,7 @@ namespace RalsaRo.DWG
             {
                 w.Write("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                 w.Write("<CalbedexVectorGraphics Version=\"2.0\" bs_min=\"" + boundingSquare.Min.X.ToString(Globals.nfi) + " " + boundingSquare.Min.Y.ToString(Globals.nfi) + "\" bs_max=\"" + boundingSquare.Max.X.ToString(Globals.nfi) + " " + boundingSquare.Max.Y.ToString(Globals.nfi) + "\" Filetype=\"" + filetype.ToString() + "\">");
-                foreach (var l in layers)
+                foreach (var l in layers ?? new List<DWGLayer>())
                 {
                     w.Write("\n\t" + new XElement(l.WriteXml()).ToString());
                 }
@@ -960,7 +960,7 @@ namespace RalsaRo.DWG
                 AABS boundingSquare = GetBoundingSquare(elements, false);
                 dvg.Add(new XAttribute("bs_min", boundingSquare.Min.X.ToString(Globals.nfi) + " " + boundingSquare.Min.Y.ToString(Globals.nfi)));
                 dvg.Add(new XAttribute("bs_max", boundingSquare.Max.X.ToString(Globals.nfi) + " " + boundingSquare.Max.Y.ToString(Globals.nfi)));
-                foreach (var l in layers)
+                foreach (var l in layers ?? new List<DWGLayer>())
                 {
                     dvg.Add(l.WriteXml());
                 }

@@ -309,6 +309,7 @@ namespace RalsaRo.DWG.DC2 {
                 if( mqc == 0 && Interlocked.CompareExchange( ref pendingTasks, 0, 0 ) > 0 )
                     mre.WaitOne();
             }
+            mre.Dispose();
 
             return result.OrderBy( x => x.Value ).Select( x => x.Key ).ToList();
         }
@@ -412,7 +413,7 @@ namespace RalsaRo.DWG.DC2 {
                         result.Clear();
                         Mesh m1 = new Mesh( Positions, TableIndices, new List<Int32>() );
                         Mesh m2 = new Mesh( Positions, TableIndices, new List<Int32>() );
-                        Int32 sum = this.Indices.Count/verticesPerPrimitive / 2;
+                        Int32 sum = this.Indices.Count / 2;
                         q = 0;
                         for( Int32 i = 0; i < this.Indices.Count; ) {
 

@@ -79,6 +79,7 @@ namespace RalsaRo.DWG.Elements
 
         public override void Scale(double s)
         {
+            o *= s;
         }
 
         public override void UpdateBS(AABS aabs)

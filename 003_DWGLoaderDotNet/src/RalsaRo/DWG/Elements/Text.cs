@@ -132,7 +132,7 @@ namespace RalsaRo.DWG.Elements
         {
             int n = s.IndexOf("\\" + code);
             if (n < 0 || s.IndexOf(";", n) < 0) return s;
-            return s.Substring(0, n) + s.Substring(s.IndexOf(";", n) + 1);
+            return StripCode(s.Substring(0, n) + s.Substring(s.IndexOf(";", n) + 1), code);
         }
 
         private static Regex _regex = new Regex(@"\\u(?<Value>[a-zA-Z0-9]{4})", RegexOptions.Compiled);
@@ -184,9 +184,9 @@ namespace RalsaRo.DWG.Elements
                 new XAttribute("italic", italic.ToString()),
                 new XAttribute("underline", underline.ToString()),
                 new XAttribute("rgb", rgb.ToString()),
-                skewX != 0 ? new XAttribute("skewX", skewX.ToString()) : null,
-                skewY != 0 ? new XAttribute("skewY", skewY.ToString()) : null,
-                stretch != 1 ? new XAttribute("stretch", stretch.ToString()) : null,
+                skewX != 0 ? new XAttribute("skewX", skewX.ToString(Globals.nfi)) : null,
+                skewY != 0 ? new XAttribute("skewY", skewY.ToString(Globals.nfi)) : null,
+                stretch != 1 ? new XAttribute("stretch", stretch.ToString(Globals.nfi)) : null,
                 useGlyphIds ? new XAttribute("glyphs", string.Join(",", glyphIds)) : null,
                 addLayer ? new XAttribute("layer", layerid) : null,
                 new XAttribute("txt", LoadDWG.XmlSafe(text, " ")));
@@ -201,7 +201,7 @@ namespace RalsaRo.DWG.Elements
             }
             else if (node.Attribute("align") != null) // backwards compatibility
             {
-                align = bool.Parse(node.Attribute("align").Value) ? Alignment.Left : Alignment.Center;
+                align = bool.Parse(node.Attribute("align").Value) ? Alignment.Center : Alignment.Left;
             }
 
             int rgb = 0;
@@ -239,15 +239,15 @@ namespace RalsaRo.DWG.Elements
 
             attr = node.Attribute("skewX");
             if (attr != null)
-                float.TryParse(attr.Value, out text.skewX);
+                float.TryParse(attr.Value, System.Globalization.NumberStyles.Float, Globals.nfi, out text.skewX);
 
             attr = node.Attribute("skewY");
             if (attr != null)
-                float.TryParse(attr.Value, out text.skewY);
+                float.TryParse(attr.Value, System.Globalization.NumberStyles.Float, Globals.nfi, out text.skewY);
 
             attr = node.Attribute("stretch");
             if (attr != null)
-                float.TryParse(attr.Value, out text.stretch);
+                float.TryParse(attr.Value, System.Globalization.NumberStyles.Float, Globals.nfi, out text.stretch);
             return text;
         }
     }
