@@ -111,31 +111,29 @@ namespace RalsaRo.Util
         {
             filePaths = filePaths.OrderBy(f => f).ToList();
 
-            using (var md5 = MD5.Create())
+            using var md5 = MD5.Create();
+            var length = filePaths.Count();
+            int i = 0;
+            foreach (var filePath in filePaths)
             {
-                var length = filePaths.Count();
-                int i = 0;
-                foreach (var filePath in filePaths)
+                byte[] data = Encoding.UTF8.GetBytes(filePath.ToLower());
+                md5.TransformBlock(data, 0, data.Length, data, 0);
+                byte[] dfile = File.ReadAllBytes(filePath);
+                if (i == length - 1)
                 {
-                    byte[] data = Encoding.UTF8.GetBytes(filePath.ToLower());
-                    md5.TransformBlock(data, 0, data.Length, data, 0);
-                    byte[] dfile = File.ReadAllBytes(filePath);
-                    if (i == length - 1)
-                    {
-                        md5.TransformFinalBlock(dfile, 0, dfile.Length);
-                    }
-                    else
-                    {
-                        md5.TransformBlock(dfile, 0, dfile.Length, dfile, 0);
-                    }
-                    i++;
+                    md5.TransformFinalBlock(dfile, 0, dfile.Length);
                 }
-                if (length == 0)
+                else
                 {
-                    md5.TransformFinalBlock(new byte[0], 0, 0);
+                    md5.TransformBlock(dfile, 0, dfile.Length, dfile, 0);
                 }
-                return Convert.ToBase64String(md5.Hash);
+                i++;
             }
+            if (length == 0)
+            {
+                md5.TransformFinalBlock(new byte[0], 0, 0);
+            }
+            return Convert.ToBase64String(md5.Hash);
         }
     }
 }
