@@ -68,9 +68,9 @@ namespace RalsaRo.DWG
             List<DWGElement> result = new List<DWGElement>();
             layers = new List<LoadDWG.DWGLayer>();
             string dir = Globals.GetTempFileName(null);
-            ZipFile.ExtractToDirectory(file, dir);
             try
             {
+                ZipFile.ExtractToDirectory(file, dir);
                 ObjectDefinitions definitions = new ObjectDefinitions();
                 foreach (string def in Directory.GetFiles(dir, "*ObjectDefinition*.xml", SearchOption.AllDirectories))
                 {
@@ -115,14 +115,15 @@ namespace RalsaRo.DWG
                     XpsDataParser.RenderTransform transform = new XpsDataParser.RenderTransform();
                     foreach (XElement element in fixedPage.Elements())
                     {
-                        foreach (var xps in XpsDataParser.ParseElement(element, transform, extensions, definitions, resources, fonts, pageDir))
+                        foreach (var xps in XpsDataParser.ParseElement(element, transform, extensions, definitions, resources, fonts, pageDir, null, dir))
                             xps.ToDWGElements(result, layer, false);
                     }
                 }
             }
             finally
             {
-                Directory.Delete(dir, true);
+                if (Directory.Exists(dir))
+                    Directory.Delete(dir, true);
             }
             return result;
         }
@@ -182,11 +183,14 @@ namespace RalsaRo.DWG
             return null;
         }
 
-        // Part names: absolute from the package root ("/Resources/a.png") or relative to the page
-        static string PartPath(string packageDir, string pageDir, string uri)
+        // Part names: absolute from the package root ("/Resources/a.png") or relative to the page; none may lie outside the package
+        internal static string PartPath(string packageDir, string pageDir, string uri)
         {
             uri = Uri.UnescapeDataString(uri);
-            return uri.StartsWith("/") ? Path.Combine(packageDir, uri.TrimStart('/')) : Path.Combine(pageDir, uri);
+            string path = Path.GetFullPath(uri.StartsWith("/") ? Path.Combine(packageDir, uri.TrimStart('/')) : Path.Combine(pageDir, uri));
+            if (!path.StartsWith(Path.GetFullPath(packageDir) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                throw new InvalidDataException("Part name outside the package: " + uri);
+            return path;
         }
     }
 }

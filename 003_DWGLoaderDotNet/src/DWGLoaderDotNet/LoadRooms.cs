@@ -143,6 +143,7 @@ namespace RalsaRo.DWG
             List<ADTRoom> filteredVoids = new List<ADTRoom>();
             foreach (ADTRoom Void in voids)
             {
+                if (Void.Polylines.Count == 0) continue;
                 bool foundDuplicate = false;
                 foreach (ADTRoom existing in filteredVoids)
                 {
@@ -235,7 +236,7 @@ namespace RalsaRo.DWG
                 return;
             foreach (ADTRoom room in rooms)
             {
-                List<List<Double2>> ekv = room.Polylines;
+                List<List<Double2>> ekv = new List<List<Double2>>(room.Polylines);
                 foreach (ADTRoom poly in clipPolygons)
                 {
                     foreach (List<Double2> clipPoly in poly.Polylines)
@@ -331,6 +332,8 @@ namespace RalsaRo.DWG
                                                        string construction_layer = "A81--G-C",
                                                        bool includeErroneousRooms = false)
         {
+            if (!File.Exists(filename))
+                return null;
             List<ADTRoom> blockrooms = OpenRoomFileRaw(filename, block_layer, false, includeErroneousRooms, false);
             ApplyLayerNameProperty(blockrooms, block_layer);
 
@@ -361,6 +364,8 @@ namespace RalsaRo.DWG
                                                     string negative_brutto_layer = "",
                                                     string negative_netto_layer = "")
         {
+            if (!File.Exists(filename))
+                return null;
             List<ADTRoom> bruttorooms = FlattenRooms(OpenRoomFileRaw(filename, brutto_layer, true, false, extractObjectNames));
             if (!String.IsNullOrEmpty(negative_brutto_layer))
             {
@@ -494,6 +499,8 @@ namespace RalsaRo.DWG
                                                 linearized.Add(points[k]);
                                             }
                                         }
+                                        if (linearized.Count == 0)
+                                            break;
                                         List<Double2> newLinearized = new List<Double2>();
 
                                         Double2 lastlast = linearized[0];
@@ -546,7 +553,7 @@ namespace RalsaRo.DWG
                                             string walaker = "";
 
                                             if (pair.Length > 2)
-                                                walaker = line.Substring(line.LastIndexOf(pair[2]));
+                                                walaker = line.Substring(line.IndexOf(pair[2], line.IndexOf(pair[1], line.IndexOf(pair[0]) + pair[0].Length) + pair[1].Length));
 
                                             currentroom.Attributes.Add(new Attribute(pair[1], walaker));
 

@@ -154,7 +154,7 @@ namespace RalsaRo.DWG
             public void ToDWGElements(List<DWGElement> output, int layer, bool idColoring) {
                 int col = strokeColor;
                 if (idColoring) {
-                    col = Math.Max(0, col + 1 + 256 + 65536);
+                    col = Math.Max(0, Id + 1 + 256 + 65536);
                 }
                 ToDWGElements(output, col, layer);
             }
@@ -224,7 +224,7 @@ namespace RalsaRo.DWG
             {
                 startpoint.Y *= -1;
                 displacement.Y *= -1;
-                majorangle = rotation;
+                majorangle = rotation * Math.PI / 180.0;
                 clockwise = isClockwise;
                 /// Algorithm from SVG specifications
                 /// http://www.w3.org/TR/SVG/implnote.html#ArcCalculations
@@ -337,7 +337,7 @@ namespace RalsaRo.DWG
                 this.TextureFile = texturefile;
                 this.StrokeWidth = strokewidth;
 
-                char[] markers = new char[] { 'M', 'm', 'l', 'L', 'v', 'h', 'a', 'z', 'a', 'C' };
+                char[] markers = new char[] { 'M', 'm', 'l', 'L', 'v', 'V', 'h', 'H', 'a', 'A', 'z', 'Z', 'c', 'C' };
 
                 char prev = data[0];
                 char cur = '\0';
@@ -378,16 +378,35 @@ namespace RalsaRo.DWG
                             coords.Add(pos);
                             break;
                         case 'z':
+                        case 'Z':
                             pos = coords[0];
                             coords.Add(pos);
                             break;
                         case 'h':
-                            pos.X += double.Parse(substring, CultureInfo.InvariantCulture);
+                        case 'H':
+                            pos.X = (prev == 'h' ? pos.X : 0) + double.Parse(substring, CultureInfo.InvariantCulture);
                             coords.Add(pos);
                             break;
                         case 'v':
-                            pos.Y += double.Parse(substring, CultureInfo.InvariantCulture);
+                        case 'V':
+                            pos.Y = (prev == 'v' ? pos.Y : 0) + double.Parse(substring, CultureInfo.InvariantCulture);
                             coords.Add(pos);
+                            break;
+                        case 'c':
+                        case 'C':
+                            string[] cparts = substring.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                            for (int i = 0; i + 5 < cparts.Length; i += 6)
+                            {
+                                Double2[] cp = new Double2[3];
+                                for (int k = 0; k < 3; k++)
+                                    cp[k] = (prev == 'c' ? pos : Double2.Zero) + new Double2(double.Parse(cparts[i + 2 * k], CultureInfo.InvariantCulture), double.Parse(cparts[i + 2 * k + 1], CultureInfo.InvariantCulture));
+                                for (int k = 1; k <= 16; k++)
+                                {
+                                    double t = k / 16.0, u = 1 - t;
+                                    coords.Add(pos * (u * u * u) + cp[0] * (3 * u * u * t) + cp[1] * (3 * u * t * t) + cp[2] * (t * t * t));
+                                }
+                                pos = cp[2];
+                            }
                             break;
                         case 'L':
                         case 'l':
@@ -402,7 +421,8 @@ namespace RalsaRo.DWG
                             break;
 
                         case 'a':
-                            string[] subs = substring.Split(new char[] { ' ', ',' });
+                        case 'A':
+                            string[] subs = substring.Split(new char[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
                             Double2 radius = new Double2(
                                 double.Parse(subs[0], CultureInfo.InvariantCulture),
                                 double.Parse(subs[1], CultureInfo.InvariantCulture));
@@ -419,6 +439,8 @@ namespace RalsaRo.DWG
                             Double2 displacement = new Double2(
                                 double.Parse(subs[5], CultureInfo.InvariantCulture),
                                 double.Parse(subs[6], CultureInfo.InvariantCulture));
+                            if (prev == 'A')
+                                displacement -= pos;
 
                             if (radius.X == 0 && radius.Y == 0)
                             {
@@ -720,7 +742,8 @@ namespace RalsaRo.DWG
             DWFxParser.GraphicsDictionary resources,
             Dictionary<string, FontReference> fonts,
             string basePath = null,
-            RenditionSyncElement renditionSync = null
+            RenditionSyncElement renditionSync = null,
+            string packageDir = null
             )
         {
 
@@ -755,7 +778,7 @@ namespace RalsaRo.DWG
                         parent = new RenderTransform(renderTransform, clip, parent);
 
                     foreach (var element in xelement.Elements())
-                        parsedElement.AddRange(ParseElement(element, parent, extensions, definitions, resources, fonts, basePath, renditionSync));
+                        parsedElement.AddRange(ParseElement(element, parent, extensions, definitions, resources, fonts, basePath, renditionSync, packageDir));
                     break;                
                 case "Path":
 
@@ -811,8 +834,7 @@ namespace RalsaRo.DWG
                                 fillcolor = 16777215; //COLOR.WHITE
 
                                 fillimage = new GraphicsDictionary.Resource();
-                                string imgpath = fills.Attribute("ImageSource").Value.Replace('/', '\\').Trim(new[] { '\\', '/' });
-                                fillimage.Path = Path.Combine(basePath, imgpath);
+                                fillimage.Path = DWFxParser.PartPath(packageDir, basePath, fills.Attribute("ImageSource").Value);
                                 if (fillimage.Data == null && System.IO.File.Exists(fillimage.Path))
                                 {
                                     fillimage.Data = System.IO.File.ReadAllBytes(fillimage.Path);
@@ -833,7 +855,7 @@ namespace RalsaRo.DWG
                     if (strokethickness != null && strokecolor != null)
                         strokewidth = double.Parse(strokethickness.Value, CultureInfo.InvariantCulture) * parent.Scale();
 
-                    if (data.Value.StartsWith("{"))
+                    if (data == null || data.Value.StartsWith("{"))
                         break;
 
                     parsedElement.Add(

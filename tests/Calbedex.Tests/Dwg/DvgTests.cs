@@ -55,6 +55,13 @@ namespace Calbedex.Tests.Dwg
                 back = LoadDWG.GetDWGData(dvg, false, false, false, out backLayers, out type, true, false, null);
                 Assert.Equal(LoadDWG.filetypes.dwg, type);
                 Assert.Equal(Describe(loaded), Describe(back));
+
+                var window = new Window(new Opening("w1", new RalsaRo.Geometry2D.Double2(900.5, 1200), true, new RalsaRo.Geometry3D.Double3(1.5, 2, 0), new RalsaRo.Geometry3D.Double3(0, 1, 0), 0));
+                Assert.Equal(Describe(new[] { window }), Describe(LoadDWG.GetDVGData(LoadDWG.WriteDVG(new List<DWGElement> { window }, layers), out backLayers)));
+                var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try { Assert.Equal(window.ToString(), Window.Parse(window.ToString().Split(' ', ',')).ToString()); }
+                finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
             }
         }
     }

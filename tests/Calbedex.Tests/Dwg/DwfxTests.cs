@@ -23,7 +23,11 @@ namespace Calbedex.Tests.Dwg
             "</Canvas><Canvas Clip='M 0,0 L 50,0 50,20 25,50 0,20 z'>" +
             "<Path Fill='#0000FF' Data='M 0,0 L 50,0 50,50 0,50 z' />" +
             "<Path Stroke='#000000' StrokeThickness='1' Data='M -10,10 L 60,10' />" +
-            "</Canvas></FixedPage>";
+            "</Canvas>" +
+            "<Path Stroke='#000000' Data='M 0,0 a 20,10 90 0 1 0,40' />" +
+            "<Path Stroke='#000000'><Path.Data><PathGeometry Figures='M 0,0 L 1,1' /></Path.Data></Path>" +
+            "<Path Data='M 0,0 L 4,0 4,4 0,4 z'><Path.Fill><ImageBrush ImageSource='/Resources/logo.png' Viewbox='0,0,4,4' ViewboxUnits='Absolute' Viewport='0,0,4,4' ViewportUnits='Absolute' /></Path.Fill></Path>" +
+            "</FixedPage>";
 
         static void AddPart(Package package, string name, string contentType, byte[] data)
         {
@@ -70,7 +74,7 @@ namespace Calbedex.Tests.Dwg
                 Assert.Equal("1", layers.Single().name);
                 Assert.All(elements, e => Assert.Equal(0, e.layerid));
                 var meshes = elements.OfType<Mesh>().ToList();
-                Assert.Equal(5, meshes.Count);
+                Assert.Equal(7, meshes.Count); // a path whose geometry is a child element is skipped
                 Assert.Equal(0xFF0000, meshes[0].rgb);
                 Assert.Equal(new[] { 0, 1, 1, 2 }, meshes[0].Lines);
                 Assert.Equal(200, meshes[0].Vertices[2].X, 6); // RenderTransform x2, y flipped
@@ -81,6 +85,8 @@ namespace Calbedex.Tests.Dwg
                 Assert.Equal(image, meshes[2].TextureFile);
                 Assert.Equal(1750, DwgFiles.Area(meshes[3]), 6); // square clipped to the canvas's pentagon
                 Assert.Equal(new[] { -0.602, 50.602 }, meshes[4].Vertices.Select(v => Math.Round(v.X, 3))); // line clipped, 0.6 stroke width allowed
+                Assert.Equal(new[] { 0.0, 10.0 }, new[] { meshes[5].Vertices.Min(v => Math.Round(v.X, 1)), meshes[5].Vertices.Max(v => Math.Round(v.X, 1)) }); // arc rotated 90 degrees: 10 wide
+                Assert.Equal(image, meshes[6].TextureFile); // inline image brush, part name from the package root
                 var text = elements.OfType<Text>().Single();
                 Assert.Equal("Office", text.text);
                 Assert.Equal("Arial Narrow", text.fontname);
@@ -89,6 +95,14 @@ namespace Calbedex.Tests.Dwg
                 Assert.Equal(0x0000FF, text.rgb);
                 Assert.Equal(10, text.pos.X, 6);
                 Assert.Equal(-40, text.pos.Y, 6);
+
+                var idExtensions = new RalsaRo.DWG.DWFxParser.GraphicsExtensions2D();
+                idExtensions.fpageNameLookup["label"] = new RalsaRo.DWG.DWFxParser.GraphicsExtensions2D.ObjectElement { Name = "i1" };
+                var idDefinitions = new RalsaRo.DWG.DWFxParser.ObjectDefinitions();
+                idDefinitions.InstanceProperties["i1"] = new Dictionary<string, string> { { "Id", "7" } };
+                var glyphs = System.Xml.Linq.XElement.Parse("<Glyphs Name='label' UnicodeString='A' FontUri='a.ttf' FontRenderingEmSize='10' OriginX='0' OriginY='0' Fill='#0000FF' />");
+                var idText = XpsDataParser.ParseElement(glyphs, new XpsDataParser.RenderTransform(), idExtensions, idDefinitions, null, new Dictionary<string, global::DWFxParser.FontReference>()).Single();
+                Assert.Equal(7 + 1 + 256 + 65536, idText.ToDWGElements(0, true).Single().rgb); // coloured by element id
             }
         }
     }

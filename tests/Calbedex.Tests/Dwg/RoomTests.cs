@@ -44,6 +44,8 @@ namespace Calbedex.Tests.Dwg
                 var adtRooms = LoadRooms.OpenRoomFile(adt); // ADT_ROOM_* layers only
                 Assert.Equal(new Double2(0.005, 0.005), adtRooms.Single().AnchorPosition.Value);
                 Assert.Null(LoadRooms.OpenRoomFileRaw(Path.Combine(files.Dir, "missing.dwg"), null, true));
+                Assert.Null(LoadRooms.OpenADTRoomFile(Path.Combine(files.Dir, "missing.dwg")));
+                Assert.Null(LoadRooms.OpenPlanonRoomFile(Path.Combine(files.Dir, "missing.dwg")));
 
                 string planon = files.Write("planon.dwg", "InsUnitScale 0.001\n" +
                     "Layer 0 0 0 :A81--I-\nRoom 5000 5000\nAttribute Number 2.01\nRoom 50000 50000\n" +
@@ -53,6 +55,12 @@ namespace Calbedex.Tests.Dwg
                 Assert.Equal(2, rooms.Count);
                 Assert.Equal(99.0, Area(rooms[0].Polylines.Single()), 6); // the column's corner cut out
                 Assert.Empty(rooms[1].Polylines); // no netto polygon around its anchor
+
+                string plain = files.Write("plain.dwg", "InsUnitScale 0.001\nLayer 0 0 0 :A81--I-\nRoom 5000 5000\n" +
+                    "Layer 1 0 0 :A81--G-N\nRoom\n" + Square(0, 0, 10000, 10000) + "Layer 2 0 0 :A81--G-C\nRoom\n" +
+                    "Layer 3 0 0 :A81--G-H\nRoom\n" + Square(2000, 2000, 3000, 3000) + "Room\nPolylineStart\nArc 5 5 5 5 5 5 0 0\nPolylineEnd\n");
+                var hall = LoadRooms.OpenPlanonRoomFile(plain, brutto_layer: null).Single();
+                Assert.Equal(new[] { 100.0, 1.0 }, hall.Polylines.Select(p => Math.Round(Area(p), 6))); // no construction polygon: outline kept, void as hole
 
                 string xml = Path.Combine(files.Dir, "rooms.xml");
                 LoadRooms.SaveRooms(rooms, xml);

@@ -32,7 +32,7 @@ namespace RalsaRo.DWG.Elements
 
         public override string ToString()
         {
-            return TypeName + " " + wallID + " " + size.X.ToString() + " " + size.Y.ToString() + " " + (flipped ? 1 : 0).ToString() + " " + origin.X.ToString() + "," + origin.Y.ToString() + "," + origin.Z.ToString() + " " + dir.X.ToString() + "," + dir.Y.ToString() + "," + dir.Z.ToString();
+            return TypeName + " " + wallID + " " + size.X.ToString(Globals.nfi) + " " + size.Y.ToString(Globals.nfi) + " " + (flipped ? 1 : 0).ToString() + " " + origin.X.ToString(Globals.nfi) + "," + origin.Y.ToString(Globals.nfi) + "," + origin.Z.ToString(Globals.nfi) + " " + dir.X.ToString(Globals.nfi) + "," + dir.Y.ToString(Globals.nfi) + "," + dir.Z.ToString(Globals.nfi);
         }
 
         public override void Translate(Double2 offset)
@@ -81,7 +81,8 @@ namespace RalsaRo.DWG.Elements
 
         public override XElement WriteXml(bool addLayer)
         {
-            return new XElement("TypeName",
+            return new XElement("Opening",
+                  new XAttribute("TypeName", TypeName),
                   new XAttribute("wallid", wallID),
                   new XAttribute("origin", origin.ToString()),
                   new XAttribute("facing", dir.ToString()),

@@ -39,7 +39,7 @@ namespace RalsaRo.DWG.Elements
 
         public override string ToString()
         {
-            return "Wall " + dbID + " " + size.X.ToString() + " " + size.Y.ToString() + " " + CleanupRadius.ToString() + " " + alignment.ToString() + " " + start.X.ToString() + "," + start.Y.ToString() + "," + start.Z.ToString() + " " + end.X.ToString() + "," + end.Y.ToString() + "," + end.Z.ToString();
+            return "Wall " + dbID + " " + size.X.ToString(Globals.nfi) + " " + size.Y.ToString(Globals.nfi) + " " + CleanupRadius.ToString(Globals.nfi) + " " + alignment.ToString() + " " + start.X.ToString(Globals.nfi) + "," + start.Y.ToString(Globals.nfi) + "," + start.Z.ToString(Globals.nfi) + " " + end.X.ToString(Globals.nfi) + "," + end.Y.ToString(Globals.nfi) + "," + end.Z.ToString(Globals.nfi);
         }
 
         public override void Translate(Double2 offset)
