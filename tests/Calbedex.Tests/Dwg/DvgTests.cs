@@ -69,6 +69,14 @@ namespace Calbedex.Tests.Dwg
                 back = LoadDWG.GetDVGData(XElement.Parse("<CalbedexVectorGraphics><Layer name=\"0\" off=\"False\">" +
                     "<Text p=\"0 0\" rot=\"0\" scale=\"1\" align=\"True\" txt=\"A\" /><Text p=\"0 0\" rot=\"0\" scale=\"1\" align=\"False\" txt=\"B\" /></Layer></CalbedexVectorGraphics>"), out backLayers);
                 Assert.Equal(new[] { "Center", "Left" }, back.Cast<Text>().Select(t => t.align.ToString()));
+
+                // a window through DVG, and its text form under a comma culture
+                var window = new Window(new Opening("w1", new RalsaRo.Geometry2D.Double2(900.5, 1200), true, new RalsaRo.Geometry3D.Double3(1.5, 2, 0), new RalsaRo.Geometry3D.Double3(0, 1, 0), 0));
+                Assert.Equal(Describe(new[] { window }), Describe(LoadDWG.GetDVGData(LoadDWG.WriteDVG(new List<DWGElement> { window }, layers), out backLayers)));
+                var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try { Assert.Equal(window.ToString(), Window.Parse(window.ToString().Split(' ', ',')).ToString()); }
+                finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
             }
         }
     }
