@@ -1,5 +1,5 @@
 /*
- * Stand-in for the native dwgloader_x64.dll (the DWG/DGN reader that 003's RalsaRo.DWG.DWGLoaderWrapper calls),
+ * Stand-in for the native dwgloader_x64.dll (the DWG/DGN reader that DWGLoaderDotNet's RalsaRo.DWG.DWGLoaderWrapper calls),
  * built as libdwgloader_x64.so, which Mono loads for DllImport("dwgloader_x64.dll").
  * It parses no DWG or DGN: the drawing file it is given already holds the loader's text records, one a line,
  * and the loaders hand them back in up to 50 chunks split at line ends (a PolylineStart..PolylineEnd block stays

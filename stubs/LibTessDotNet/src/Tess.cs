@@ -1,5 +1,5 @@
 // Stand-in for LibTessDotNet (polygon tessellation library, not served here): only the members RalsaRo's
-// Mesher2DLibTess and 003's font/mesh code use. The contours are first merged under the winding rule
+// Mesher2DLibTess and DWGLoaderDotNet's font/mesh code use. The contours are first merged under the winding rule
 // (Clipper2 union), then triangulated by Clipper2's Clipper.Triangulate.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for PDFLoaderDotNet.PDFLoaderWrapper (the native PDF loader that 003's LoadDWG calls for .pdf files).
+// Stand-in for PDFLoaderDotNet.PDFLoaderWrapper (the native PDF loader that DWGLoaderDotNet's LoadDWG calls for .pdf files).
 // It reads no PDF: the .pdf file already holds the loader's text records, one a line (the records LoadDWG reads,
 // PDF records such as PageCount and PageSize included), handed back as page 0 in up to 50 chunks split at line
 // ends, a PolylineStart..PolylineEnd block kept in one chunk; an EmbeddedImage record carries the image bytes in hex

@@ -207,7 +207,7 @@ namespace Calbedex.Tests.Pdf
 
             string logged = File.ReadAllText(log);
             Assert.StartsWith("process argument: " + drawing, logged);
-            Assert.Contains("PresentationCore", logged); // WPF glyph typefaces (003 GlyphTypefaceWrapper) ...
+            Assert.Contains("PresentationCore", logged); // WPF glyph typefaces (DWGLoaderDotNet's GlyphTypefaceWrapper) ...
             Assert.Contains("Document.Export", logged);  // ... created by the export's font step
         }
 

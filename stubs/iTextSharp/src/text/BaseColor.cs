@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.text.BaseColor (iTextSharp 5, not served here): an RGB colour with alpha,
-// components 0..1, as 002 DrawingPDFExporter uses it.
+// components 0..1, as DrawingPDFExporter uses it.
 using PdfSharpCore.Drawing;
 
 namespace iTextSharp.text

@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.text.Document (iTextSharp 5, not served here): a PDF document of one page size
-// whose pages a PdfWriter (PdfSharpCore underneath) writes, as 002 DrawingPDFExporter uses it.
+// whose pages a PdfWriter (PdfSharpCore underneath) writes, as DrawingPDFExporter uses it.
 using System;
 
 namespace iTextSharp.text

@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.text.Font (iTextSharp 5, not served here): a BaseFont at a size, with style bits
-// (bold/italic are simulated when drawn) and a colour, as 002 DrawingPDFExporter uses it.
+// (bold/italic are simulated when drawn) and a colour, as DrawingPDFExporter uses it.
 using iTextSharp.text.pdf;
 
 namespace iTextSharp.text

@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.text.FontFactory (iTextSharp 5, not served here): a registry of TrueType/OpenType
-// font files by full name, PostScript name and family name (case-insensitive), as 002 DrawingPDFExporter uses it.
+// font files by full name, PostScript name and family name (case-insensitive), as DrawingPDFExporter uses it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

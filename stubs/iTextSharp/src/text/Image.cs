@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.text.Image (iTextSharp 5, not served here): an image to place on a page,
-// as 002 DrawingPDFExporter uses it. Its size in points is its size in pixels until scaled.
+// as DrawingPDFExporter uses it. Its size in points is its size in pixels until scaled.
 using System;
 using System.IO;
 

@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.text.Phrase and iTextSharp.text.Chunk (iTextSharp 5, not served here): runs of text
-// in one font with horizontal scaling and skew, as 002 DrawingPDFExporter uses them.
+// in one font with horizontal scaling and skew, as DrawingPDFExporter uses them.
 using System.Collections.Generic;
 
 namespace iTextSharp.text

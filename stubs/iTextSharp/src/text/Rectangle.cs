@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.text.Rectangle and iTextSharp.text.PageSize (iTextSharp 5, not served here):
-// page rectangles in PDF points as 002 DrawingPDFExporter uses them.
+// page rectangles in PDF points as DrawingPDFExporter uses them.
 namespace iTextSharp.text
 {
     public class Rectangle

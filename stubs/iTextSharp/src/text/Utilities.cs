@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.text.Utilities (iTextSharp 5, not served here): the unit conversions
-// 002 DrawingPDFExporter calls (1 pt = 1/72 inch).
+// DrawingPDFExporter calls (1 pt = 1/72 inch).
 namespace iTextSharp.text
 {
     public static class Utilities

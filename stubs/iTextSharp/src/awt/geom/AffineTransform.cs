@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.awt.geom.AffineTransform (iTextSharp 5, not served here): the 2-D affine maths
-// 002 DrawingPDFExporter calls. x' = m00*x + m01*y + m02, y' = m10*x + m11*y + m12.
+// DrawingPDFExporter calls. x' = m00*x + m01*y + m02, y' = m10*x + m11*y + m12.
 using System;
 
 namespace iTextSharp.awt.geom

@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.awt.geom.Point (iTextSharp 5, not served here): the points AffineTransform maps
-// for 002 DrawingPDFExporter.
+// for DrawingPDFExporter.
 namespace iTextSharp.awt.geom
 {
     public class Point

@@ -1,6 +1,6 @@
 // Stand-in for iTextSharp.text.pdf.BaseFont (iTextSharp 5, not served here): a TrueType/OpenType font from a
 // file or from bytes, measured through SixLabors.Fonts and embedded by PdfSharpCore when text is drawn,
-// as 002 DrawingPDFExporter uses it.
+// as DrawingPDFExporter uses it.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -1,6 +1,6 @@
 // Stand-in for iTextSharp.text.pdf.ColumnText and iTextSharp.text.pdf.FontSelector (iTextSharp 5, not served
 // here): one aligned line of text, and the split of a string into chunks of fonts holding its characters,
-// as 002 DrawingPDFExporter uses them.
+// as DrawingPDFExporter uses them.
 using System.Collections.Generic;
 using System.Text;
 

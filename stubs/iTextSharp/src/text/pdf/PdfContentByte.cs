@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.text.pdf.PdfContentByte (iTextSharp 5, not served here): the drawing operators of a
-// page (paths, colours, clipping, images, text) as 002 DrawingPDFExporter calls them, drawn through PdfSharpCore.
+// page (paths, colours, clipping, images, text) as DrawingPDFExporter calls them, drawn through PdfSharpCore.
 // Coordinates in points, origin bottom-left, y up; a path is built, then stroked, filled or used as clip.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.text.pdf.PdfGState (iTextSharp 5, not served here): the fill opacity of the
-// graphics state, as 002 DrawingPDFExporter sets it.
+// graphics state, as DrawingPDFExporter sets it.
 namespace iTextSharp.text.pdf
 {
     public class PdfGState

@@ -1,5 +1,5 @@
 // Stand-in for iTextSharp.text.pdf.PdfWriter (iTextSharp 5, not served here): writes the pages of a Document
-// into a stream as a PDF file through PdfSharpCore, as 002 DrawingPDFExporter uses it.
+// into a stream as a PDF file through PdfSharpCore, as DrawingPDFExporter uses it.
 using System;
 using System.IO;
 using PdfSharpCore.Drawing;
