@@ -108,9 +108,9 @@ namespace RalsaRo.Text {
 				XmlNode extentnode = drawing.SelectSingleNode("descendant::wp:extent",nsmgr);
 				string size = "";
 				if (extentnode != null && extentnode.Attributes["cx"] != null && extentnode.Attributes["cy"] != null) {
-					int widthpx = (int)float.Parse(extentnode.Attributes["cx"].Value,nfi) / 36000;
-					int heightpx = (int)float.Parse(extentnode.Attributes["cy"].Value,nfi) / 36000;
-					size = widthpx.ToString() + ":" + heightpx.ToString();
+					int widthmm = (int)float.Parse(extentnode.Attributes["cx"].Value,nfi) / 36000;
+					int heightmm = (int)float.Parse(extentnode.Attributes["cy"].Value,nfi) / 36000;
+					size = widthmm.ToString() + ":" + heightmm.ToString();
 				}
 				if (ExtractTag(drawing.InnerXml, "I:", 0,out xpath) > 0)
 					AddList(links,new WordLink(WordTag.Image,xpath,size));
@@ -129,9 +129,9 @@ namespace RalsaRo.Text {
 							string sheight = style.Substring(style.IndexOf("height:") + "height:".Length);
 							swidth = swidth.Substring(0,swidth.IndexOf("pt;"));
 							sheight = sheight.Substring(0,sheight.IndexOf("pt;"));
-							int widthpx = (int)(float.Parse(swidth,nfi) * 0.3528f); // 0.3528 mm per point
-							int heightpx = (int)(float.Parse(sheight,nfi) * 0.3528f);
-							size = widthpx.ToString() + ":" + heightpx.ToString();
+							int widthmm = (int)(float.Parse(swidth,nfi) * 0.3528f); // 0.3528 mm per point
+							int heightmm = (int)(float.Parse(sheight,nfi) * 0.3528f);
+							size = widthmm.ToString() + ":" + heightmm.ToString();
 						} catch(Exception) {
 						}
 					}
