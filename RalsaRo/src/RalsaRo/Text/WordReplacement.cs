@@ -505,11 +505,11 @@ namespace RalsaRo.Text {
 				XmlNodeList wts = paragraph.SelectNodes("descendant::w:t", nsmgr);
 				bool loop = true;
 				while (loop) {
-					string paragraphsome = ExtractText(wts);
-					int start = paragraphsome.IndexOf("{{S:");
-					int end = start >= 0 && start < paragraphsome.Length ? paragraphsome.IndexOf("}}",start) : -1;
+					string paragraphtext = ExtractText(wts);
+					int start = paragraphtext.IndexOf("{{S:");
+					int end = start >= 0 && start < paragraphtext.Length ? paragraphtext.IndexOf("}}",start) : -1;
 					if (start >= 0 && end >= 0 && end < start + 100) {
-						string newtext = GetValue(WordTag.String,paragraphsome.Substring(start + 4, end - start - 4));
+						string newtext = GetValue(WordTag.String,paragraphtext.Substring(start + 4, end - start - 4));
 						ReplaceText(wts,start, (end + 2) - start,newtext);
 					} else {
 						loop = false;
@@ -522,11 +522,11 @@ namespace RalsaRo.Text {
 				XmlNodeList wts = paragraph.SelectNodes("descendant::w:t", nsmgr);
 				bool loop = true;
 				while (loop) {
-					string paragraphsome = ExtractText(wts);
-					int start = paragraphsome.IndexOf("{{S");
-					int end = start >= 0 && start < paragraphsome.Length ? paragraphsome.IndexOf("}}",start) : -1;
+					string paragraphtext = ExtractText(wts);
+					int start = paragraphtext.IndexOf("{{S");
+					int end = start >= 0 && start < paragraphtext.Length ? paragraphtext.IndexOf("}}",start) : -1;
 					if (start >= 0 && end >= 0 && end < start + 10) {
-						string newtext = GetValue(WordTag.Excel,paragraphsome.Substring(start + 2, end - start - 2));
+						string newtext = GetValue(WordTag.Excel,paragraphtext.Substring(start + 2, end - start - 2));
 						ReplaceText(wts,start, (end + 2) - start,newtext);
 					} else {
 						loop = false;
