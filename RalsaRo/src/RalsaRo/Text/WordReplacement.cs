@@ -466,14 +466,14 @@ namespace RalsaRo.Text {
 					}
 				}
 				if (mytable != null) {
-					int rowcount = 0;
+					int columncount = 0;
 					foreach (List<string> row in mytable) {
-						rowcount = Math.Max(rowcount,row.Count);
+						columncount = Math.Max(columncount,row.Count);
 					}
 					foreach (XmlNode row in rows) {
-						ExpandRow(row,colpos,rowcount,null,nsmgr);
+						ExpandRow(row,colpos,columncount,null,nsmgr);
 					}
-					ExpandRow(togglerow,colpos,rowcount,togglecell,nsmgr);
+					ExpandRow(togglerow,colpos,columncount,togglecell,nsmgr);
 					for (int i = 0; i < mytable.Count - (rows.Count - 3); i++)
 						table.InsertBefore(togglerow.Clone(),rows[tablepos]);
 					table.RemoveChild(rows[tablepos - 1]);
