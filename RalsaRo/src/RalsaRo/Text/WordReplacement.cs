@@ -37,7 +37,7 @@ namespace RalsaRo.Text {
 			string value = GetValue(node, parameter);
 			string strvalue = "";
 			try {
-				strvalue = (string)value;
+				strvalue = value;
 			}catch(Exception) { }
 			return (strvalue);
 		}
