@@ -420,10 +420,10 @@ namespace RalsaRo.Geometry2D
         {
             for (int i = 0; i < p.Count; i++)
             {
-                HalfEdge2D prevEdge = p[i];
-                Double2 currentPoint = prevEdge.Origin;
-                Double2 nextPoint = prevEdge.Next.Origin;
-                Double2 prevPoint = prevEdge.Prev.Origin;
+                HalfEdge2D currentEdge = p[i];
+                Double2 currentPoint = currentEdge.Origin;
+                Double2 nextPoint = currentEdge.Next.Origin;
+                Double2 prevPoint = currentEdge.Prev.Origin;
 
                 Double2 dirToNext = nextPoint - currentPoint;
                 Double2 dirToPrev = prevPoint - currentPoint;
@@ -434,17 +434,17 @@ namespace RalsaRo.Geometry2D
                 if (angle < 0)
                     angle = Math.PI * 2 + angle;
 
-                prevEdge.Touched = VertexType.REGULAR_VERTEX;
+                currentEdge.Touched = VertexType.REGULAR_VERTEX;
                 // Check to see if both neighbouring points are below the point.
                 if (Below(prevPoint, currentPoint) && Below(nextPoint, currentPoint))
                 {
                     if (angle < Math.PI)
                     {
-                        prevEdge.Touched = VertexType.START_VERTEX;
+                        currentEdge.Touched = VertexType.START_VERTEX;
                     }
                     else
                     {
-                        prevEdge.Touched = VertexType.SPLIT_VERTEX;
+                        currentEdge.Touched = VertexType.SPLIT_VERTEX;
                     }
                 }
                 // Check to see if both neighbouring points are above the point.
@@ -452,11 +452,11 @@ namespace RalsaRo.Geometry2D
                 {
                     if (angle < Math.PI)
                     {
-                        prevEdge.Touched = VertexType.END_VERTEX;
+                        currentEdge.Touched = VertexType.END_VERTEX;
                     }
                     else
                     {
-                        prevEdge.Touched = VertexType.MERGE_VERTEX;
+                        currentEdge.Touched = VertexType.MERGE_VERTEX;
                     }
                 }
             }
