@@ -38,7 +38,7 @@ namespace RalsaRo.Geometry2D
         {
             get
             {
-                { return _index; }
+                return _index;
             }
         }
 
