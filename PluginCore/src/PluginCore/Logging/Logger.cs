@@ -166,13 +166,13 @@ namespace PluginCore.Logging
         {
             lock (LogFilesLock)
             {
-                string errorContent = string.Empty;
+                string logsContent = string.Empty;
                 if (File.Exists(SessionLogsFileName))
                 {
-                    errorContent += File.ReadAllText(SessionLogsFileName);
+                    logsContent += File.ReadAllText(SessionLogsFileName);
                 }
 
-                return errorContent;
+                return logsContent;
             }
         }
 
