@@ -42,15 +42,15 @@ namespace RalsaRo.DWG
                 ADTRoom found = null;
                 foreach (ADTRoom poly in polygons)
                 {
-                    bool found2 = true;
+                    bool containsAnchor = true;
                     foreach (List<Double2> polyline in poly.Polylines)
                     {
                         bool ccw = Tools2D.IsCounterClockwise(polyline);
                         bool contains = Tools2D.PointPolygonIntersection((Double2)room.AnchorPosition, polyline);
-                        found2 = found2 && (ccw ? contains : !contains); 
+                        containsAnchor = containsAnchor && (ccw ? contains : !contains); 
                     }
 
-                    if (found2)
+                    if (containsAnchor)
                     {
                         found = poly;
                         room.Polylines.AddRange(poly.Polylines);
@@ -64,10 +64,10 @@ namespace RalsaRo.DWG
             {
                 foreach (ADTRoom x in polygons)
                 {
-                    ADTRoom novyon = new ADTRoom();
-                    novyon.Polylines.AddRange(x.Polylines);
-                    novyon.ErroneousPolylines.AddRange(x.ErroneousPolylines);
-                    rooms.Add(novyon);
+                    ADTRoom newRoom = new ADTRoom();
+                    newRoom.Polylines.AddRange(x.Polylines);
+                    newRoom.ErroneousPolylines.AddRange(x.ErroneousPolylines);
+                    rooms.Add(newRoom);
                 }
             }
         }
@@ -203,18 +203,18 @@ namespace RalsaRo.DWG
             {
                 foreach (var poly in room.Polylines)
                 {
-                    ADTRoom novyon = new ADTRoom();
-                    novyon.Attributes.AddRange(room.Attributes);
-                    novyon.Polylines.Add(poly);
-                    result.Add(novyon);
+                    ADTRoom newRoom = new ADTRoom();
+                    newRoom.Attributes.AddRange(room.Attributes);
+                    newRoom.Polylines.Add(poly);
+                    result.Add(newRoom);
                 }
 
                 foreach (var poly in room.ErroneousPolylines)
                 {
-                    ADTRoom novyon = new ADTRoom();
-                    novyon.Attributes.AddRange(room.Attributes);
-                    novyon.ErroneousPolylines.Add(poly);
-                    result.Add(novyon);
+                    ADTRoom newRoom = new ADTRoom();
+                    newRoom.Attributes.AddRange(room.Attributes);
+                    newRoom.ErroneousPolylines.Add(poly);
+                    result.Add(newRoom);
                 }
             }
             return result;
@@ -222,12 +222,12 @@ namespace RalsaRo.DWG
 
         static AABS PolylineBoundingBox(List<Double2> polyline)
         {
-            AABS ekv = new AABS();
+            AABS box = new AABS();
             foreach (Double2 point in polyline)
             {
-                ekv.Update(point);
+                box.Update(point);
             }
-            return ekv;
+            return box;
         }
         
         static void ClipRooms(List<ADTRoom> rooms, List<ADTRoom> clipPolygons)
@@ -236,16 +236,16 @@ namespace RalsaRo.DWG
                 return;
             foreach (ADTRoom room in rooms)
             {
-                List<List<Double2>> ekv = new List<List<Double2>>(room.Polylines);
+                List<List<Double2>> clipped = new List<List<Double2>>(room.Polylines);
                 foreach (ADTRoom poly in clipPolygons)
                 {
                     foreach (List<Double2> clipPoly in poly.Polylines)
                     {
-                        ekv = ClipPolylines(ekv, clipPoly);
+                        clipped = ClipPolylines(clipped, clipPoly);
                     }
                 }
                 room.Polylines.RemoveAll(x => true);
-                room.Polylines.AddRange(ekv);
+                room.Polylines.AddRange(clipped);
             }
         }
 
@@ -258,10 +258,10 @@ namespace RalsaRo.DWG
         static List<List<Double2>> ClipPolylines(List<List<Double2>> polylines, List<Double2> clipPolygon)
         {
             List<List<Double2>> newPolylines = new List<List<Double2>>();
-            AABS clipp = PolylineBoundingBox(clipPolygon);
+            AABS clipBox = PolylineBoundingBox(clipPolygon);
             foreach (List<Double2> floor in polylines)
             {
-                if (Intersect(PolylineBoundingBox(floor), clipp))
+                if (Intersect(PolylineBoundingBox(floor), clipBox))
                 {
                     SimplePolygon2D polyroom = new SimplePolygon2D(floor);
                     Clipper.ClipperWrapper clipw = new Clipper.ClipperWrapper(polyroom);
@@ -405,7 +405,7 @@ namespace RalsaRo.DWG
             double UnitScale = 1;
             double InsUnitScale = 1;
             ADTRoom currentroom = null;
-            Dictionary<Double2, int> duplicatethings = new Dictionary<Double2, int>();
+            Dictionary<Double2, int> endpoints = new Dictionary<Double2, int>();
 
             readers = DWGLoaderWrapper.LoadADTRooms(filename, layer, requirepolygons, extractNames);
             for (int i = 0; i < 50; i++)
@@ -440,7 +440,7 @@ namespace RalsaRo.DWG
                                     break;
                                 case "PolylineStart":
                                     {
-                                        RalsaRo.DWG.Elements.Polyline poly = LoadDWG.CreatePolyLine(readers[i], new Double2(Double.MinValue, Double.MinValue), new Double2(Double.MaxValue, Double.MaxValue), false, duplicatethings);
+                                        RalsaRo.DWG.Elements.Polyline poly = LoadDWG.CreatePolyLine(readers[i], new Double2(Double.MinValue, Double.MinValue), new Double2(Double.MaxValue, Double.MaxValue), false, endpoints);
                                         if (poly == null)
                                             break;
 
@@ -503,16 +503,16 @@ namespace RalsaRo.DWG
                                             break;
                                         List<Double2> newLinearized = new List<Double2>();
 
-                                        Double2 lastlast = linearized[0];
-                                        newLinearized.Add(lastlast);
+                                        Double2 previous = linearized[0];
+                                        newLinearized.Add(previous);
                                         for (int j = 1; j < linearized.Count; j++)
                                         {
                                             Double2 l = linearized[j];
-                                            if (l.Dist(lastlast) > 0.000001)
+                                            if (l.Dist(previous) > 0.000001)
                                             {
                                                 newLinearized.Add(l);
                                             }
-                                            lastlast = l;
+                                            previous = l;
 
                                         }
 
@@ -550,12 +550,12 @@ namespace RalsaRo.DWG
                                     {
                                         if (currentroom != null)
                                         {
-                                            string walaker = "";
+                                            string value = "";
 
                                             if (pair.Length > 2)
-                                                walaker = line.Substring(line.IndexOf(pair[2], line.IndexOf(pair[1], line.IndexOf(pair[0]) + pair[0].Length) + pair[1].Length));
+                                                value = line.Substring(line.IndexOf(pair[2], line.IndexOf(pair[1], line.IndexOf(pair[0]) + pair[0].Length) + pair[1].Length));
 
-                                            currentroom.Attributes.Add(new Attribute(pair[1], walaker));
+                                            currentroom.Attributes.Add(new Attribute(pair[1], value));
 
                                         }
 
