@@ -66,7 +66,7 @@ namespace RalsaRo.DWG
 
 		public static System.Drawing.Bitmap GenerateBitmap(string fileName, bool isDgn = false)
 		{
-			int valToPass = 0;
+			int imageSize = 0;
 			bool isBmp = false;
 
 			lock (threadsafety)
@@ -78,13 +78,13 @@ namespace RalsaRo.DWG
 				{
 					if ( isDgn )
 					{
-						buffer = LoadDgnThumbnail64(name, ref valToPass);
+						buffer = LoadDgnThumbnail64(name, ref imageSize);
 
 					}else{					
-						buffer = LoadThumbnail64(name, ref valToPass, ref isBmp);
+						buffer = LoadThumbnail64(name, ref imageSize, ref isBmp);
 					}
 
-					if (buffer == IntPtr.Zero || valToPass <= 0)
+					if (buffer == IntPtr.Zero || imageSize <= 0)
 					{
 						throw new Exception();
 					}
@@ -120,8 +120,8 @@ namespace RalsaRo.DWG
 					}
 					else
 					{
-						byte[] tmp = new byte[valToPass];
-						Marshal.Copy(buffer, tmp, 0, valToPass);
+						byte[] tmp = new byte[imageSize];
+						Marshal.Copy(buffer, tmp, 0, imageSize);
 						bitmap = new Bitmap(new MemoryStream(tmp));
 					}
 

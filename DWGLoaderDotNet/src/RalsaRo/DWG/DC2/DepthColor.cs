@@ -11,14 +11,14 @@ namespace RalsaRo.DWG.DC2
             Color = color;
             if (truncated)
             {
-                uint xn = 3;
+                uint mask = 3;
                 for (int i = 0; i <= 24; i += 8)
                 {
                     if (((Color >> i) & 255) != 255)
                     {
-                        Color = Color - (Color & xn);
+                        Color = Color - (Color & mask);
                     }
-                    xn = xn << 8;
+                    mask = mask << 8;
                 }
             }
         }
