@@ -375,23 +375,23 @@ namespace RalsaRo.DWG.DC2
                                     perp.Y = -perp.Y;
                                     if (double.IsNaN(perp.X) || double.IsNaN(perp.Y))
                                     {
-                                        var koefix = 0.4142135;
+                                        var octagonHalfSide = 0.4142135;
 
-                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(1.0, koefix) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
-                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(koefix, 1.0) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
-                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(-koefix, 1.0) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
-                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(-1.0, koefix) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
-                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(-1.0, -koefix) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
-                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(-koefix, -1.0) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
-                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(koefix, -1.0) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
-                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(1.0, -koefix) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
+                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(1.0, octagonHalfSide) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
+                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(octagonHalfSide, 1.0) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
+                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(-octagonHalfSide, 1.0) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
+                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(-1.0, octagonHalfSide) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
+                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(-1.0, -octagonHalfSide) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
+                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(-octagonHalfSide, -1.0) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
+                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(octagonHalfSide, -1.0) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
+                                        AddVertex(meshPositions, meshTableIndices, from + new Double2(1.0, -octagonHalfSide) * mesh.LineWidth * 0.5, DepthLayers.Count < 65535 ? (uint)DepthLayers.Count : 65535, argb, depthColorDict, depthColorTable, renderBufferOffset);
 
                                         for (int perimcorner = 1; perimcorner < 7; perimcorner++)
                                         {
                                             meshIndices.Add(meshPositions.Count - 8);
-                                            for (int hm2 = perimcorner; hm2 < (2 + perimcorner); hm2++)
+                                            for (int corner = perimcorner; corner < (2 + perimcorner); corner++)
                                             {
-                                                meshIndices.Add(meshPositions.Count - 8 + hm2);
+                                                meshIndices.Add(meshPositions.Count - 8 + corner);
                                             }
                                         }
 
