@@ -413,11 +413,11 @@ namespace RalsaRo.DWG.DC2 {
                         result.Clear();
                         Mesh m1 = new Mesh( Positions, TableIndices, new List<Int32>() );
                         Mesh m2 = new Mesh( Positions, TableIndices, new List<Int32>() );
-                        Int32 sum = this.Indices.Count / 2;
+                        Int32 half = this.Indices.Count / 2;
                         q = 0;
                         for( Int32 i = 0; i < this.Indices.Count; ) {
 
-                            Mesh m = i < sum ? m1 : m2;
+                            Mesh m = i < half ? m1 : m2;
 
                             Boolean isQuad  = q < this.StartIndicesOfQuads.Count && i == this.StartIndicesOfQuads[q];
                             Int32 end       = isQuad ? i + 6: i+verticesPerPrimitive;
