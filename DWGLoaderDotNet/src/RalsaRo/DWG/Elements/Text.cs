@@ -108,7 +108,7 @@ namespace RalsaRo.DWG.Elements
                 nglyphs = int.Parse(tokens[14]);
                 usingGlyphIds = true;
                 int glyphindex = 15;
-                text = Decoder(line.Substring(txtind), true);
+                text = DecodeUnicode(line.Substring(txtind), true);
                 for (int j = glyphindex; j < nglyphs + glyphindex; j++)
                 {
                     glyphids.Add(int.Parse(tokens[j]));
@@ -137,7 +137,7 @@ namespace RalsaRo.DWG.Elements
 
         private static Regex _regex = new Regex(@"\\u(?<Value>[a-zA-Z0-9]{4})", RegexOptions.Compiled);
 
-        private static string Decoder(string value, bool hasUnicode)
+        private static string DecodeUnicode(string value, bool hasUnicode)
         {
             if (value.Contains(@"\U+"))
             {
@@ -166,7 +166,7 @@ namespace RalsaRo.DWG.Elements
             s = StripCode(s, "p");
             s = StripCode(s, "H");
             s = StripCode(s, "T");
-            s = Decoder(s, hasUnicode);
+            s = DecodeUnicode(s, hasUnicode);
 
             return s;
         }
