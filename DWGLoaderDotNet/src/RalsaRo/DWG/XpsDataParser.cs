@@ -869,13 +869,13 @@ namespace RalsaRo.DWG
 
                     float scale = 0.869F; // Pixel to point multiplier
                     scale *= float.Parse(xelement.Attribute("FontRenderingEmSize").Value, CultureInfo.InvariantCulture);
-                    Double2 des = new Double2(
+                    Double2 origin = new Double2(
                         float.Parse(xelement.Attribute("OriginX").Value, CultureInfo.InvariantCulture),
                         float.Parse(xelement.Attribute("OriginY").Value, CultureInfo.InvariantCulture));
 
                     RenderTransform renderTransform2 = xelement.Attribute("RenderTransform") == null ? parent : new RenderTransform(xelement.Attribute("RenderTransform").Value, null, parent);
 
-                    des = renderTransform2.TransformCoordinate(des);
+                    origin = renderTransform2.TransformCoordinate(origin);
                     rotation = (float)renderTransform2.Rotation();
                     scale *= (float)renderTransform2.MinimumScale();
 
@@ -897,16 +897,16 @@ namespace RalsaRo.DWG
 
                         if (renditionSync.StartPoint != null)
                         {
-                            des = renditionSync.StartPointTransformed;
+                            origin = renditionSync.StartPointTransformed;
                         }
                     }
                     if (xelement.Attribute("StyleSimulations") != null && xelement.Attribute("StyleSimulations").Value == "ItalicSimulation")
                         italic = true;
                     if (xelement.Attribute("StyleSimulations") != null && xelement.Attribute("StyleSimulations").Value == "BoldSimulation")
                         bold = true;
-                    des.Y *= -1;
+                    origin.Y *= -1;
 
-                    parsedElement.Add(new XpsText(des,
+                    parsedElement.Add(new XpsText(origin,
                         rotation,
                         scale, // Font size in points
                         align,
