@@ -363,21 +363,21 @@ namespace RalsaRo.DWG
                                 string text = Text.DecodeText(line.Substring(ind), true);
                                 if (fonts.ContainsKey(int.Parse(tokens[1]))) break;
                                 fonts.Add(int.Parse(tokens[1]), text);
-                                byte[] ba = new byte[0];
+                                byte[] fontFile = new byte[0];
                                 if (fileType == filetypes.pdf && File.Exists(Path.GetDirectoryName(fileName) + "\\" + tokens[1] + ".ttf"))
                                 {
-                                    var fi = Path.GetDirectoryName(fileName) + "\\" + tokens[1] + ".ttf";
-                                    if (File.Exists(fi))
+                                    var fontPath = Path.GetDirectoryName(fileName) + "\\" + tokens[1] + ".ttf";
+                                    if (File.Exists(fontPath))
                                     {
-                                        ba = File.ReadAllBytes(fi);
+                                        fontFile = File.ReadAllBytes(fontPath);
                                         try
                                         {
-                                            File.Delete(fi);
+                                            File.Delete(fontPath);
                                         }
                                         catch (Exception) { }
                                     }
                                 }
-                                result.Add(new Elements.Font(text, ba));
+                                result.Add(new Elements.Font(text, fontFile));
                                 break;
                             case "Text":
                                 string fnt = null;
