@@ -76,8 +76,8 @@ namespace RalsaRo.DWG
         }
         public static List<DWGElement> RemoveOutliers(List<DWGElement> list)
         {
-            int res = (int)32;
-            int resY = (int)32;
+            int res = 32;
+            int resY = 32;
             float percentageLimit = ((float)(list.Count * 0.9));
             percentageLimit *= 5;
 
@@ -86,12 +86,12 @@ namespace RalsaRo.DWG
             if (ratio > 1)
             {
                 res = 32;
-                resY = (int)(Math.Min(32, Math.Max(1, (int)(32 / ab.Size.X * ab.Size.Y))));
+                resY = Math.Min(32, Math.Max(1, (int)(32 / ab.Size.X * ab.Size.Y)));
             }
             else
             {
                 resY = 32;
-                res = (int)(Math.Min(32, Math.Max(1, (int)(32 / ab.Size.Y * ab.Size.X))));
+                res = Math.Min(32, Math.Max(1, (int)(32 / ab.Size.Y * ab.Size.X)));
             }
 
             float[,] grid = new float[res, resY];

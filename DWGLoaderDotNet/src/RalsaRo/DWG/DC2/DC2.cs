@@ -263,7 +263,7 @@ namespace RalsaRo.DWG.DC2
             double inchOnScreenDPI = dpi * inchToMeter;
             double scale = 1.0 / inchOnScreenDPI;
             if ((scale * 0xFFFFFF) < Math.Max(Aabs.Size.X, Aabs.Size.Y))
-                scale = Math.Max(Aabs.Size.X, Aabs.Size.Y) / (double)0xFFFFFF;
+                scale = Math.Max(Aabs.Size.X, Aabs.Size.Y) / 0xFFFFFF;
 
             Scale = scale;
         }
@@ -380,8 +380,8 @@ namespace RalsaRo.DWG.DC2
         public PackedVertex_x16_y16(Double2 position, AABS aabs)
         {
             double scale = Math.Max(aabs.Size.X, aabs.Size.Y) / 65536.0d;
-            X = (ushort)Math.Max((ushort)0, (ushort)Math.Min(65535.0d, Math.Round((position.X - aabs.Min.X) / scale)));
-            Y = (ushort)Math.Max((ushort)0, (ushort)Math.Min(65535.0d, Math.Round((position.Y - aabs.Min.Y) / scale)));
+            X = Math.Max((ushort)0, (ushort)Math.Min(65535.0d, Math.Round((position.X - aabs.Min.X) / scale)));
+            Y = Math.Max((ushort)0, (ushort)Math.Min(65535.0d, Math.Round((position.Y - aabs.Min.Y) / scale)));
         }
 
         internal ushort X;

@@ -72,7 +72,7 @@ namespace RalsaRo.DWG.DC2
             DCFileCommon.WriteBinLink(xw, bws, count, elementName, stream_offset);
             for(int i = 0; i < array.Length; i++)
             {
-                bws[stream_offset].BW.Write((UInt16)array[i]);
+                bws[stream_offset].BW.Write(array[i]);
             }
         }
         public static void WriteArray(XmlWriter xw, DCFileCommon.BinWriters bws, uint[] array)
@@ -83,7 +83,7 @@ namespace RalsaRo.DWG.DC2
             DCFileCommon.WriteBinLink(xw, bws, count, elementName, stream_offset);
             for(int i = 0; i < array.Length; i++)
             {
-                bws[stream_offset].BW.Write((UInt32)array[i]);
+                bws[stream_offset].BW.Write(array[i]);
             }
         }
         public static void WriteArray(XmlWriter xw, DCFileCommon.BinWriters bws, PackedVertex_x16_y16[] array)
@@ -165,7 +165,7 @@ namespace RalsaRo.DWG.DC2
             {
                 for (int i = 0; i < array.Length; i++)
                 {
-                    bws[stream_offset].BW.Write((UInt32)array[i]);
+                    bws[stream_offset].BW.Write(array[i]);
                 }
             }
         }

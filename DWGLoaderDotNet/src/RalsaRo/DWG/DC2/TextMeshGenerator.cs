@@ -68,7 +68,7 @@ namespace RalsaRo.DWG.DC2
 					}
 				}
 
-				uint color = (ignoreColors || textElement.rgb == 0) ? (uint)0xFF000000 : GetFixedColor(textElement.rgb, avoidColor, flipColor);
+				uint color = (ignoreColors || textElement.rgb == 0) ? 0xFF000000 : GetFixedColor(textElement.rgb, avoidColor, flipColor);
 				float mulTextHeight = textElement.scale * 1.15f;
 
 				string textFontKeyName = FontKeyName(textElement);

@@ -74,9 +74,9 @@ namespace RalsaRo.DWG.Elements
                 ofs.X = 0;
             else if (align == Alignment.Center)
                 ofs.X *= 0.5;
-            ofs.Rotate((double)rot);
+            ofs.Rotate(rot);
             RalsaRo.Geometry2D.Double2 ofsa = new RalsaRo.Geometry2D.Double2(len, scale);
-            ofsa.Rotate((double)rot);
+            ofsa.Rotate(rot);
 
             aabs.Update(pos + ofs);
             aabs.Update(pos + ofs + ofsa);
