@@ -109,8 +109,7 @@ namespace RalsaRo.DWG
 
             public double Rotation()
             {
-                double x = -(Math.Atan2(m[1], m[3]) + Math.Atan2(-m[2], m[0])) * 0.5;
-                return x;
+                return -(Math.Atan2(m[1], m[3]) + Math.Atan2(-m[2], m[0])) * 0.5;
             }
 
             public double Scale()

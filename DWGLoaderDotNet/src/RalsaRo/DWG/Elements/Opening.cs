@@ -68,14 +68,13 @@ namespace RalsaRo.DWG.Elements
         {
             //typename, wallid, width, height, flipped, origin, dir
             int col = (tokens[2] + tokens[3] + tokens[5] + tokens[6] + tokens[8]).GetHashCode() & 0xF0F0F0;
-            var o = new Opening(
+            return new Opening(
                 tokens[1],
                 new Double2(float.Parse(tokens[2], Globals.nfi), float.Parse(tokens[3], Globals.nfi)),
                 int.Parse(tokens[4]) > 0,
                 new Double3(double.Parse(tokens[5], Globals.nfi), double.Parse(tokens[6], Globals.nfi), double.Parse(tokens[7], Globals.nfi)),
                 new Double3(double.Parse(tokens[8], Globals.nfi), double.Parse(tokens[9], Globals.nfi), double.Parse(tokens[10], Globals.nfi)),
                 col);
-            return o;
         }
 
 

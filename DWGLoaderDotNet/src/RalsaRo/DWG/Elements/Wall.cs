@@ -84,7 +84,7 @@ namespace RalsaRo.DWG.Elements
         {
             // type dbId sizex sizey cleanupRadius alignment startpoint endpoint
             int col = (tokens[6] + tokens[7] + tokens[8] + tokens[9]).GetHashCode() & 0xF0F0F0;
-            var w = new Wall(
+            return new Wall(
                 tokens[1],
                 new Double2(double.Parse(tokens[2], Globals.nfi), double.Parse(tokens[3], Globals.nfi)),
                 double.Parse(tokens[4], Globals.nfi),
@@ -92,7 +92,6 @@ namespace RalsaRo.DWG.Elements
                 new Double3(double.Parse(tokens[6], Globals.nfi), double.Parse(tokens[7], Globals.nfi), double.Parse(tokens[8], Globals.nfi)),
                 new Double3(double.Parse(tokens[9], Globals.nfi), double.Parse(tokens[10], Globals.nfi), double.Parse(tokens[11], Globals.nfi)),
                 col);
-            return w;
         }
 
 
@@ -112,7 +111,7 @@ namespace RalsaRo.DWG.Elements
 
         internal static Wall ReadXml(XElement node, int layerId)
         {
-            var w = new Wall(
+            return new Wall(
                 node.Attribute("dbid").Value,
                 Double2.Parse(node.Attribute("size").Value),
                 Double.Parse(node.Attribute("cleanupradius").Value, Globals.nfi),
@@ -120,8 +119,6 @@ namespace RalsaRo.DWG.Elements
                 (Double3.Parse(node.Attribute("start").Value)),
                 (Double3.Parse(node.Attribute("end").Value)),
                 0);//layerId = integer of layer in DC2 - no need
-
-            return w;
         }
     }
 }
