@@ -55,8 +55,7 @@ namespace RalsaRo.DWG.DC2
 
             foreach (var kvp in dwgMeshes.GlyphMeshByGlyphKeyName)
             {
-                var glyphMesh = new DC2GlyphMesh(kvp.Value);
-                GlyphMeshesByGlyphKeyName.Add(kvp.Key, glyphMesh);
+                GlyphMeshesByGlyphKeyName.Add(kvp.Key, new DC2GlyphMesh(kvp.Value));
             }
 
             foreach (var textGroup in dwgMeshes.TextGroups)
@@ -199,18 +198,15 @@ namespace RalsaRo.DWG.DC2
 
             System.Threading.Tasks.Parallel.For(0, group.LineMeshes.Count, (idx) =>
             {
-                var lineMesh = new DC2LineMesh(group.LineMeshes[idx], renderOffset);
-                LineMeshes[idx] = lineMesh;
+                LineMeshes[idx] = new DC2LineMesh(group.LineMeshes[idx], renderOffset);
             });
             System.Threading.Tasks.Parallel.For(0, group.FaceMeshes.Count, (idx) =>
             {
-                var faceMesh = new DC2FaceMesh(group.FaceMeshes[idx], renderOffset);
-                FaceMeshes[idx] = faceMesh;
+                FaceMeshes[idx] = new DC2FaceMesh(group.FaceMeshes[idx], renderOffset);
             });
             System.Threading.Tasks.Parallel.For(0, group.TextureMeshes.Count, (idx) =>
             {
-                var textureMesh = new DC2TextureMesh(group.TextureMeshes[idx], renderOffset);
-                TextureMeshes[idx] = textureMesh;
+                TextureMeshes[idx] = new DC2TextureMesh(group.TextureMeshes[idx], renderOffset);
             });
         }
     }
@@ -241,8 +237,7 @@ namespace RalsaRo.DWG.DC2
 
             System.Threading.Tasks.Parallel.For(0, InstancedGlyphMeshes_sorted.Count, (idx) =>
             {
-                var instancedGlyphMesh = new DC2InstancedGlyphMesh(GlyphMeshes[InstancedGlyphMeshes_sorted[idx].Mesh.GlyphKeyName], InstancedGlyphMeshes_sorted[idx], renderOffset);
-                InstancedGlyphMeshes[idx] = instancedGlyphMesh;
+                InstancedGlyphMeshes[idx] = new DC2InstancedGlyphMesh(GlyphMeshes[InstancedGlyphMeshes_sorted[idx].Mesh.GlyphKeyName], InstancedGlyphMeshes_sorted[idx], renderOffset);
             });
         }
     }
