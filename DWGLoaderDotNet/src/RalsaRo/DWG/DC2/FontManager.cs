@@ -154,11 +154,11 @@ namespace RalsaRo.DWG.DC2
         }
         private void FallbackToDefaultFont(Text textElement, FontStyle fontStyle, FontWeight fontWeight)
         {
-            textElement.fontname = "Arial Unicode MS";
+            textElement.fontname = DC2.DEFAULTFONT;
             string fontKeyName = TextMeshGenerator.FontKeyName(textElement);
             if (!TypefaceBySystemFontKeyName.TryGetValue(fontKeyName, out ITypeface typeface))
             {
-                typeface = LoadFontByNameAndStyle("Arial Unicode MS", fontStyle, fontWeight);
+                typeface = LoadFontByNameAndStyle(DC2.DEFAULTFONT, fontStyle, fontWeight);
                 TypefaceByFontKeyName[fontKeyName] = typeface;
                 TypefaceBySystemFontKeyName[fontKeyName] = typeface;
                 UseGlyphIDsByFontKeyName[fontKeyName] = false;
