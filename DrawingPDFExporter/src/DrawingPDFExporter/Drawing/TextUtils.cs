@@ -167,11 +167,11 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing {
             if (text.italic)
                 style |= Font.ITALIC;
 
-            float scale = (size < 0.001) ? (float)text.scale : (float)size;
+            float scale = (size < 0.001) ? text.scale : (float)size;
 
             Double3 rgb;
             double alpha;
-            DrawingUtils.ToColor(((DWGElement)text).rgb, out rgb, out alpha);
+            DrawingUtils.ToColor(text.rgb, out rgb, out alpha);
             var color = DrawingUtils.ToColor(rgb);
 
             var embed = true;
@@ -199,11 +199,11 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing {
             if (text.italic)
                 style |= Font.ITALIC;
 
-            float scale = (size < 0.001) ? (float)text.scale : (float)size;
+            float scale = (size < 0.001) ? text.scale : (float)size;
 
             Double3 rgb;
             double alpha;
-            DrawingUtils.ToColor(((DWGElement)text).rgb, out rgb, out alpha);
+            DrawingUtils.ToColor(text.rgb, out rgb, out alpha);
             var color = DrawingUtils.ToColor(rgb);
 
             var embed = true;
