@@ -1565,8 +1565,7 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
                     float rectWidth = iTextSharp.text.Utilities.MillimetersToPoints((float)options.Rectangle.Size.X * 1000f);
                     float rectHeight = iTextSharp.text.Utilities.MillimetersToPoints((float)options.Rectangle.Size.Y * 1000f);
 
-                    const int max_size = PDF_MAX_SIZE;
-                    if (rectWidth > max_size || rectHeight > max_size)
+                    if (rectWidth > PDF_MAX_SIZE || rectHeight > PDF_MAX_SIZE)
                     {
                         float max = Math.Max(rectWidth, rectHeight);
                         pdfUserUnit = (int)Math.Ceiling(max / PDF_MAX_SIZE);
