@@ -552,9 +552,9 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             Double2 end = arc.end;
             Double2 center = arc.center;
 
-            Double3 rgbInt;
+            Double3 rgb;
             double a;
-            DrawingUtils.ToColor(arc.rgb, out rgbInt, out a);
+            DrawingUtils.ToColor(arc.rgb, out rgb, out a);
 
             // Invalid arc
             if (LinearAlgebra.IsInvalid(start) || LinearAlgebra.IsInvalid(center) || LinearAlgebra.IsInvalid(end))
@@ -604,7 +604,7 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             }
             else
             {
-                content.SetColorStroke(DrawingUtils.ToColor(rgbInt));
+                content.SetColorStroke(DrawingUtils.ToColor(rgb));
             }
 
             content.SetLineWidth((float)StrokeWidth);
@@ -630,9 +630,9 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             Double2 start = line.start;
             Double2 end = line.end;
 
-            Double3 rgbInt;
+            Double3 rgb;
             double a;
-            DrawingUtils.ToColor(line.rgb, out rgbInt, out a);
+            DrawingUtils.ToColor(line.rgb, out rgb, out a);
             
             // Invalid line
             if (LinearAlgebra.IsInvalid(start) || LinearAlgebra.IsInvalid(end))
@@ -648,7 +648,7 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             }
             else
             {
-                content.SetColorStroke(DrawingUtils.ToColor(rgbInt));
+                content.SetColorStroke(DrawingUtils.ToColor(rgb));
             }
 
             content.SetLineWidth((float)StrokeWidth);
@@ -678,20 +678,20 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             Mesh mesh = element as Mesh;
             if (mesh == null) return;
 
-            Double3 rgbInt;
+            Double3 rgb;
             double a;
-            DrawingUtils.ToColor(mesh.rgb, out rgbInt, out a);
+            DrawingUtils.ToColor(mesh.rgb, out rgb, out a);
 
             content.SaveState();
 
             if (a > 0.0)
             {
-                PdfSpotColor spot = new PdfSpotColor("spotColorName", DrawingUtils.ToColor(rgbInt));
+                PdfSpotColor spot = new PdfSpotColor("spotColorName", DrawingUtils.ToColor(rgb));
                 content.SetColorStroke(spot, (float)a);
             }
             else
             {
-                content.SetColorStroke(DrawingUtils.ToColor(rgbInt));
+                content.SetColorStroke(DrawingUtils.ToColor(rgb));
             }
 
             if (overrideColors)
@@ -740,18 +740,18 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
 
             if (mesh.Triangles.Count > 2 && !IgnoreFills && mesh.TextureFile == null)
             {
-                Double3 rgbInt2;
-                DrawingUtils.ToColor(mesh.FillRGB, out rgbInt2, out a);
+                Double3 fillRgb;
+                DrawingUtils.ToColor(mesh.FillRGB, out fillRgb, out a);
                 content.SetLineWidth(0f);
 
-                content.SetColorFill(DrawingUtils.ToColor(rgbInt2));
-                content.SetColorStroke(DrawingUtils.ToColor(rgbInt2));
+                content.SetColorFill(DrawingUtils.ToColor(fillRgb));
+                content.SetColorStroke(DrawingUtils.ToColor(fillRgb));
 
                 if (overrideColors)
                 {
                     a = 1.0;
 
-                    double mean = (rgbInt2.X + rgbInt2.Y + rgbInt2.Z) / 3.0;
+                    double mean = (fillRgb.X + fillRgb.Y + fillRgb.Z) / 3.0;
                     Double3 col = new Double3();
                     if ((colorOverride.X < 1.0 && colorOverride.Y < 1.0 && colorOverride.Z < 1.0) || mean > 0.999)
                     {
@@ -761,7 +761,7 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
                         // Otherwise all fills follow color override
                         col = new Double3(mean, mean, mean);
                     }
-                    else if (mean < 0.001 && rgbInt2 == rgbInt)
+                    else if (mean < 0.001 && fillRgb == rgb)
                     {
                         col = colorOverride;
                     }
