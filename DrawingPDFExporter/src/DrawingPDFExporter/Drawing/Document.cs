@@ -823,26 +823,26 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             transform = null;
 
 
-            AffineTransform firstVertexTranslationInverse = AffineTransform.GetTranslateInstance(-UV0.X, -UV0.Y);
-            AffineTransform secondVertexTranslation = AffineTransform.GetTranslateInstance(-vertex0.X, -vertex0.Y);
+            AffineTransform firstUVTranslationInverse = AffineTransform.GetTranslateInstance(-UV0.X, -UV0.Y);
+            AffineTransform firstVertexTranslationInverse = AffineTransform.GetTranslateInstance(-vertex0.X, -vertex0.Y);
             AffineTransform firstVertexTranslation = AffineTransform.GetTranslateInstance(vertex0.X, vertex0.Y);
 
-            Double2 u1 = LinearAlgebra.Multiply(UV1, firstVertexTranslationInverse);
-            Double2 u2 = LinearAlgebra.Multiply(UV2, firstVertexTranslationInverse);
+            Double2 u1 = LinearAlgebra.Multiply(UV1, firstUVTranslationInverse);
+            Double2 u2 = LinearAlgebra.Multiply(UV2, firstUVTranslationInverse);
 
-            Double2x2 inverseUVMatrix = new Double2x2(u1.X, u1.Y, u2.X, u2.Y);
+            Double2x2 uvMatrix = new Double2x2(u1.X, u1.Y, u2.X, u2.Y);
             Double2x2 UVTransformation;
 
-            if (inverseUVMatrix.TryGetInverse(out UVTransformation))
+            if (uvMatrix.TryGetInverse(out UVTransformation))
             {
-                Double2 v1 = LinearAlgebra.Multiply(vertex1, secondVertexTranslation);
-                Double2 v2 = LinearAlgebra.Multiply(vertex2, secondVertexTranslation);
+                Double2 v1 = LinearAlgebra.Multiply(vertex1, firstVertexTranslationInverse);
+                Double2 v2 = LinearAlgebra.Multiply(vertex2, firstVertexTranslationInverse);
 
                 AffineTransform vertexMatrix = new AffineTransform(v1.X, v1.Y, v2.X, v2.Y, 0.0, 0.0);
 
                 AffineTransform UVTransformAT = UVTransformation.ToAffineTransform();
 
-                transform = firstVertexTranslationInverse;
+                transform = firstUVTranslationInverse;
                 transform.preConcatenate(UVTransformAT);
                 transform.preConcatenate(vertexMatrix);
                 transform.preConcatenate(firstVertexTranslation);
