@@ -793,9 +793,9 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
 
             if (mesh.TextureFile != null)
             {
-                Texture drawableComponentMesh = new Texture(mesh.Vertices, mesh.Triangles, mesh.UV, mesh.TextureFile, null);
+                Texture texture = new Texture(mesh.Vertices, mesh.Triangles, mesh.UV, mesh.TextureFile, null);
 
-                DrawTexture(drawableComponentMesh, content, transform);
+                DrawTexture(texture, content, transform);
             }
         }
 
