@@ -1,4 +1,4 @@
-// Namespaces the first commit's files import without using a type from them.
+// Namespaces that files of this program import without using a type from them.
 namespace Tekla2019.Upload.Wizard.Dialogs { }
 namespace PluginCore.CrossPlatform { }
 namespace PluginCore.Environment { }
