@@ -1848,7 +1848,7 @@ namespace Tekla2019.Upload
                             }
 
                             Drawing drawing =
-                                options.CashedDrawings.FirstOrDefault(d => d.GetIdentifier().ID == selection.ViewID);
+                                options.CachedDrawings.FirstOrDefault(d => d.GetIdentifier().ID == selection.ViewID);
                             var guid = drawing.GetIdentifier().GUID.ToString();
                             string md5Hash = "";
                             DbeFileCreator fileCreator = new DbeFileCreator();

@@ -82,9 +82,9 @@ namespace Tekla2019.Upload.Wizard
             return new TeklaClient(this.Auth, this.CadEndpoint);
         }
 
-        public List<Drawing> CashedDrawings { get; set; }
+        public List<Drawing> CachedDrawings { get; set; }
 
-        public bool HasAnyDrawing => CashedDrawings != null && CashedDrawings.Any();
+        public bool HasAnyDrawing => CachedDrawings != null && CachedDrawings.Any();
 
         public bool ExcludeUnchangedDrawings { get; set; }
 

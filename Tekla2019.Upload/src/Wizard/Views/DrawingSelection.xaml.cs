@@ -418,7 +418,7 @@ namespace Tekla2019.Upload.Wizard.Views
                 Dictionary<string, ViewFragment> uploadData = new Dictionary<string, ViewFragment>();
                 string geometrySelection = "";
 
-                List<Tekla.Structures.Drawing.Drawing> allCashedDrawings = Options.CashedDrawings;
+                List<Tekla.Structures.Drawing.Drawing> allCachedDrawings = Options.CachedDrawings;
                 var client = Options.GetService();
 
                 try
@@ -429,7 +429,7 @@ namespace Tekla2019.Upload.Wizard.Views
 
                     foreach (var sheet in exportSettings.Sheets)
                     {
-                        if (allCashedDrawings.All(d => d.GetIdentifier().GUID.ToString() != sheet.ExternalID))
+                        if (allCachedDrawings.All(d => d.GetIdentifier().GUID.ToString() != sheet.ExternalID))
                         {
                             PluginCore.Logging.Logger.Instance.Log($"Drawing: {sheet.SheetName}, ExternalId: {sheet.ExternalID}, has been deleted from the Tekla model");
                             continue;
@@ -506,7 +506,7 @@ namespace Tekla2019.Upload.Wizard.Views
                     }
 
                     //collect data on all drawings in the model
-                    foreach (var drawing in allCashedDrawings)
+                    foreach (var drawing in allCachedDrawings)
                     {
                         var externalId = drawing.GetIdentifier().GUID.ToString();
                         var selected = isSelected.Contains(externalId);

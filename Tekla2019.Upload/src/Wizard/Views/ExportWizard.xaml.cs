@@ -148,7 +148,7 @@ namespace Tekla2019.Upload.Wizard.Views
     {
       Options.Model = model;
       Options.FileGUID = model.GetProjectInfo().GUID;
-      Options.CashedDrawings = ModelHelper.GetAllDrawings();
+      Options.CachedDrawings = ModelHelper.GetAllDrawings();
     }
 
     private void UpdateColors()
