@@ -154,15 +154,15 @@ public partial class ConfirmStart : UserControl, IPage, IPublishingOption
 
                 if (Options.ExportMainDBE)
                 {
-                    var gui = Options.GetPreviousGuid();
+                    var previousGuid = Options.GetPreviousGuid();
                     var boxText = (export3DBox && boxFiles.ContainsKey("")) ? " ➟ " + boxFiles[""] : "";
                     if (Options.View3DID.HasValue)
                     {
                         var view3DName = ModelHelper.GetViewById(Options.Model, Options.View3DID)?.Name;
-                        AddText(gui == null ? AddTb : UpdateTb, "3D:", bold: true);
-                        AddText(gui == null ? AddTb : UpdateTb, view3DName + boxText);
+                        AddText(previousGuid == null ? AddTb : UpdateTb, "3D:", bold: true);
+                        AddText(previousGuid == null ? AddTb : UpdateTb, view3DName + boxText);
                     }
-                    else if (gui != null)
+                    else if (previousGuid != null)
                     {
                         AddText(DeleteTb, "3D", bold: true);
                         if (!string.IsNullOrEmpty(boxText))
