@@ -204,14 +204,14 @@ namespace Tekla2019.Upload.Wizard.Views
                 var client = Options.GetService();
                 try
                 {
-                    var dxf = client.GetDrawingExportSettings(this.Options.BuildingID, this.Options.BuildingModelID);
-                    this.LastMainUpload = dxf.BuildingModel?.MainUpload?.UploadedDate;
+                    var drawingExportSettings = client.GetDrawingExportSettings(this.Options.BuildingID, this.Options.BuildingModelID);
+                    this.LastMainUpload = drawingExportSettings.BuildingModel?.MainUpload?.UploadedDate;
                     if (this.LastMainUpload.HasValue)
                     {
-                        forceBasics = dxf.Sheets.Count == 0 && dxf.Views.Count == 0;
+                        forceBasics = drawingExportSettings.Sheets.Count == 0 && drawingExportSettings.Views.Count == 0;
 
                         var lastupdate = LastMainUpload.Value;
-                        var lastSheetUpload = dxf.Sheets.Count > 0 ? dxf.Sheets.Max(x => x.UploadedDate) : (DateTime?)null;
+                        var lastSheetUpload = drawingExportSettings.Sheets.Count > 0 ? drawingExportSettings.Sheets.Max(x => x.UploadedDate) : (DateTime?)null;
                         if (lastSheetUpload > lastupdate)
                         {
                             lastupdate = lastSheetUpload.Value;
@@ -219,7 +219,7 @@ namespace Tekla2019.Upload.Wizard.Views
 
                         if (lastSheetUpload != null)
                         {
-                            this.DrawingsChecked = dxf.Sheets.Count > 0 && lastSheetUpload.Value >= lastupdate;
+                            this.DrawingsChecked = drawingExportSettings.Sheets.Count > 0 && lastSheetUpload.Value >= lastupdate;
                         }
                     }
                 }
