@@ -228,8 +228,8 @@ namespace Tekla2019.Upload.Wizard.Views
                     PluginCore.Logging.Logger.Instance.Log("Error", e, false);
                 }
 
-                var oldFileId = this.Options.FileGUID;
-                this.BasicsEnabled = this.Options.OldFileId == oldFileId && (this.LastMainUpload).HasValue;
+                var fileId = this.Options.FileGUID;
+                this.BasicsEnabled = this.Options.OldFileId == fileId && (this.LastMainUpload).HasValue;
 
                 this.BasicsChecked |= !this.BasicsEnabled || forceBasics;
 
