@@ -422,11 +422,11 @@ namespace Tekla2019.Upload.Wizard.Views
                 NextEnabled = SelectedModelItem is ModelListItem;
                 var SelMod = NextEnabled ? ((ModelListItem)SelectedModelItem).Model : null;
 
-                var mod = SelectedSite as ViewSite;
+                var site = SelectedSite as ViewSite;
                 ExportSettings settings = null;
                 try
                 {
-                    settings = Service.GetExportSettings(mod?.ID ?? 0, FileID, Filename, SelMod?.ID ?? 0);
+                    settings = Service.GetExportSettings(site?.ID ?? 0, FileID, Filename, SelMod?.ID ?? 0);
                 } catch
                 {
                     AccountRestrictions = "Could not contact server";
