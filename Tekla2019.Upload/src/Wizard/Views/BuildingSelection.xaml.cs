@@ -462,7 +462,7 @@ namespace Tekla2019.Upload.Wizard.Views
                 }
 
                 var modellist = new List<object>();
-                ModelListItem NE = null;
+                ModelListItem emptyFileItem = null;
                 if (models == null)
                 {
                     modellist.Add(new Separator<string>("<server not responding>"));
@@ -476,8 +476,8 @@ namespace Tekla2019.Upload.Wizard.Views
                         if (string.IsNullOrEmpty(item.FileName))
                         {
                             item.FileName = "<empty file>";
-                            if (NE == null)
-                                NE = item;
+                            if (emptyFileItem == null)
+                                emptyFileItem = item;
                         }
                         UpdateFileName(item,false);
                         active.Add(item);
@@ -494,7 +494,7 @@ namespace Tekla2019.Upload.Wizard.Views
 
                 }
 
-                object selModel = NE;
+                object selModel = emptyFileItem;
                 if (selModel == null)
                     selModel = modellist[0];
 
