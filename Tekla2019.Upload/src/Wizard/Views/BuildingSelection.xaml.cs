@@ -651,7 +651,7 @@ namespace Tekla2019.Upload.Wizard.Views
                 if (oldExternalID != null && oldExternalID.Trim() == "")
                     oldExternalID = null;
 
-                var ExternalID2 = oldExternalID ?? Guid.NewGuid().ToString();
+                var BuildingModelExternalID = oldExternalID ?? Guid.NewGuid().ToString();
 
                 var settings = Service.GetDrawingExportSettings(BuildingID, BuildingModelID);
 
@@ -707,7 +707,7 @@ namespace Tekla2019.Upload.Wizard.Views
                 }
                
 
-                Options.ExternalID = ExternalID2;
+                Options.ExternalID = BuildingModelExternalID;
 
                 CommitComplete();
             }
