@@ -865,7 +865,7 @@ namespace Tekla2019.Upload
                     throw new Exception("May not be called twice");
                 }
                 PopulateStorageType();
-                XElement elements = CreateElements2(elementId2ModelId, exportElements, salt);
+                XElement elements = CreateElements(elementId2ModelId, exportElements, salt);
                 XElement enums = CreateEnums();
                 XDocument doc = new XDocument();
                 XElement dbe = new XElement("dbe");
@@ -978,7 +978,7 @@ namespace Tekla2019.Upload
                 return enumElement;
             }
 
-            private XElement CreateElements2(Element2ModelID elementId2ModelId, IReadOnlyList<Tekla.Structures.Model.ModelObject> exportElements, byte[] salt)
+            private XElement CreateElements(Element2ModelID elementId2ModelId, IReadOnlyList<Tekla.Structures.Model.ModelObject> exportElements, byte[] salt)
             {
                 XElement elements = new XElement("elements");
                 try
