@@ -2176,15 +2176,15 @@ namespace Tekla2019.Upload
                           options.Sheets.Select(x => x.DrawingUniqueID)
                       ).ToHashSetBefore472();
             var existingSelectedCount = options.ExistingUploads.Count( x => selectedguids.Contains(x.Key));
-            var newSelcedCount = options.Sheets.Count(x => x.Operation == PublishingOptions.SheetSelectionObject.UpdateOperation.New);
+            var newSelectedCount = options.Sheets.Count(x => x.Operation == PublishingOptions.SheetSelectionObject.UpdateOperation.New);
             message = "";
-            if(restrictions.MaxDrawings > 0 && restrictions.MaxDrawings < newSelcedCount + restrictions.UsedDrawings)
+            if(restrictions.MaxDrawings > 0 && restrictions.MaxDrawings < newSelectedCount + restrictions.UsedDrawings)
             {
                 message = "Too many views/sheets selected for account" +
                           $"\nAllowed on site: {restrictions.MaxDrawings}" +
                           $"\nExisting uploads on this site: {restrictions.UsedDrawings}" +
                           (existingSelectedCount > 0 ? $"\nSelected uploads already on this building: {existingSelectedCount}" : "") +
-                          $"\nNew selected: {newSelcedCount}";
+                          $"\nNew selected: {newSelectedCount}";
                 return true;
             }
             return false;
