@@ -2280,7 +2280,7 @@ namespace Tekla2019.Upload
             }
             else
             {
-                Action<String> seePDF = (filename) =>
+                Action<String> exportPDF = (filename) =>
                 {
                     DrawingPDFExporter.ExportPDF(elements, outputList, filename, new PDFExporterOptions
                     {
@@ -2292,7 +2292,7 @@ namespace Tekla2019.Upload
                 };
 
                 dbeFile.PdfFile = GetViewFileName(drawing, dbeFile.ContentPath, ".pdf");
-                seePDF(Path.Combine(dbeFile.ContentPath, dbeFile.PdfFile));
+                exportPDF(Path.Combine(dbeFile.ContentPath, dbeFile.PdfFile));
 
                 var boxFile =
                     options.BoxFiles.Single(f => f.ExternalID == selection.DrawingUniqueID);
