@@ -1599,11 +1599,11 @@ namespace Tekla2019.Upload
                     return ExportResult.Failed(ExportStatus.FAILED, "Program error.\nSite restriction was null.", steps);
                 }
 
-                string wildcardpattern;
-                if (ExceededMaxDrawings(options, restrictions, out wildcardpattern))
+                string exceededMessage;
+                if (ExceededMaxDrawings(options, restrictions, out exceededMessage))
                 {
                     steps.Add(ExportSteps.EXPORTSHEETS);
-                    return ExportResult.Failed(ExportStatus.FAILED, wildcardpattern, steps);
+                    return ExportResult.Failed(ExportStatus.FAILED, exceededMessage, steps);
                 }
 
                 for (int i = 1; i < 10; i += 2)
