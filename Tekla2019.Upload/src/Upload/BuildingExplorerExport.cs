@@ -2438,14 +2438,14 @@ namespace Tekla2019.Upload
             foreach (Tekla.Structures.Model.BasePoint basepoint in ModelHelper.GetBasePoints())
             {
                 double xShared = 0.0;
-                double yShared = 0.0;
+                double angleToNorth = 0.0;
                 double zShared = 0.0;
 
                 bool isShared = basepoint.IsProjectBasePoint;
 
                 double bpx = basepoint.NorthSouth;
                 xShared = basepoint.EastWest;
-                yShared = basepoint.AngleToNorth;
+                angleToNorth = basepoint.AngleToNorth;
                 zShared = basepoint.Elevation;
 
                 var exportPoint = new Point(basepoint.LocationInModelX, basepoint.LocationInModelY, basepoint.LocationInModelZ).ToMeter();
@@ -2455,7 +2455,7 @@ namespace Tekla2019.Upload
                 var spoint = new Point();
 
                 basepointXml.SetAttributeValue("origin", localp.GetPoint());
-                basepointXml.SetAttributeValue("northangle", (yShared).ToString("0.######", CultureInfo.InvariantCulture));
+                basepointXml.SetAttributeValue("northangle", (angleToNorth).ToString("0.######", CultureInfo.InvariantCulture));
                 if (exportPoint != null)
                 {
                     spoint = new Point(exportPoint.Y, exportPoint.Z, exportPoint.X);
@@ -2470,7 +2470,7 @@ namespace Tekla2019.Upload
 
                 if (selected)
                 {
-                    sharedRotation = -yShared;
+                    sharedRotation = -angleToNorth;
                     sharedOrigin = localp.ToDouble3();
 
                     sharedOrigin = sharedOrigin - Double4x4.CreateRotationY(sharedRotation).TransformCoordinate(spoint.ToDouble3());
