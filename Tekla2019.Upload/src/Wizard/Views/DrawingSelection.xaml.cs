@@ -194,7 +194,7 @@ namespace Tekla2019.Upload.Wizard.Views
 
                 if (Context.Options.ExportSheets)
                 {
-                    var restrictions = ((CADClient)Context.Options.GetService()).GetSiteRestrictions(Context.Options.BuildingID, Context.Options.BuildingModelID);
+                    var restrictions = Context.Options.GetService().GetSiteRestrictions(Context.Options.BuildingID, Context.Options.BuildingModelID);
                     if (restrictions == null)
                     {
                         MessageBox.Show("Error communicating with server");
@@ -423,7 +423,7 @@ namespace Tekla2019.Upload.Wizard.Views
 
                 try
                 {
-                    var exportSettings = ((CADClient)client).GetDrawingExportSettings(Options.BuildingID, Options.BuildingModelID);
+                    var exportSettings = client.GetDrawingExportSettings(Options.BuildingID, Options.BuildingModelID);
 
                     PluginCore.RPC.ViewFragment exportDrawings;
 
