@@ -168,8 +168,7 @@ namespace Tekla2019.Upload.Wizard
 
             if (md5Hash != null) { root.SetAttributeValue("md5Hash", md5Hash); }
 
-            var selectionInfo = root.ToString();
-            return selectionInfo;
+            return root.ToString();
         }
 
         public XElement Get3DViewXElement()
