@@ -2420,9 +2420,7 @@ namespace Tekla2019.Upload
             // Box don't allow the ".rvt" extension.
             modelName = modelName.Replace(".rvt", "");
 
-            var boxFiles = srv.GetFiles(validationInfo, options.ExportMainDBE, modelName, options.BuildingModelID, options.BuildingBaseID);
-
-            return boxFiles;
+            return srv.GetFiles(validationInfo, options.ExportMainDBE, modelName, options.BuildingModelID, options.BuildingBaseID);
         }
 
         /// <summary>
