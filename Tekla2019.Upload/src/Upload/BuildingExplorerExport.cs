@@ -2578,7 +2578,7 @@ namespace Tekla2019.Upload
                     eMessage = "Error creating upload log message";
                 }
 
-                Logger.Instance.Log(eMessage.ToString(), e);
+                Logger.Instance.Log(eMessage, e);
                 return new Tuple<int?, string>(null, eMessage);
             }
         }
