@@ -380,7 +380,7 @@ namespace Tekla2019.Upload
             }
         }
 
-        private static void AddUnkownProperties(ref List<PropertyItem> properties,ref Hashtable teklaProperties,
+        private static void AddUnknownProperties(ref List<PropertyItem> properties,ref Hashtable teklaProperties,
             GroupEnum groupEnum = GroupEnum.Unknown)
         {
             //Check for entries and add to property list
@@ -411,24 +411,24 @@ namespace Tekla2019.Upload
         {
             
             var properties = new List<PropertyItem>();
-            var unkownTeklaProperties = new Hashtable(StringComparer.OrdinalIgnoreCase);
+            var unknownTeklaProperties = new Hashtable(StringComparer.OrdinalIgnoreCase);
 
             //Get identifier property values
-            unkownTeklaProperties.Add("Temporary ID",modelObject.Identifier.ID);
+            unknownTeklaProperties.Add("Temporary ID",modelObject.Identifier.ID);
             if (modelObject is Part part)
             {
-                unkownTeklaProperties.Add("Assembly_Number", FormatNumberSeries(part.AssemblyNumber));
+                unknownTeklaProperties.Add("Assembly_Number", FormatNumberSeries(part.AssemblyNumber));
             }
 
 
-            GetModelObjectProperties(modelObject, ref unkownTeklaProperties);
-            //Get Report properties and insert to unkownTeklaProperties
+            GetModelObjectProperties(modelObject, ref unknownTeklaProperties);
+            //Get Report properties and insert to unknownTeklaProperties
             modelObject.GetAllReportProperties(StringProperties, DoubleProperties, IntProperties,
-                ref unkownTeklaProperties);
+                ref unknownTeklaProperties);
             
-            AddGroupProperties(GeneralGroupEntry, GroupEnum.General, ref properties, ref unkownTeklaProperties);
-            AddGroupProperties(PositionGroupEntry, GroupEnum.Position, ref properties, ref unkownTeklaProperties);
-            AddUnkownProperties(ref properties,ref unkownTeklaProperties);
+            AddGroupProperties(GeneralGroupEntry, GroupEnum.General, ref properties, ref unknownTeklaProperties);
+            AddGroupProperties(PositionGroupEntry, GroupEnum.Position, ref properties, ref unknownTeklaProperties);
+            AddUnknownProperties(ref properties,ref unknownTeklaProperties);
 
             return properties;
         }
