@@ -359,11 +359,11 @@ namespace Tekla2019.Upload
             //Check for entries and add to property list
             foreach (var entry in groupEntry)
             {
-                var newProperyItem = new PropertyItem();
+                var newPropertyItem = new PropertyItem();
                 if (teklaProperties.ContainsKey(entry))
                 {
                     var value = teklaProperties[entry];
-                    newProperyItem = new PropertyItem()
+                    newPropertyItem = new PropertyItem()
                     {
                         Name = entry,
                         GroupID = (int) groupEnum,
@@ -371,9 +371,9 @@ namespace Tekla2019.Upload
                         Value = Convert.ChangeType(value, Type.GetTypeCode(value.GetType())).ToString()
                     };
 
-                    if(GetValueSize(newProperyItem) <= 1024)
+                    if(GetValueSize(newPropertyItem) <= 1024)
                     {
-                        properties.Add(newProperyItem);
+                        properties.Add(newPropertyItem);
                         teklaProperties.Remove(entry);
                     }
                 }
