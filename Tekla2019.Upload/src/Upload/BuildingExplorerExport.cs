@@ -865,7 +865,7 @@ namespace Tekla2019.Upload
                     throw new Exception("May not be called twice");
                 }
                 PopulateStorageType();
-                XElement elements = CreateElements2(elementId2ModelId, exportElements, salt);
+                XElement elements = CreateElements(elementId2ModelId, exportElements, salt);
                 XElement enums = CreateEnums();
                 XDocument doc = new XDocument();
                 XElement dbe = new XElement("dbe");
@@ -978,7 +978,7 @@ namespace Tekla2019.Upload
                 return enumElement;
             }
 
-            private XElement CreateElements2(Element2ModelID elementId2ModelId, IReadOnlyList<Tekla.Structures.Model.ModelObject> exportElements, byte[] salt)
+            private XElement CreateElements(Element2ModelID elementId2ModelId, IReadOnlyList<Tekla.Structures.Model.ModelObject> exportElements, byte[] salt)
             {
                 XElement elements = new XElement("elements");
                 try
@@ -1599,11 +1599,11 @@ namespace Tekla2019.Upload
                     return ExportResult.Failed(ExportStatus.FAILED, "Program error.\nSite restriction was null.", steps);
                 }
 
-                string wildcardpattern;
-                if (ExceededMaxDrawings(options, restrictions, out wildcardpattern))
+                string exceededMessage;
+                if (ExceededMaxDrawings(options, restrictions, out exceededMessage))
                 {
                     steps.Add(ExportSteps.EXPORTSHEETS);
-                    return ExportResult.Failed(ExportStatus.FAILED, wildcardpattern, steps);
+                    return ExportResult.Failed(ExportStatus.FAILED, exceededMessage, steps);
                 }
 
                 for (int i = 1; i < 10; i += 2)
@@ -1848,7 +1848,7 @@ namespace Tekla2019.Upload
                             }
 
                             Drawing drawing =
-                                options.CashedDrawings.FirstOrDefault(d => d.GetIdentifier().ID == selection.ViewID);
+                                options.CachedDrawings.FirstOrDefault(d => d.GetIdentifier().ID == selection.ViewID);
                             var guid = drawing.GetIdentifier().GUID.ToString();
                             string md5Hash = "";
                             DbeFileCreator fileCreator = new DbeFileCreator();
@@ -2176,15 +2176,15 @@ namespace Tekla2019.Upload
                           options.Sheets.Select(x => x.DrawingUniqueID)
                       ).ToHashSetBefore472();
             var existingSelectedCount = options.ExistingUploads.Count( x => selectedguids.Contains(x.Key));
-            var newSelcedCount = options.Sheets.Count(x => x.Operation == PublishingOptions.SheetSelectionObject.UpdateOperation.New);
+            var newSelectedCount = options.Sheets.Count(x => x.Operation == PublishingOptions.SheetSelectionObject.UpdateOperation.New);
             message = "";
-            if(restrictions.MaxDrawings > 0 && restrictions.MaxDrawings < newSelcedCount + restrictions.UsedDrawings)
+            if(restrictions.MaxDrawings > 0 && restrictions.MaxDrawings < newSelectedCount + restrictions.UsedDrawings)
             {
                 message = "Too many views/sheets selected for account" +
                           $"\nAllowed on site: {restrictions.MaxDrawings}" +
                           $"\nExisting uploads on this site: {restrictions.UsedDrawings}" +
                           (existingSelectedCount > 0 ? $"\nSelected uploads already on this building: {existingSelectedCount}" : "") +
-                          $"\nNew selected: {newSelcedCount}";
+                          $"\nNew selected: {newSelectedCount}";
                 return true;
             }
             return false;
@@ -2280,7 +2280,7 @@ namespace Tekla2019.Upload
             }
             else
             {
-                Action<String> seePDF = (filename) =>
+                Action<String> exportPDF = (filename) =>
                 {
                     DrawingPDFExporter.ExportPDF(elements, outputList, filename, new PDFExporterOptions
                     {
@@ -2292,7 +2292,7 @@ namespace Tekla2019.Upload
                 };
 
                 dbeFile.PdfFile = GetViewFileName(drawing, dbeFile.ContentPath, ".pdf");
-                seePDF(Path.Combine(dbeFile.ContentPath, dbeFile.PdfFile));
+                exportPDF(Path.Combine(dbeFile.ContentPath, dbeFile.PdfFile));
 
                 var boxFile =
                     options.BoxFiles.Single(f => f.ExternalID == selection.DrawingUniqueID);
@@ -2420,9 +2420,7 @@ namespace Tekla2019.Upload
             // Box don't allow the ".rvt" extension.
             modelName = modelName.Replace(".rvt", "");
 
-            var boxFiles = srv.GetFiles(validationInfo, options.ExportMainDBE, modelName, options.BuildingModelID, options.BuildingBaseID);
-
-            return boxFiles;
+            return srv.GetFiles(validationInfo, options.ExportMainDBE, modelName, options.BuildingModelID, options.BuildingBaseID);
         }
 
         /// <summary>
@@ -2438,14 +2436,14 @@ namespace Tekla2019.Upload
             foreach (Tekla.Structures.Model.BasePoint basepoint in ModelHelper.GetBasePoints())
             {
                 double xShared = 0.0;
-                double yShared = 0.0;
+                double angleToNorth = 0.0;
                 double zShared = 0.0;
 
                 bool isShared = basepoint.IsProjectBasePoint;
 
                 double bpx = basepoint.NorthSouth;
                 xShared = basepoint.EastWest;
-                yShared = basepoint.AngleToNorth;
+                angleToNorth = basepoint.AngleToNorth;
                 zShared = basepoint.Elevation;
 
                 var exportPoint = new Point(basepoint.LocationInModelX, basepoint.LocationInModelY, basepoint.LocationInModelZ).ToMeter();
@@ -2455,7 +2453,7 @@ namespace Tekla2019.Upload
                 var spoint = new Point();
 
                 basepointXml.SetAttributeValue("origin", localp.GetPoint());
-                basepointXml.SetAttributeValue("northangle", (yShared).ToString("0.######", CultureInfo.InvariantCulture));
+                basepointXml.SetAttributeValue("northangle", (angleToNorth).ToString("0.######", CultureInfo.InvariantCulture));
                 if (exportPoint != null)
                 {
                     spoint = new Point(exportPoint.Y, exportPoint.Z, exportPoint.X);
@@ -2470,7 +2468,7 @@ namespace Tekla2019.Upload
 
                 if (selected)
                 {
-                    sharedRotation = -yShared;
+                    sharedRotation = -angleToNorth;
                     sharedOrigin = localp.ToDouble3();
 
                     sharedOrigin = sharedOrigin - Double4x4.CreateRotationY(sharedRotation).TransformCoordinate(spoint.ToDouble3());
@@ -2580,7 +2578,7 @@ namespace Tekla2019.Upload
                     eMessage = "Error creating upload log message";
                 }
 
-                Logger.Instance.Log(eMessage.ToString(), e);
+                Logger.Instance.Log(eMessage, e);
                 return new Tuple<int?, string>(null, eMessage);
             }
         }

@@ -194,7 +194,7 @@ namespace Tekla2019.Upload.Wizard.Views
 
                 if (Context.Options.ExportSheets)
                 {
-                    var restrictions = ((CADClient)Context.Options.GetService()).GetSiteRestrictions(Context.Options.BuildingID, Context.Options.BuildingModelID);
+                    var restrictions = Context.Options.GetService().GetSiteRestrictions(Context.Options.BuildingID, Context.Options.BuildingModelID);
                     if (restrictions == null)
                     {
                         MessageBox.Show("Error communicating with server");
@@ -418,18 +418,18 @@ namespace Tekla2019.Upload.Wizard.Views
                 Dictionary<string, ViewFragment> uploadData = new Dictionary<string, ViewFragment>();
                 string geometrySelection = "";
 
-                List<Tekla.Structures.Drawing.Drawing> allCashedDrawings = Options.CashedDrawings;
+                List<Tekla.Structures.Drawing.Drawing> allCachedDrawings = Options.CachedDrawings;
                 var client = Options.GetService();
 
                 try
                 {
-                    var exportSettings = ((CADClient)client).GetDrawingExportSettings(Options.BuildingID, Options.BuildingModelID);
+                    var exportSettings = client.GetDrawingExportSettings(Options.BuildingID, Options.BuildingModelID);
 
                     PluginCore.RPC.ViewFragment exportDrawings;
 
                     foreach (var sheet in exportSettings.Sheets)
                     {
-                        if (allCashedDrawings.All(d => d.GetIdentifier().GUID.ToString() != sheet.ExternalID))
+                        if (allCachedDrawings.All(d => d.GetIdentifier().GUID.ToString() != sheet.ExternalID))
                         {
                             PluginCore.Logging.Logger.Instance.Log($"Drawing: {sheet.SheetName}, ExternalId: {sheet.ExternalID}, has been deleted from the Tekla model");
                             continue;
@@ -506,7 +506,7 @@ namespace Tekla2019.Upload.Wizard.Views
                     }
 
                     //collect data on all drawings in the model
-                    foreach (var drawing in allCashedDrawings)
+                    foreach (var drawing in allCachedDrawings)
                     {
                         var externalId = drawing.GetIdentifier().GUID.ToString();
                         var selected = isSelected.Contains(externalId);

@@ -82,9 +82,9 @@ namespace Tekla2019.Upload.Wizard
             return new TeklaClient(this.Auth, this.CadEndpoint);
         }
 
-        public List<Drawing> CashedDrawings { get; set; }
+        public List<Drawing> CachedDrawings { get; set; }
 
-        public bool HasAnyDrawing => CashedDrawings != null && CashedDrawings.Any();
+        public bool HasAnyDrawing => CachedDrawings != null && CachedDrawings.Any();
 
         public bool ExcludeUnchangedDrawings { get; set; }
 
@@ -168,8 +168,7 @@ namespace Tekla2019.Upload.Wizard
 
             if (md5Hash != null) { root.SetAttributeValue("md5Hash", md5Hash); }
 
-            var selectionInfo = root.ToString();
-            return selectionInfo;
+            return root.ToString();
         }
 
         public XElement Get3DViewXElement()

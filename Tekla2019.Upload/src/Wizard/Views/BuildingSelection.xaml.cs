@@ -422,11 +422,11 @@ namespace Tekla2019.Upload.Wizard.Views
                 NextEnabled = SelectedModelItem is ModelListItem;
                 var SelMod = NextEnabled ? ((ModelListItem)SelectedModelItem).Model : null;
 
-                var mod = SelectedSite as ViewSite;
+                var site = SelectedSite as ViewSite;
                 ExportSettings settings = null;
                 try
                 {
-                    settings = Service.GetExportSettings(mod?.ID ?? 0, FileID, Filename, SelMod?.ID ?? 0);
+                    settings = Service.GetExportSettings(site?.ID ?? 0, FileID, Filename, SelMod?.ID ?? 0);
                 } catch
                 {
                     AccountRestrictions = "Could not contact server";
@@ -462,7 +462,7 @@ namespace Tekla2019.Upload.Wizard.Views
                 }
 
                 var modellist = new List<object>();
-                ModelListItem NE = null;
+                ModelListItem emptyFileItem = null;
                 if (models == null)
                 {
                     modellist.Add(new Separator<string>("<server not responding>"));
@@ -476,8 +476,8 @@ namespace Tekla2019.Upload.Wizard.Views
                         if (string.IsNullOrEmpty(item.FileName))
                         {
                             item.FileName = "<empty file>";
-                            if (NE == null)
-                                NE = item;
+                            if (emptyFileItem == null)
+                                emptyFileItem = item;
                         }
                         UpdateFileName(item,false);
                         active.Add(item);
@@ -494,7 +494,7 @@ namespace Tekla2019.Upload.Wizard.Views
 
                 }
 
-                object selModel = NE;
+                object selModel = emptyFileItem;
                 if (selModel == null)
                     selModel = modellist[0];
 
@@ -651,7 +651,7 @@ namespace Tekla2019.Upload.Wizard.Views
                 if (oldExternalID != null && oldExternalID.Trim() == "")
                     oldExternalID = null;
 
-                var ExternalID2 = oldExternalID ?? Guid.NewGuid().ToString();
+                var BuildingModelExternalID = oldExternalID ?? Guid.NewGuid().ToString();
 
                 var settings = Service.GetDrawingExportSettings(BuildingID, BuildingModelID);
 
@@ -707,7 +707,7 @@ namespace Tekla2019.Upload.Wizard.Views
                 }
                
 
-                Options.ExternalID = ExternalID2;
+                Options.ExternalID = BuildingModelExternalID;
 
                 CommitComplete();
             }
