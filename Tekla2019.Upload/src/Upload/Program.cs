@@ -175,8 +175,7 @@ namespace Tekla2019.Upload
 
         public static ExportResult Failed(ExportStatus status, string message, List<ExportSteps> steps)
         {
-            var result = new ExportResult {Steps = steps,  Status = status, Message = message };
-            return result;
+            return new ExportResult {Steps = steps,  Status = status, Message = message };
         }
     }
 }
