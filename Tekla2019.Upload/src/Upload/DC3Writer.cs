@@ -422,7 +422,7 @@ namespace Tekla2019.Upload
 
 						foreach (ModelObject child in barray.GetChildren().ToList<ModelObject>(false).Where(IsValidType))
 						{
-							ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID((int)child.Identifier.ID); }, nodes, parentMaterial, color);
+							ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID(child.Identifier.ID); }, nodes, parentMaterial, color);
 						}
 					}
 				}
@@ -433,7 +433,7 @@ namespace Tekla2019.Upload
 					Color color=Conversion.GetModelObjectColor(rebar);
 					totc+=ReadSolid(solid, elementid, nodes, tpraw.TransformationMatrixToGlobal, parentMaterial, (color ?? parentcolor));
 					foreach (ModelObject child in rebar.GetChildren().ToList<ModelObject>(false).Where(IsValidType))
-					{	ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID((int)child.Identifier.ID); }, nodes, parentMaterial, color);
+					{	ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID(child.Identifier.ID); }, nodes, parentMaterial, color);
 					}
 				}
 				else if (element is PourObject pour)
@@ -443,7 +443,7 @@ namespace Tekla2019.Upload
 					Color color=Conversion.GetModelObjectColor(pour);
 					totc+=ReadSolid(solid, elementid, nodes, tpraw.TransformationMatrixToGlobal, parentMaterial, (color ?? parentcolor));
 					foreach (ModelObject child in pour.GetChildren().ToList<ModelObject>(false).Where(IsValidType))
-					{	ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID((int)child.Identifier.ID); }, nodes, parentMaterial, color);
+					{	ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID(child.Identifier.ID); }, nodes, parentMaterial, color);
 					}
 				}
 				else if (element is BaseWeld weld)
@@ -453,7 +453,7 @@ namespace Tekla2019.Upload
 					Color color=Conversion.GetModelObjectColor(weld);
 					totc+=ReadSolid(solid, elementid, nodes, tpraw.TransformationMatrixToGlobal, parentMaterial, (color ?? parentcolor));
 					foreach (ModelObject child in weld.GetChildren().ToList<ModelObject>(false).Where(IsValidType))
-					{	ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID((int)child.Identifier.ID); }, nodes, parentMaterial, color);
+					{	ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID(child.Identifier.ID); }, nodes, parentMaterial, color);
 					}
 				}
 				else if (element is Assembly assembly)
