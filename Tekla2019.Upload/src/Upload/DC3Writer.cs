@@ -594,27 +594,27 @@ namespace Tekla2019.Upload
 				bws[idx].BW.Flush();
 				if (bws[idx].Hint==EncoderHint.Int16 || bws[idx].Hint==EncoderHint.Int16x4)
 				{	int length=bws[idx].Length/2;
-					short[] votes=new MixBuffer { Bytes=((MemoryStream)bws[idx].BW.BaseStream).GetBuffer() }.Shorts;
+					short[] values=new MixBuffer { Bytes=((MemoryStream)bws[idx].BW.BaseStream).GetBuffer() }.Shorts;
 					if (bws[idx].Hint==EncoderHint.Int16x4)
 					{	xfile.SetAttributeValue("interleave16x4", "true");
 						short[] flat=new short[length];
-						Buffer.BlockCopy(votes, 0, flat, 0, length*2);
+						Buffer.BlockCopy(values, 0, flat, 0, length*2);
 						for (int k=0; k<length; k+=4)
-						{	votes[k/4+0]=flat[k];
-							votes[k/4+length/4]=flat[k+1];
-							votes[k/4+length/4*2]=flat[k+2];
-							votes[k/4+length/4*3]=flat[k+3];
+						{	values[k/4+0]=flat[k];
+							values[k/4+length/4]=flat[k+1];
+							values[k/4+length/4*2]=flat[k+2];
+							values[k/4+length/4*3]=flat[k+3];
 						}
 					}
 					xfile.SetAttributeValue("delta16", "true");
-					for (int k=length-1; k>0; k--) votes[k]-=votes[k-1];
+					for (int k=length-1; k>0; k--) values[k]-=values[k-1];
 				}
 
 				if (bws[idx].Hint==EncoderHint.Int32)
 				{	int length=bws[idx].Length/4;
-					int[] votes=new MixBuffer { Bytes=((MemoryStream)bws[idx].BW.BaseStream).GetBuffer() }.Ints;
+					int[] values=new MixBuffer { Bytes=((MemoryStream)bws[idx].BW.BaseStream).GetBuffer() }.Ints;
 					xfile.SetAttributeValue("delta32", "true");
-					for (int k=length-1; k>0; k--) votes[k]-=votes[k-1];
+					for (int k=length-1; k>0; k--) values[k]-=values[k-1];
 				}
 
 				xe.Add(xfile);
