@@ -206,7 +206,7 @@ namespace Tekla2019.Upload
 			if (exportElements==null) 
 				exportElements=model.GetModelObjectSelector().GetAllObjectsWithType(validObjectTypes).ToList<ModelObject>(false);
 			int divider=GetRandomDivider(exportElements.Count);
-			int ifac;
+			int percent;
 			Color color;
 			Func<int> getmodelid;
 			for (int k=0; k<exportElements.Count; k++)
@@ -216,9 +216,9 @@ namespace Tekla2019.Upload
 				color=Conversion.GetModelObjectColor(element);
 				getmodelid=()=>{ return element2ModelId.ConvertToModelID(element.Identifier.ID); };
 				elementCount+=ReadGeometry(element, getmodelid, meshes, null, color);
-				if (start%divider==0) { ifac=100*(++start)/exportElements.Count;
+				if (start%divider==0) { percent=100*(++start)/exportElements.Count;
 					BuildingExplorerExport.Progress.Text=string.Format($"Extracting model objects: {(start==1 ? 0 : start)}.");
-					BuildingExplorerExport.Progress.Value=ifac; BuildingExplorerExport.Progress.Update();
+					BuildingExplorerExport.Progress.Value=percent; BuildingExplorerExport.Progress.Update();
 				} 
 			}
 			BuildingExplorerExport.Progress.Text="Extracting model objects finished";
@@ -263,12 +263,12 @@ namespace Tekla2019.Upload
 
 		private static int GetRandomDivider(int count)
 		{
-			Random A=new Random();
+			Random random=new Random();
 			if (count<100) return 2;
-			if (count<1000) return A.Next(10, 100);
-			if (count<10000) return A.Next(100, 1000);
-			if (count<100000) return A.Next(1000, 10000);
-			if (count<1000000) return A.Next(10000, 100000);
+			if (count<1000) return random.Next(10, 100);
+			if (count<10000) return random.Next(100, 1000);
+			if (count<100000) return random.Next(1000, 10000);
+			if (count<1000000) return random.Next(10000, 100000);
 			return 100000;
 		}
 
