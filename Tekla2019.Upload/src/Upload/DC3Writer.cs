@@ -511,12 +511,12 @@ namespace Tekla2019.Upload
 					{	//holes support: use the mesh generator to generate this 
 						var loops=face.GetLoopEnumerator().ToList<Loop>(); //first loop is the outer one, rest are the holes
 						var plyloops=new List<List<Double3>>();
-						var validationCheckPoints=new List<Point>();
+						var faceVertices=new List<Point>();
 						foreach (Loop loop in loops)
 						{	var vertices=loop.GetVertexEnumerator().ToList<Point>();
 							var plyloop=new List<Double3>();
 							foreach (Point vertex in vertices) plyloop.Add(new Double3(vertex.X, vertex.Y, vertex.Z));
-							validationCheckPoints.AddRange(vertices);
+							faceVertices.AddRange(vertices);
 							plyloops.Add(plyloop);
 						}
 						var indices=Mesher2DLibTess.Triangulate(plyloops);
@@ -524,7 +524,7 @@ namespace Tekla2019.Upload
 						//discard empty or invalid heuristics
 						if (indices.Length<3) continue;
 
-						counter+=ReadMesh(elementId, tranformation, indices, node, validationCheckPoints);
+						counter+=ReadMesh(elementId, tranformation, indices, node, faceVertices);
 					}
 				}
 				catch (Exception ex)
