@@ -576,9 +576,9 @@ namespace Tekla2019.Upload
 		private MeshNode LookUpMesh(List<MeshNode> nodes, Material material, Color modelObjectColor)
 		{	Int4 colorref=Conversion.ConvertToInt4(modelObjectColor);
 			foreach (var node in nodes)
-			{	bool lt=node.Color==colorref; 
-				lt&=node.Indices.Count<25000000 && node.Vertices.Count<12500000;
-				if (lt) return node;
+			{	bool fits=node.Color==colorref; 
+				fits&=node.Indices.Count<25000000 && node.Vertices.Count<12500000;
+				if (fits) return node;
 			}
 			MeshNode newnode=new MeshNode() { MaterialName=material?.MaterialString, Color=colorref };
 			nodes.Add(newnode);
