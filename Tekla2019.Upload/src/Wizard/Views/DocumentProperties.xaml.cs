@@ -11,7 +11,6 @@ using PluginCore.Logging;
 using PluginCore.RPC;
 using PluginCore.Utilities;
 using Tekla2019.Upload.Wizard.Controls;
-using TeklaShared.Common;
 
 namespace Tekla2019.Upload.Wizard.Views
 {
