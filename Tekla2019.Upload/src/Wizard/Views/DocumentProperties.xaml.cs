@@ -283,9 +283,7 @@ namespace Tekla2019.Upload.Wizard.Views
             if (e.OriginalSource != sender)
                 return;
 
-            var grid = BoxDataGrid;
-
-            var items = grid.SelectedItems;
+            var items = BoxDataGrid.SelectedItems;
             SelectedElements.Clear();
 
             foreach (var item in items)
