@@ -283,9 +283,7 @@ namespace Tekla2019.Upload
 				material.SetAttributeValue("name", name);
 				XElement materialparams=new XElement("MaterialParams"); material.Add(materialparams);
 
-				var a=mesh.Color;
-
-				int spec=0, power=0, t=a.A;
+				int spec=0, power=0, t=mesh.Color.A;
 				int R=mesh.Color.R*8/10, G=mesh.Color.G*8/10, B=mesh.Color.B*8/10;
 				int r=mesh.Color.R*3/10, g=mesh.Color.G*3/10, b=mesh.Color.B*3/10;
 
