@@ -206,7 +206,7 @@ namespace Tekla2019.Upload
 			if (exportElements==null) 
 				exportElements=model.GetModelObjectSelector().GetAllObjectsWithType(validObjectTypes).ToList<ModelObject>(false);
 			int divider=GetRandomDivider(exportElements.Count);
-			int ifac;
+			int percent;
 			Color color;
 			Func<int> getmodelid;
 			for (int k=0; k<exportElements.Count; k++)
@@ -216,9 +216,9 @@ namespace Tekla2019.Upload
 				color=Conversion.GetModelObjectColor(element);
 				getmodelid=()=>{ return element2ModelId.ConvertToModelID(element.Identifier.ID); };
 				elementCount+=ReadGeometry(element, getmodelid, meshes, null, color);
-				if (start%divider==0) { ifac=100*(++start)/exportElements.Count;
+				if (start%divider==0) { percent=100*(++start)/exportElements.Count;
 					BuildingExplorerExport.Progress.Text=string.Format($"Extracting model objects: {(start==1 ? 0 : start)}.");
-					BuildingExplorerExport.Progress.Value=ifac; BuildingExplorerExport.Progress.Update();
+					BuildingExplorerExport.Progress.Value=percent; BuildingExplorerExport.Progress.Update();
 				} 
 			}
 			BuildingExplorerExport.Progress.Text="Extracting model objects finished";
@@ -263,12 +263,12 @@ namespace Tekla2019.Upload
 
 		private static int GetRandomDivider(int count)
 		{
-			Random A=new Random();
+			Random random=new Random();
 			if (count<100) return 2;
-			if (count<1000) return A.Next(10, 100);
-			if (count<10000) return A.Next(100, 1000);
-			if (count<100000) return A.Next(1000, 10000);
-			if (count<1000000) return A.Next(10000, 100000);
+			if (count<1000) return random.Next(10, 100);
+			if (count<10000) return random.Next(100, 1000);
+			if (count<100000) return random.Next(1000, 10000);
+			if (count<1000000) return random.Next(10000, 100000);
 			return 100000;
 		}
 
@@ -283,9 +283,7 @@ namespace Tekla2019.Upload
 				material.SetAttributeValue("name", name);
 				XElement materialparams=new XElement("MaterialParams"); material.Add(materialparams);
 
-				var a=mesh.Color;
-
-				int spec=0, power=0, t=a.A;
+				int spec=0, power=0, t=mesh.Color.A;
 				int R=mesh.Color.R*8/10, G=mesh.Color.G*8/10, B=mesh.Color.B*8/10;
 				int r=mesh.Color.R*3/10, g=mesh.Color.G*3/10, b=mesh.Color.B*3/10;
 
@@ -422,7 +420,7 @@ namespace Tekla2019.Upload
 
 						foreach (ModelObject child in barray.GetChildren().ToList<ModelObject>(false).Where(IsValidType))
 						{
-							ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID((int)child.Identifier.ID); }, nodes, parentMaterial, color);
+							ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID(child.Identifier.ID); }, nodes, parentMaterial, color);
 						}
 					}
 				}
@@ -433,7 +431,7 @@ namespace Tekla2019.Upload
 					Color color=Conversion.GetModelObjectColor(rebar);
 					totc+=ReadSolid(solid, elementid, nodes, tpraw.TransformationMatrixToGlobal, parentMaterial, (color ?? parentcolor));
 					foreach (ModelObject child in rebar.GetChildren().ToList<ModelObject>(false).Where(IsValidType))
-					{	ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID((int)child.Identifier.ID); }, nodes, parentMaterial, color);
+					{	ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID(child.Identifier.ID); }, nodes, parentMaterial, color);
 					}
 				}
 				else if (element is PourObject pour)
@@ -443,7 +441,7 @@ namespace Tekla2019.Upload
 					Color color=Conversion.GetModelObjectColor(pour);
 					totc+=ReadSolid(solid, elementid, nodes, tpraw.TransformationMatrixToGlobal, parentMaterial, (color ?? parentcolor));
 					foreach (ModelObject child in pour.GetChildren().ToList<ModelObject>(false).Where(IsValidType))
-					{	ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID((int)child.Identifier.ID); }, nodes, parentMaterial, color);
+					{	ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID(child.Identifier.ID); }, nodes, parentMaterial, color);
 					}
 				}
 				else if (element is BaseWeld weld)
@@ -453,7 +451,7 @@ namespace Tekla2019.Upload
 					Color color=Conversion.GetModelObjectColor(weld);
 					totc+=ReadSolid(solid, elementid, nodes, tpraw.TransformationMatrixToGlobal, parentMaterial, (color ?? parentcolor));
 					foreach (ModelObject child in weld.GetChildren().ToList<ModelObject>(false).Where(IsValidType))
-					{	ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID((int)child.Identifier.ID); }, nodes, parentMaterial, color);
+					{	ReadGeometry(child, ()=> { return element2ModelId.ConvertToModelID(child.Identifier.ID); }, nodes, parentMaterial, color);
 					}
 				}
 				else if (element is Assembly assembly)
@@ -511,12 +509,12 @@ namespace Tekla2019.Upload
 					{	//holes support: use the mesh generator to generate this 
 						var loops=face.GetLoopEnumerator().ToList<Loop>(); //first loop is the outer one, rest are the holes
 						var plyloops=new List<List<Double3>>();
-						var validationCheckPoints=new List<Point>();
+						var faceVertices=new List<Point>();
 						foreach (Loop loop in loops)
 						{	var vertices=loop.GetVertexEnumerator().ToList<Point>();
 							var plyloop=new List<Double3>();
 							foreach (Point vertex in vertices) plyloop.Add(new Double3(vertex.X, vertex.Y, vertex.Z));
-							validationCheckPoints.AddRange(vertices);
+							faceVertices.AddRange(vertices);
 							plyloops.Add(plyloop);
 						}
 						var indices=Mesher2DLibTess.Triangulate(plyloops);
@@ -524,7 +522,7 @@ namespace Tekla2019.Upload
 						//discard empty or invalid heuristics
 						if (indices.Length<3) continue;
 
-						counter+=ReadMesh(elementId, tranformation, indices, node, validationCheckPoints);
+						counter+=ReadMesh(elementId, tranformation, indices, node, faceVertices);
 					}
 				}
 				catch (Exception ex)
@@ -576,9 +574,9 @@ namespace Tekla2019.Upload
 		private MeshNode LookUpMesh(List<MeshNode> nodes, Material material, Color modelObjectColor)
 		{	Int4 colorref=Conversion.ConvertToInt4(modelObjectColor);
 			foreach (var node in nodes)
-			{	bool lt=node.Color==colorref; 
-				lt&=node.Indices.Count<25000000 && node.Vertices.Count<12500000;
-				if (lt) return node;
+			{	bool fits=node.Color==colorref; 
+				fits&=node.Indices.Count<25000000 && node.Vertices.Count<12500000;
+				if (fits) return node;
 			}
 			MeshNode newnode=new MeshNode() { MaterialName=material?.MaterialString, Color=colorref };
 			nodes.Add(newnode);
@@ -594,27 +592,27 @@ namespace Tekla2019.Upload
 				bws[idx].BW.Flush();
 				if (bws[idx].Hint==EncoderHint.Int16 || bws[idx].Hint==EncoderHint.Int16x4)
 				{	int length=bws[idx].Length/2;
-					short[] votes=new MixBuffer { Bytes=((MemoryStream)bws[idx].BW.BaseStream).GetBuffer() }.Shorts;
+					short[] values=new MixBuffer { Bytes=((MemoryStream)bws[idx].BW.BaseStream).GetBuffer() }.Shorts;
 					if (bws[idx].Hint==EncoderHint.Int16x4)
 					{	xfile.SetAttributeValue("interleave16x4", "true");
 						short[] flat=new short[length];
-						Buffer.BlockCopy(votes, 0, flat, 0, length*2);
+						Buffer.BlockCopy(values, 0, flat, 0, length*2);
 						for (int k=0; k<length; k+=4)
-						{	votes[k/4+0]=flat[k];
-							votes[k/4+length/4]=flat[k+1];
-							votes[k/4+length/4*2]=flat[k+2];
-							votes[k/4+length/4*3]=flat[k+3];
+						{	values[k/4+0]=flat[k];
+							values[k/4+length/4]=flat[k+1];
+							values[k/4+length/4*2]=flat[k+2];
+							values[k/4+length/4*3]=flat[k+3];
 						}
 					}
 					xfile.SetAttributeValue("delta16", "true");
-					for (int k=length-1; k>0; k--) votes[k]-=votes[k-1];
+					for (int k=length-1; k>0; k--) values[k]-=values[k-1];
 				}
 
 				if (bws[idx].Hint==EncoderHint.Int32)
 				{	int length=bws[idx].Length/4;
-					int[] votes=new MixBuffer { Bytes=((MemoryStream)bws[idx].BW.BaseStream).GetBuffer() }.Ints;
+					int[] values=new MixBuffer { Bytes=((MemoryStream)bws[idx].BW.BaseStream).GetBuffer() }.Ints;
 					xfile.SetAttributeValue("delta32", "true");
-					for (int k=length-1; k>0; k--) votes[k]-=votes[k-1];
+					for (int k=length-1; k>0; k--) values[k]-=values[k-1];
 				}
 
 				xe.Add(xfile);
