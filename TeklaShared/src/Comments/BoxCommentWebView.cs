@@ -14,7 +14,7 @@ namespace TeklaShared.Comments
         private WebView _WebView;
         private bool _DomContentLoaded = false;
         private bool _InitCompleted = false;
-        private bool _NavigationetupCompleted = false;
+        private bool _NavigationSetupCompleted = false;
         private readonly CommentsShared _BoxCommentShared;
         internal WebView View => _WebView;
         internal event EventHandler<WebViewState> StateChangeEvent;
@@ -42,7 +42,7 @@ namespace TeklaShared.Comments
         {
             Logger.Instance.Log("InitializeComponent: Start");
             _InitCompleted = false;
-            _NavigationetupCompleted = false;
+            _NavigationSetupCompleted = false;
             State = WebViewState.Initializing;
             Logger.Instance.Log("InitializeComponent: Invoking");
             StateChangeEvent?.Invoke(this, State);
@@ -139,8 +139,8 @@ namespace TeklaShared.Comments
         }
         private void SendReadyIfNeeded()
         {
-            Logger.Instance.Log("SendReadyIfNeeded: sendReady" + _InitCompleted + ", " + _NavigationetupCompleted);
-            if (_InitCompleted && _NavigationetupCompleted)
+            Logger.Instance.Log("SendReadyIfNeeded: sendReady" + _InitCompleted + ", " + _NavigationSetupCompleted);
+            if (_InitCompleted && _NavigationSetupCompleted)
             {
                 Logger.Instance.Log("SendReadyIfNeeded: Invoking");
                 State = WebViewState.Ready;
@@ -256,7 +256,7 @@ namespace TeklaShared.Comments
 
         private void Handle_NavigationInit()
         {
-            _NavigationetupCompleted = true;
+            _NavigationSetupCompleted = true;
             SendReadyIfNeeded();
         }
         private void Handle_InitFailed()
