@@ -266,13 +266,13 @@ namespace TeklaShared.Comments
                 jprocessList = JObject.Parse(System.Text.Encoding.UTF8.GetString(existingProcessBytes));
             }
 
-            bool tmpOk = true;
+            bool notYetListed = true;
             foreach (KeyValuePair<string, JToken> existingProcess in jprocessList)
             {
-                tmpOk = tmpOk && !(uint.Parse(existingProcess.Key) == webViewPID && int.Parse(existingProcess.Value.ToString()) == PluginProcess.Id);
+                notYetListed = notYetListed && !(uint.Parse(existingProcess.Key) == webViewPID && int.Parse(existingProcess.Value.ToString()) == PluginProcess.Id);
             }
 
-            if (tmpOk)
+            if (notYetListed)
                 jprocessList[webViewPID.ToString()] = PluginProcess.Id;
 
             var bytes = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(jprocessList));
