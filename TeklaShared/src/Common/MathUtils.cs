@@ -97,8 +97,7 @@ namespace TeklaShared.Common
 
         private UV Multiply(double value)
         {
-            var _v = v;
-            return new UV(u * value, _v * value);
+            return new UV(u * value, v * value);
         }
 
         public void ToMeter()
@@ -162,9 +161,7 @@ namespace TeklaShared.Common
             var min = ToMeter(boxUv.Min);
             var max = ToMeter(boxUv.Max);
 
-            var uvs = new BoundingBoxUV(min, max);
-            
-            return uvs;
+            return new BoundingBoxUV(min, max);
         }
         
         /// <summary>
