@@ -84,8 +84,7 @@ namespace TeklaShared.Common
             var bytes = new byte[sbytes.Length + salt.Length];
             salt.CopyTo(bytes, 0);
             sbytes.CopyTo(bytes, salt.Length);
-            var hashed = Convert.ToBase64String(md5.ComputeHash(bytes)).TrimEnd('=');
-            return hashed;
+            return Convert.ToBase64String(md5.ComputeHash(bytes)).TrimEnd('=');
         }
 
         /// <summary>
