@@ -95,7 +95,7 @@ namespace TeklaShared.Comments.UI
 
         public void OnShutdown()
         {
-            _WebView.StateChangeEvent -= new EventHandler<BoxCommentWebView.WebViewState>(WebView_OnStateChangeEvent);
+            _WebView.StateChangeEvent -= WebView_OnStateChangeEvent;
             _WebView.CommandReceived -= WebView_OnCommandReceived;
             Grid.Children.Remove(_WebView.View);
             SetDisplay(false);
@@ -121,12 +121,12 @@ namespace TeklaShared.Comments.UI
                 case BoxCommentWebView.WebViewState.Ready:
 
                     WebView_OnStateChangeEvent(this, BoxCommentWebView.WebViewState.Ready);
-                    _WebView.StateChangeEvent += new EventHandler<BoxCommentWebView.WebViewState>(WebView_OnStateChangeEvent);
+                    _WebView.StateChangeEvent += WebView_OnStateChangeEvent;
 
                     break;
                 case BoxCommentWebView.WebViewState.Initializing:
 
-                    _WebView.StateChangeEvent += new EventHandler<BoxCommentWebView.WebViewState>(WebView_OnStateChangeEvent);
+                    _WebView.StateChangeEvent += WebView_OnStateChangeEvent;
 
                     break;
             }
@@ -134,7 +134,7 @@ namespace TeklaShared.Comments.UI
 
         private void OnError()
         {
-            _WebView.StateChangeEvent -= new EventHandler<BoxCommentWebView.WebViewState>(WebView_OnStateChangeEvent);
+            _WebView.StateChangeEvent -= WebView_OnStateChangeEvent;
             _WebView.CommandReceived -= WebView_OnCommandReceived;
             Grid.Children.Remove(_WebView.View);
             SetDisplay(false);
