@@ -113,8 +113,7 @@ namespace TeklaShared.Comments.UI
 
         private void Send_ReloadPage()
         {
-            var str = "reloadPage";
-            _WebView.SendCustomCommand(_Method, str);
+            _WebView.SendCustomCommand(_Method, "reloadPage");
         }
 
         public void DataWindow_OnClosing(object sender, CancelEventArgs e)
