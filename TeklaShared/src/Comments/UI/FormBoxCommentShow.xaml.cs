@@ -41,8 +41,8 @@ namespace TeklaShared.Comments.UI
                 case BoxCommentWebView.WebViewState.Undefined:
                 case BoxCommentWebView.WebViewState.Error:
                     {
-                        var str = $"An error occured in refresh for {_Method}";
-                        _BoxCommentShared.HandleError(str, true);
+                        var msg = $"An error occured in refresh for {_Method}";
+                        _BoxCommentShared.HandleError(msg, true);
                         // Closed once shown: a window closed before it is shown cannot be shown
                         Dispatcher.BeginInvoke(new Action(Close));
                         return;
@@ -65,8 +65,8 @@ namespace TeklaShared.Comments.UI
                 case BoxCommentWebView.WebViewState.Initializing:
                 case BoxCommentWebView.WebViewState.Error:
                     {
-                        var str = $"An error occured in ready for '{_Method}', webViewState: {Enum.GetName(typeof(BoxCommentWebView.WebViewState), state)}";
-                        _BoxCommentShared.HandleError(str, true);
+                        var msg = $"An error occured in ready for '{_Method}', webViewState: {Enum.GetName(typeof(BoxCommentWebView.WebViewState), state)}";
+                        _BoxCommentShared.HandleError(msg, true);
                         Close();
                         return;
                     }
@@ -93,8 +93,8 @@ namespace TeklaShared.Comments.UI
                     break;
                 default:
                     {
-                        var str = $"Unknown command: {e.Command} in method: {_Method}";
-                        _BoxCommentShared.HandleError(str, true);
+                        var msg = $"Unknown command: {e.Command} in method: {_Method}";
+                        _BoxCommentShared.HandleError(msg, true);
                         break;
                     }
             }
